@@ -64,7 +64,7 @@ namespace CALLABEX
         {
             string strEncr = "";
             byte[] InitVector = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            byte[] IncKey = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] IncKey = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB, 0xCD, 0xEF };
             byte[] Buff = null;
 
             if (System.Diagnostics.Debugger.IsAttached) Logger.log(1, "Error: CALLABEXProperties Encrypt debugger attached");
@@ -73,7 +73,7 @@ namespace CALLABEX
             {
                 Encoding enc = new UTF8Encoding();
                 DES cryp = new DESCryptoServiceProvider();
-                ICryptoTransform encrypt = cryp.CreateEncryptor(InitVector, IncKey);
+                ICryptoTransform encrypt = cryp.CreateEncryptor(IncKey, InitVector);
 
                 Buff = encrypt.TransformFinalBlock(enc.GetBytes(strClear), 0, enc.GetByteCount(strClear));
                 strEncr = Convert.ToBase64String(Buff);
@@ -98,7 +98,7 @@ namespace CALLABEX
         {
             string cleartext = "";
             byte[] InitVector = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            byte[] IncKey = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] IncKey = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB, 0xCD, 0xEF };
             byte[] Buff = null;
             if (System.Diagnostics.Debugger.IsAttached) Logger.log(1, "Error: CALLABEXProperties Decrypt debugger attached");
 
@@ -106,10 +106,10 @@ namespace CALLABEX
             {
                 Encoding enc = new UTF8Encoding();
                 DES cryp = new DESCryptoServiceProvider();
-                ICryptoTransform encrypt = cryp.CreateEncryptor(InitVector, IncKey);
+                ICryptoTransform encrypt = cryp.CreateEncryptor(IncKey, InitVector);
 
                 Buff = Convert.FromBase64String(strEncrypted);
-                ICryptoTransform decrypt = cryp.CreateDecryptor(InitVector, IncKey);
+                ICryptoTransform decrypt = cryp.CreateDecryptor(IncKey, InitVector);
                 cleartext = enc.GetString(decrypt.TransformFinalBlock(Buff, 0, Buff.Length));
             }
             catch (Exception e)
@@ -286,12 +286,13 @@ namespace CALLABEX
         public static String SetCurrentDirectory(String sPropertyFileName)
         {
             String sTmp = sPropertyFileName;
-            if (sPropertyFileName.Contains("\\"))
+            int iSeparator = sPropertyFileName.LastIndexOfAny(new char[] { '\\', '/' });
+            if (iSeparator >= 0)
             {
                 try
                 {
-                    sTmp = sPropertyFileName.Substring(sPropertyFileName.LastIndexOf("\\") + 1);
-                    string sPath = sPropertyFileName.Substring(0, sPropertyFileName.LastIndexOf("\\"));
+                    sTmp = sPropertyFileName.Substring(iSeparator + 1);
+                    string sPath = sPropertyFileName.Substring(0, iSeparator);
                     Directory.SetCurrentDirectory(sPath);
                 }
                 catch (Exception e)

@@ -785,7 +785,7 @@ namespace CALLABEX
                 {
                     string[] strCommands = new string[128];
                     int i = 0;
-                    strAction = arrAction[j].ToString().Split(Transaction.delim1);
+                    strAction = arrAction[j].ToString().Split(Transaction.delim1, StringSplitOptions.None);
                     string strResourceName = Transaction.GetResourceName(arrAction[j].ToString());
                     string strAccountName = Transaction.GetObjectName(arrAction[j].ToString());
                     if (strAccountName.Contains("\\"))
@@ -850,7 +850,7 @@ namespace CALLABEX
                                 strCommands[0] = "create login " + Transaction.GetObjectName(arrAction[j].ToString()) + " with password = '" + Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAction[3], "passwdTemplate")) + "' MUST_CHANGE, CHECK_EXPIRATION=ON, CHECK_POLICY = ON";
                             }
 
-                            strTokens = strAttributes.Split(Transaction.delim2);
+                            strTokens = strAttributes.Split(Transaction.delim2, StringSplitOptions.None);
 
                             Logger.log(3, "Database Load Create " + strAttributes);
                             i = 1;
@@ -947,7 +947,7 @@ namespace CALLABEX
 
                         if (!strAttributes.Equals(""))
                         {
-                            strTokens = strAttributes.Split(Transaction.delim2);
+                            strTokens = strAttributes.Split(Transaction.delim2, StringSplitOptions.None);
 
                             int intCommand = 0;
                             for (int x = 0; x < strTokens.Length; x++)
@@ -968,7 +968,7 @@ namespace CALLABEX
                                         break;
 
                                     case "memberAdd":
-                                        strTokens = sValue.Split(Transaction.delim2);
+                                        strTokens = sValue.Split(Transaction.delim2, StringSplitOptions.None);
                                         for (int m = 0; m < strTokens.Length; m++)
                                         {
                                             Logger.log(3, "Database Load " + strResourceName + " memberAdd User " + strAccountName + " Roles " + strCommands[intCommand]);
@@ -978,7 +978,7 @@ namespace CALLABEX
                                         break;
 
                                     case "memberDel":
-                                        strTokens = sValue.Split(Transaction.delim2);
+                                        strTokens = sValue.Split(Transaction.delim2, StringSplitOptions.None);
                                         for (int m = 0; m < strTokens.Length; m++)
                                         {
                                             Logger.log(3, "Database Load " + strResourceName + " memberAdd User " + strAccountName + " Roles " + strCommands[intCommand]);
@@ -1055,7 +1055,7 @@ namespace CALLABEX
                 for (int j = 0; j < arrAction.Count; j++)
                 {
                     string[] strCommands = new string[8];
-                    strAction = arrAction[j].ToString().Split(Transaction.delim1);
+                    strAction = arrAction[j].ToString().Split(Transaction.delim1, StringSplitOptions.None);
 
                     string strResourceName = Transaction.GetResourceName(arrAction[j].ToString());
                     string strAccountName = Transaction.GetObjectName(arrAction[j].ToString());
@@ -1094,7 +1094,7 @@ namespace CALLABEX
                             strPasswd = Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAttributes, "passwdTemplate"));
                             strCommands[0] = "create user " + Transaction.GetObjectName(arrAction[j].ToString()) + " identified by " + Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAction[3], "passwdTemplate"));
 
-                            strTokens = strAttributes.Split(Transaction.delim2);
+                            strTokens = strAttributes.Split(Transaction.delim2, StringSplitOptions.None);
 
                             Logger.log(3, "Database Load Create " + strAttributes);
                             string strDefaultRoles = "";
@@ -1165,7 +1165,7 @@ namespace CALLABEX
 
                         if (!strAttributes.Equals(""))
                         {
-                            strTokens = strAttributes.Split(Transaction.delim2);
+                            strTokens = strAttributes.Split(Transaction.delim2, StringSplitOptions.None);
 
                             for (int x = 0; x < strTokens.Length; x++)
                             {

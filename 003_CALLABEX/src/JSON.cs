@@ -121,7 +121,7 @@ namespace CALLABEX {
           // substituted. If there is no authentication URL, the JWT itself becomes the access
           // token.
           if (stProperties.stJWTHeader.Length > 0) {
-            strJWT = this.BuildJWT(stProperties);
+            strJWT = BuildJWT(stProperties);
             strTokenResponse = strJWT;
           }
           if (stProperties.stAuthenticationURL.Length > 0) {

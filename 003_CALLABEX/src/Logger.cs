@@ -17,6 +17,7 @@ namespace CALLABEX
 			}
 		}
 
+		public const int ERR = 1, DBG2 = 2, DBG3 = 3, DBG4 = 4, DBG5 = 5;   // log levels: 1 = error and info file, larger = more detail
 		public static int iLogType { get; set; }
 		public static int iLogLevel { get; set; }
 		/// <summary>
@@ -181,5 +182,18 @@ namespace CALLABEX
 			twInfo.Close();
 			twDebug.Close();
 		}
+	}
+
+	/// <summary>
+	/// Log levels under the names Remote.cs and Unix.cs use, in Logger's order.
+	/// </summary>
+	public static class LogLevel
+	{
+		public const int ERROR = 1, DEBUG = 2, TRACE = 3, DATA = 4, DUMP = 5;
+	}
+
+	public static class LibCALLABEX
+	{
+		public const int MSG_ERROR = 1;
 	}
 }

@@ -628,7 +628,7 @@ namespace CALLABEX
         // TestRunProcess
         //
 
-        [Test] [NonParallelizable] public void TestRunProcess()
+        [Test] [NonParallelizable] [Platform("Win")] public void TestRunProcess()
 
         {
             string[] logKeys = { "TestAdapters" };

@@ -74,14 +74,14 @@ namespace CALLABEX
             {
                 // Fallback logging with type "2" and level "3" exists only to record why the
                 // configured values could not be read before exiting.
-                Logger.init("2", "3", "info.txt", "debug.txt", args);
+                Logger.init("2", "3", "Info.txt", "Debug.txt", args);
                 Logger.log(2, "identitySync Version:1.5.2");
                 Logger.log(2, "CLR version " + Environment.Version.ToString());
                 Logger.log(1, "Error with " + dir + " LoggingType or LoggingLevel " + exception.Message);
                 Logger.close();
                 Environment.Exit(-1);
             }
-            Logger.init(loggingType, loggingLevel, "info.txt", "debug.txt", args);
+            Logger.init(loggingType, loggingLevel, "Info.txt", "Debug.txt", args);
             Logger.log(2, "identitySync Version:1.5.2");
             Logger.log(2, "Adapters Version:    1.5.3");
             Logger.log(2, "Common Version:      1.3.0");
@@ -94,7 +94,7 @@ namespace CALLABEX
             {
                 operation = args[1];
             }
-            if (Transaction.AdminRole())
+            if (!Transaction.AdminRole())
             {
                 Logger.log(1, "Warning: Not run as administrator");
             }

@@ -1,0 +1,27 @@
+using System;
+using System.Data;
+
+namespace CALLABEX
+{
+	/// <summary>
+	/// identityServer: serves the Remote adapter's extract and load requests, one client session
+	/// after another, as a service does. Logging is set up here; ServerSocket only adjusts it.
+	/// </summary>
+	class IdentityServer
+	{
+		static void Main(string[] args)
+		{
+			if (args.Length < 1)
+			{
+				Console.WriteLine("Usage: identityServer properties.file");
+				Environment.Exit(1);
+			}
+			string dir = CALLABEXProperties.SetCurrentDirectory(args[0]);
+			Logger.init(CALLABEXProperties.PropertyValue(dir, "LoggingType", "1"), CALLABEXProperties.PropertyValue(dir, "LoggingLevel", "3"), "info.txt", "debug.txt", args);
+			while (true)
+			{
+				new ServerSocket().Server(dir, new DataTable());
+			}
+		}
+	}
+}
