@@ -182,7 +182,7 @@ namespace CALLABEX
 					}
 					else
 					{
-						arrLine = Adapters.SplitLine(strLine, strDelimiter);
+						arrLine = Adapters.SplitLine(strLine.Substring("Record ".Length), strDelimiter);
 						DataRow dr = null;
 						dr = dt.NewRow();
 						if (ExtractAttribute(stProperties, htHeader, arrLine, dr, htUniqueValues))
