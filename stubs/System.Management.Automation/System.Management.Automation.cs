@@ -239,8 +239,15 @@ namespace System.Management.Automation.Runspaces
 
             public void Set(string strName, string strValue)
             {
-                Fields.RemoveAll(f => f.Key.Equals(strName, StringComparison.OrdinalIgnoreCase));
-                Fields.Add(new KeyValuePair<string, string>(strName, strValue));
+                int i = Fields.FindIndex(f => f.Key.Equals(strName, StringComparison.OrdinalIgnoreCase));
+                if (i < 0)
+                {
+                    Fields.Add(new KeyValuePair<string, string>(strName, strValue));
+                }
+                else
+                {
+                    Fields[i] = new KeyValuePair<string, string>(Fields[i].Key, strValue);
+                }
             }
 
             public PSObject ToPSObject()
