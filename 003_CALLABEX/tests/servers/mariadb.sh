@@ -1,6 +1,7 @@
 # MariaDB for the Database adapter: the MySQL type directly, the Oracle type through stubs/Oracle.ManagedDataAccess.
 # 127.0.0.1:13306, throwaway data under $CALLABEX_SCRATCH/mariadb; database callabex with the accounts table
-# the examples select from, a dba_users view of MariaDB's own users, and the admin user callabex/Callabex1.
+# the examples select from, a dba_users view of MariaDB's own users (jsmith and pbrown to start with), roles
+# clerk and auditor, and the admin user callabex/Callabex1.
 PACKAGES+=" mariadb-server"
 
 start_mariadb() {
@@ -17,20 +18,23 @@ start_mariadb() {
 	mariadb --no-defaults --socket="$dir/mariadb.sock" -uroot <<'SQL' || { cat "$dir/error.log"; return 1; }
 create database callabex;
 use callabex;
-create table accounts (employee_id varchar(20) primary key, account_name varchar(64), first_name varchar(64),
-	last_name varchar(64), email varchar(128), department varchar(64), status varchar(16));
+create table accounts (employee_id varchar(20) primary key, account_name varchar(64), full_name varchar(128),
+	email varchar(128), active char(1), roles varchar(255));
 insert into accounts values
-	('1001', 'jsmith', 'John', 'Smith', 'jsmith@example.com', 'Finance', 'active'),
-	('1002', 'mjones', 'Mary', 'Jones', 'mjones@example.com', 'Sales', 'active'),
-	('1003', 'pbrown', 'Peter', 'Brown', 'pbrown@example.com', 'Finance', 'inactive');
-create view dba_users as select User as username, if(json_value(Priv, '$.account_locked'), 'LOCKED', 'OPEN') as account_status
-	from mysql.global_priv where Host = '%' and User <> 'callabex';
+	('1001', 'jsmith', 'John Smith', 'jsmith@example.com', 'Y', 'clerk'),
+	('1002', 'pbrown', 'Peter Brown', 'pbrown@example.com', 'N', ''),
+	('1003', 'mjones', 'Mary Jones', 'mjones@example.com', 'Y', 'auditor');
+create view dba_users as select User as username, if(json_value(Priv, '$.account_locked'), 'LOCKED', 'OPEN') as account_status,
+	(select group_concat(Role order by Role separator ':') from mysql.roles_mapping r where r.User = u.User and r.Host = u.Host) as granted_roles
+	from mysql.global_priv u where Host = '%' and User <> 'callabex';
 create role clerk;
 create role auditor;
 create user callabex@'%' identified by 'Callabex1';
 grant all privileges on *.* to callabex@'%' with grant option;
 grant clerk to callabex@'%' with admin option;
 grant auditor to callabex@'%' with admin option;
+create user jsmith@'%' identified by 'Start1';
+create user pbrown@'%' identified by 'Start1';
 SQL
 }
 
