@@ -118,8 +118,8 @@ namespace CALLABEX
 					stStdErr = "";
 					strResponse = exec.RunCommand("lastlog");
 					String[] sl = strResponse.Split('\n');
-					// The column where "Latest" starts in the lastlog header is used as the start
-					// of the date for every row below.
+					// The column where "Latest" starts in the lastlog header gives the start of the
+					// date for every row below.
 					iIntro = sl[0].IndexOf("Latest", 0);
 					if(iIntro < 0)
 					{
@@ -144,7 +144,14 @@ namespace CALLABEX
 							{
 								j = 0;
 							}
-							string strDate = sl[i].Substring( iIntro + j, 10);
+							int iDate = iIntro + j;
+							// Debian 12's lastlog prints "Latest" one column right of the dates,
+							// so the start moves back to the space before the date.
+							while(iDate > 0 && sl[i][iDate - 1] != ' ')
+							{
+								iDate--;
+							}
+							string strDate = sl[i].Substring( iDate, 10);
 							// lastlog prints "**Never logged in**" in the date column. Those
 							// accounts get 01/01/1970 so every account still has a parseable date.
 							if(strDate.Substring(0,10).Equals("**Never lo"))
@@ -153,7 +160,7 @@ namespace CALLABEX
 							}
 							else
 							{
-								strDate = FormatLogonDate( sl[i].Substring(iIntro + j));
+								strDate = FormatLogonDate( sl[i].Substring(iDate));
 							}
 							Logger.log(4, "Unix Extract lastlogon " + strAccount
 								+ " " + sl[i] 
