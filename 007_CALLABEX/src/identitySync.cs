@@ -644,7 +644,7 @@ namespace CALLABEX
                     }
                     try
                     {
-                        // Unix extraction takes a rejected-entries table, which is local to this
+                        // Unix extraction also fills a managed-group table, which is local to this
                         // block and dropped after it.
                         Hashtable htRejected = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
                         systemNumber = 1;
@@ -659,7 +659,7 @@ namespace CALLABEX
                                 if (apv.stResource.Length > 0)
                                 {
                                     Logger.log(1, resourceName + systemNumber + " " + apv.stResource);
-                                    nSystemCount = unix.Extract(apv, ref dtMemberList, ref htRejected, ref htMetaIndex, ref htSequenceOrder);
+                                    nSystemCount = unix.Extract(apv, ref dtMemberList, ref htMetaIndex, ref htSequenceOrder, ref htRejected);
                                     Logger.log(1, "Extracted " + nSystemCount + " Identities");
                                     nManagerCount += nSystemCount;
                                     displayName = unix.oSchema.strDisplayName;
@@ -1774,7 +1774,7 @@ namespace CALLABEX
                                     // The managed-group table is passed to the extract by
                                     // reference and then replaced by GetManagedGroups before the
                                     // comparison.
-                                    nSystemCount = unix.Extract(apv, ref dtMemberListExtract, ref htLdapScripts,  ref htMetaIndex,ref htSequenceOrder);
+                                    nSystemCount = unix.Extract(apv, ref dtMemberListExtract, ref htMetaIndex, ref htSequenceOrder, ref htLdapScripts);
                                     Logger.log(1, "Extracted " + nSystemCount + " Accounts");
                                     if (CALLABEXProperties.PropertyLastAdd(resourceName, systemNumber))
                                     {
