@@ -1,6 +1,7 @@
 # OpenSSH server on 127.0.0.1:2222 for the Unix adapter, with its own config and host keys under
 # $CALLABEX_SCRATCH/sshd and password login. The admin account callabexadm (password below, the one
-# the Unix test properties hold) may run any command through sudo after giving its password.
+# the Unix test properties hold) may run any command through sudo after giving its password. The group
+# cbxdeleted is the tests' DeletedGroup; test accounts cbxtest* left by an earlier run are removed.
 PACKAGES+=" openssh-server sudo"
 SSHD_PORT=2222
 SSHD_ADMIN=callabexadm
@@ -24,7 +25,10 @@ PermitRootLogin no
 UsePAM no
 AllowUsers $SSHD_ADMIN
 CONF
-	id -u $SSHD_ADMIN >/dev/null 2>&1 || useradd -m -s /bin/bash $SSHD_ADMIN || return 1
+	id -u $SSHD_ADMIN >/dev/null 2>&1 || useradd -m $SSHD_ADMIN || return 1
+	usermod -c "CALLABEX Admin" -s /bin/bash $SSHD_ADMIN || return 1
+	getent group cbxdeleted >/dev/null || groupadd cbxdeleted || return 1
+	remove_sshd_test_accounts
 	echo "$SSHD_ADMIN:$SSHD_ADMIN_PASSWORD" | chpasswd || return 1
 	# Each SSH command runs without a terminal, so the sudo -v timestamp is made global for the
 	# later sudo commands of the same load to use it.
@@ -43,4 +47,10 @@ stop_sshd() {
 	local f=$CALLABEX_SCRATCH/sshd/sshd.pid
 	[ -f "$f" ] && kill "$(cat "$f")"
 	rm -f /etc/sudoers.d/callabex
+	remove_sshd_test_accounts
+}
+
+remove_sshd_test_accounts() {
+	local u
+	for u in $(getent passwd | cut -d: -f1 | grep '^cbxtest'); do userdel -r "$u" 2>/dev/null; done
 }
