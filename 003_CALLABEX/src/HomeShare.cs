@@ -184,7 +184,7 @@ namespace CALLABEX
                     iCount++;
                 }
                 else {
-                    Logger.log(4, "Homeshare ExtractAttribute Skipped Filtered " + sFilterAttribute + " " + sFilterValue + " for " + oShare[htMetaIndex[sFilterAttribute].ToString()] + "\n");
+                    Logger.log(4, "Homeshare ExtractAttribute Skipped Filtered " + sFilterAttribute + " " + sFilterValue + " for " + oShare[htMetaIndex[strDisplayName].ToString()] + "\n");
                 }
             }
             catch (Exception ex) {
