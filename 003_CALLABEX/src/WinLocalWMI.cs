@@ -101,15 +101,12 @@ namespace CALLABEX
                 System.Environment.Exit(-1);
             }
 
+            htMetaIndex.Clear();
+            htStagingIndex.Clear();
             int iAttributeCount = oSchema.ReadSchema(sSchema, sExtractMode, htStagingIndex, htMetaIndex);
             strJoin = oSchema.strJoin;
             strDisplayName = oSchema.strDisplayName;
             alNoSync = oSchema.alNoSync;
-            // The schema read above fills both indexes, but they are cleared here so
-            // InitializeMeta rebuilds htMetaIndex from the table's own columns; extraction then
-            // writes exactly those columns.
-            htMetaIndex.Clear();
-            htStagingIndex.Clear();
             Adapters.InitializeMeta(dt, htMetaIndex);
             // A schema without a join property cannot match rows during synchronisation, so
             // extraction is refused before connecting.
