@@ -42,12 +42,12 @@ namespace System.Management
 		public string RelativePath { get { return Path; } set { Path = value; } }
 	}
 
-	/// <summary>\\server\root\CIMv2; the connection is checked by Connect and by every call that reaches the server.</summary>
+	/// <summary>\\server\root\CIMv2; the connection is checked by Connect and by every call that reaches the server.
+	/// The credentials are not checked.</summary>
 	public class ManagementScope
 	{
 		internal readonly string strPath;
-		internal readonly ConnectionOptions options;
-		public ManagementScope(string path, ConnectionOptions options) { strPath = path; this.options = options; }
+		public ManagementScope(string path, ConnectionOptions options) { strPath = path; }
 		public void Connect() { WmiServer.Root(this); }
 	}
 

@@ -11,7 +11,7 @@
 //    <Win32_LogicalFileSecuritySetting Path="C:\home\bob"> holding its DACL as <Win32_ACE AccessMask=".."
 //    AceFlags=".." AceType=".."><Win32_Trustee Domain=".." Name=".."/></Win32_ACE> elements; a share keeps
 //    the ACEs of its Access descriptor the same way.
-// Credentials are taken as given (not checked).
+// Credentials are not checked.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
