@@ -453,7 +453,6 @@ namespace CALLABEX
 			apv.stMaxDelete = "10000";
 			apv.stMaxMatch = "1";
 			apv.stPageSize = "100";
-			apv.stPasswordTemplate = "CvcnCvcc";
 			apv.stRandomString = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 			apv.stRoleMode = "loose";
 			return apv;

@@ -20,7 +20,7 @@ namespace CALLABEX
 			string[] arLines = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt"));
 			Assert.AreEqual(4, arLines.Length);
 			StringAssert.EndsWith("|AppAccounts;jdoe|Update|mail=jane.old@example.com|mail=jane.doe@example.com", arLines[0]);
-			StringAssert.EndsWith("|AppAccounts;alee|Create|employeeID=1003;active=Y;displayName=Ann Lee;mail=ann.lee@example.com;accountName=alee;passwdTemplate=CvcnCvcc", arLines[1]);
+			StringAssert.EndsWith("|AppAccounts;alee|Create|employeeID=1003;active=Y;displayName=Ann Lee;mail=ann.lee@example.com;accountName=alee", arLines[1]);
 			StringAssert.EndsWith("|AppAccounts;bgray|Update|active=Y|active=N", arLines[2]);
 			string strHash = "";
 			for (int i = 0; i < 3; i++) strHash = Transaction.GetHash(arLines[i], strHash);
