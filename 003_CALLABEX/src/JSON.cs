@@ -639,7 +639,6 @@ namespace CALLABEX {
             if (strAttributes.Length > 0) {
               try {
                 string JSONData = $"{{[{{\"EmpId\":\"john@mail.example\",\"LoginId\":\"john@mail.example\",\"FeedRecordNumber\":0,\"MiddleName\":\"Sam\"}}]}}";
-                sRestResource = "https://www.concursolutions.com/api/user/v1.0/users";
                 Logger.log(2, "JSON Load " + JSONData);
                 Logger.log(2, "JSON Load " + sRestResource);
                 jsonText = webClient.UploadString(sRestResource, JSONData);
