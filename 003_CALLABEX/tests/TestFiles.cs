@@ -22,7 +22,7 @@ namespace CALLABEX
 			Assert.AreEqual(4, arLines.Length);
 			StringAssert.EndsWith("|AppAccounts;jdoe|Update|mail=jane.old@example.com|mail=jane.doe@example.com", arLines[0]);
 			StringAssert.EndsWith("|AppAccounts;jsmith|Update|active=Y|active=N", arLines[1]);
-			StringAssert.EndsWith("|AppAccounts;alee|Create|employeeID=1003;active=Y;displayName=Ann Lee;mail=ann.lee@example.com;accountName=alee;passwdTemplate=CvcnCvcc", arLines[2]);
+			StringAssert.EndsWith("|AppAccounts;alee|Create|employeeID=1003;active=Y;displayName=Ann Lee;mail=ann.lee@example.com;accountName=alee", arLines[2]);
 		}
 
 		[Test]

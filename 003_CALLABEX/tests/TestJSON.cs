@@ -40,7 +40,7 @@ namespace CALLABEX
 			// name.first/name.last come from the nested name member of each record.
 			CollectionAssert.AreEqual(new[] {
 				"AppAccounts;john@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=John Smyth",
-				"AppAccounts;ann.lee@mail.example|Create|lastName=Lee;employeeID=1003;active=Y;displayName=Ann Lee;accountName=ann.lee@mail.example;passwdTemplate=CvcnCvcc",
+				"AppAccounts;ann.lee@mail.example|Create|lastName=Lee;employeeID=1003;active=Y;displayName=Ann Lee;accountName=ann.lee@mail.example",
 				"AppAccounts;bob.gray@mail.example|Update|active=Y|active=N" },
 				Actions(strDir).Take(3).ToArray());
 		}
