@@ -834,8 +834,6 @@ namespace CALLABEX {
                         int iDateLow;
                         iDateLow = Convert.ToInt32(iDate);
                         liDate.LowPart = iDateLow;
-                        liDate.HighPart = 31538746;
-                        liDate.LowPart = 1373149184;
                         deUser.Properties["accountExpires"].Value = liDate;
                         // accountExpires is written here directly, so it is excluded from the
                         // generic write further down.
@@ -1177,15 +1175,19 @@ namespace CALLABEX {
                             if (bContacts)
                             {
                                 deNewUser = deUserContainer.Children.Add(sRDN, "contact");
+                                deNewUser.Properties["objectClass"].Value = "contact";
                                 deNewUser.CommitChanges();
+                                deNewUser.RefreshCache();
                             }
                             else
                             {
                                 deNewUser = deUserContainer.Children.Add(sRDN, "user");
+                                deNewUser.Properties["objectClass"].Value = "user";
                                 // samAccountName must be set before the first commit, because a
                                 // user object is created with it.
                                 deNewUser.Properties["samAccountName"].Value = sAccountName;
                                 deNewUser.CommitChanges();
+                                deNewUser.RefreshCache();
 
                                 Logger.log(2, "ActiveDirectory Load " + sRDN + " Created Commited User " + sAccountName + " Set Password");
                                 try
@@ -1210,10 +1212,10 @@ namespace CALLABEX {
                                     // New users are created disabled, whatever the template says.
                                     // For example, template 512 becomes 514.
                                     usercontrol |= 0x2;
-                                    deNewUser.Properties["userAccountControl"].Value = usercontrol;
+                                    deNewUser.Properties["userAccountControl"].Value = usercontrol.ToString();
                                     // pwdLastSet = 0 makes the user change the password at the
                                     // next logon.
-                                    deNewUser.Properties["pwdLastSet"].Value = 0;
+                                    deNewUser.Properties["pwdLastSet"].Value = "0";
                                 }
                                 catch (Exception ex)
                                 {
@@ -1342,7 +1344,7 @@ namespace CALLABEX {
 
                     Logger.log(3, "ActiveDirectory Load " + rawline[0] + " Delete " + sAccountName);
 
-                    strPath = string.Format("LDAP://{0}", sResource);
+                    strPath = string.Format("LDAP://{0}/{1}", sResource, sUserAccountName.Substring(sUserAccountName.IndexOf("DC=", StringComparison.OrdinalIgnoreCase)));
                     DirectoryEntry deParent = new DirectoryEntry(strPath);
                     deParent.AuthenticationType = AuthenticationTypes.Secure;
                     if (stProperties.stAdminAccount.Length > 0)
