@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.IO;
+using System.Linq;
+using NUnit.Framework;
+
+namespace CALLABEX
+{
+	/// <summary>
+	/// The ActiveDirectory adapter from identitySync's start against the Samba AD domain of servers/samba.sh:
+	/// identities and roles read from the domain, and a target run (do, then undo) on its OU=People,
+	/// read back over LDAP after each.
+	/// </summary>
+	[TestFixture]
+	public class TestActiveDirectory
+	{
+		static readonly string strHost = Environment.GetEnvironmentVariable("CALLABEX_SAMBA_HOST") ?? "127.0.0.3";
+		static readonly string strAdmin = Environment.GetEnvironmentVariable("CALLABEX_SAMBA_ADMIN") ?? "CN=Administrator,CN=Users,DC=callabex,DC=test";
+		static readonly string strPassword = Environment.GetEnvironmentVariable("CALLABEX_SAMBA_PASSWORD") ?? "Cbx-Adm-389x";
+		const string strStart = "John Smith,OU=People 512 Finance [Finance];Mary Jones,OU=People 512 Sales [Sales];Peter Brown,OU=People 514 Finance [Finance]";
+
+		static string Scratch()
+		{
+			string strDir = Programs.Scratch("activedirectory");
+			foreach (string strFile in Directory.GetFiles(strDir, "*.properties"))
+				File.WriteAllText(strFile, File.ReadAllText(strFile).Replace("Resource1=127.0.0.3", "Resource1=" + strHost));
+			return strDir;
+		}
+
+		/// <summary>The users of OU=People and OU=Deleted: RDN and OU, userAccountControl, department, groups.</summary>
+		static string Accounts()
+		{
+			List<string> liAccounts = new List<string>();
+			foreach (string strOU in new string[] { "OU=People", "OU=Deleted" })
+			{
+				DirectoryEntry deRoot = new DirectoryEntry("LDAP://" + strHost + "/" + strOU + ",DC=callabex,DC=test", strAdmin, strPassword);
+				DirectorySearcher ds = new DirectorySearcher(deRoot, "(objectClass=user)", new string[] { "distinguishedName", "userAccountControl", "department", "memberOf" });
+				foreach (SearchResult sr in ds.FindAll())
+				{
+					List<string> liGroups = sr.Properties["memberOf"].Cast<object>().Select(o => o.ToString().Substring(3, o.ToString().IndexOf(',') - 3)).ToList();
+					liGroups.Sort();
+					liAccounts.Add(sr.Properties["distinguishedName"][0].ToString().Substring(3).Replace(",DC=callabex,DC=test", "") + " " +
+						sr.Properties["userAccountControl"][0] + " " + sr.Properties["department"][0] + " [" + string.Join(",", liGroups) + "]");
+				}
+				deRoot.Close();
+			}
+			liAccounts.Sort();
+			return string.Join(";", liAccounts);
+		}
+
+		[Test]
+		public void AnalyzeReadsIdentitiesAndRolesFromTheDomain()
+		{
+			string strDir = Scratch();
+			Programs.Result r = Programs.Run("identitySync", strDir, "adIdentities.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.Contains("Extracted 3 Identities", r.strOutput);
+			StringAssert.Contains("Extracted 2 Roles", r.strOutput);
+			// The lines follow the directory's search order.
+			string[] arrActions = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt")).Select(s => s.Substring(s.IndexOf('|') + 1)).ToArray();
+			CollectionAssert.AreEquivalent(new string[] {
+				"accounts;peter.brown|Update|active=Y|active=N",
+				"accounts;mary.jones|Create|employeeID=1002;department=Sales;active=Y;displayName=Mary Jones;memberOf=CN=Audit,OU=Groups,DC=callabex,DC=test:CN=Sales,OU=Groups,DC=callabex,DC=test;accountName=mary.jones;passwdTemplate=CvcnCvcc",
+				"accounts;john.smith|Update|department=Sales|department=Finance" }, arrActions.Take(3).ToArray());
+		}
+
+		[Test]
+		public void DoThenUndoOnTheDomain()
+		{
+			string strDir = Scratch();
+			Assert.AreEqual(strStart, Accounts());
+			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			// Mono's DirectoryEntry.Invoke throws, so SetPassword takes the adapter's catch path.
+			StringAssert.Contains("Error: ActiveDirectory Load Set Password failed The method or operation is not implemented.", r.strOutput);
+			StringAssert.DoesNotContain("Error: ActiveDirectory Load callabex", r.strOutput);
+			Assert.AreEqual("Ann Khan,OU=People 512 Sales [Sales];John Smith,OU=People 512 Audit [Audit];Mary Jones,OU=People 514 Sales [Sales];Peter Brown,OU=Deleted 514 Finance [Finance]", Accounts());
+			string[] arrManual = File.ReadAllLines(Path.Combine(strDir, "manualDo.txt"));
+			Assert.AreEqual(4, arrManual.Length, string.Join("\n", arrManual));
+			StringAssert.StartsWith("//Begin ", arrManual[0]);
+			Assert.AreEqual("dsquery user -name \"John Smith\" -domain callabex | dsmod user -dept \"Audit\"", arrManual[1]);
+			Assert.AreEqual("dsquery user -name \"Mary Jones\" -domain callabex | dsmod user -disabled \"YES\"", arrManual[2]);
+			StringAssert.IsMatch("^dsadd user \"CN=Ann Khan,OU=People,DC=callabex,DC=test\" -samid akhan -domain callabex -pwd [B-DF-HJ-NP-TV-Z][aeiou][b-df-hj-np-tv-z][0-9][B-DF-HJ-NP-TV-Z][aeiou][b-df-hj-np-tv-z]{2} .*-memberOf \"CN=Sales,OU=Groups,DC=callabex,DC=test\"", arrManual[3]);
+
+			r = Programs.Run("identitySync", strDir, "identitySync.properties", "undo");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.DoesNotContain("Error", r.strOutput);
+			Assert.AreEqual(strStart, Accounts());
+		}
+
+		[Test]
+		public void SchemaWithoutDistinguishedNameStopsTheExtract()
+		{
+			string strDir = Scratch();
+			string strSchema = Path.Combine(strDir, "staff.schema");
+			File.WriteAllLines(strSchema, File.ReadAllLines(strSchema).Where(s => !s.StartsWith("distinguishedName")));
+			Programs.Result r = Programs.Run("identitySync", strDir, "adIdentities.properties");
+			Assert.AreNotEqual(0, r.iExit, r.strOutput);
+			StringAssert.Contains("Error: ActiveDirectory Schema must contain staging attribute \"distinguishedName\"", r.strOutput);
+		}
+	}
+}
