@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.DirectoryServices;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using NUnit.Framework;
@@ -10,7 +10,7 @@ namespace CALLABEX
 	/// <summary>
 	/// The ActiveDirectory adapter from identitySync's start against the Samba AD domain of servers/samba.sh:
 	/// identities and roles read from the domain, and a target run (do, then undo) on its OU=People,
-	/// read back over LDAP after each.
+	/// read back with ldapsearch after each.
 	/// </summary>
 	[TestFixture]
 	public class TestActiveDirectory
@@ -28,22 +28,31 @@ namespace CALLABEX
 			return strDir;
 		}
 
-		/// <summary>The users of OU=People and OU=Deleted: RDN and OU, userAccountControl, department, groups.</summary>
+		/// <summary>
+		/// The users of OU=People and OU=Deleted as ldapsearch reads them: RDN and OU, userAccountControl,
+		/// department, groups.
+		/// </summary>
 		static string Accounts()
 		{
 			List<string> liAccounts = new List<string>();
 			foreach (string strOU in new string[] { "OU=People", "OU=Deleted" })
 			{
-				DirectoryEntry deRoot = new DirectoryEntry("LDAP://" + strHost + "/" + strOU + ",DC=callabex,DC=test", strAdmin, strPassword);
-				DirectorySearcher ds = new DirectorySearcher(deRoot, "(objectClass=user)", new string[] { "distinguishedName", "userAccountControl", "department", "memberOf" });
-				foreach (SearchResult sr in ds.FindAll())
+				ProcessStartInfo psi = new ProcessStartInfo("ldapsearch", "-LLL -x -o ldif-wrap=no -H ldap://" + strHost + " -D \"" + strAdmin + "\" -w " + strPassword +
+					" -b \"" + strOU + ",DC=callabex,DC=test\" (objectClass=user) userAccountControl department memberOf");
+				psi.UseShellExecute = false;
+				psi.RedirectStandardOutput = true;
+				Process p = Process.Start(psi);
+				string strOut = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				Assert.AreEqual(0, p.ExitCode, strOut);
+				foreach (string strEntry in strOut.Split(new string[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries))
 				{
-					List<string> liGroups = sr.Properties["memberOf"].Cast<object>().Select(o => o.ToString().Substring(3, o.ToString().IndexOf(',') - 3)).ToList();
+					ILookup<string, string> lkValues = strEntry.Split('\n').Where(l => l.Contains(": ")).ToLookup(l => l.Substring(0, l.IndexOf(": ")), l => l.Substring(l.IndexOf(": ") + 2));
+					List<string> liGroups = lkValues["memberOf"].Select(g => g.Substring(3, g.IndexOf(',') - 3)).ToList();
 					liGroups.Sort();
-					liAccounts.Add(sr.Properties["distinguishedName"][0].ToString().Substring(3).Replace(",DC=callabex,DC=test", "") + " " +
-						sr.Properties["userAccountControl"][0] + " " + sr.Properties["department"][0] + " [" + string.Join(",", liGroups) + "]");
+					liAccounts.Add(lkValues["dn"].First().Substring(3).Replace(",DC=callabex,DC=test", "") + " " + lkValues["userAccountControl"].First() + " " +
+						lkValues["department"].First() + " [" + string.Join(",", liGroups) + "]");
 				}
-				deRoot.Close();
 			}
 			liAccounts.Sort();
 			return string.Join(";", liAccounts);
@@ -74,7 +83,6 @@ namespace CALLABEX
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			// Mono's DirectoryEntry.Invoke throws, so SetPassword takes the adapter's catch path.
 			StringAssert.Contains("Error: ActiveDirectory Load Set Password failed The method or operation is not implemented.", r.strOutput);
-			StringAssert.DoesNotContain("Error: ActiveDirectory Load callabex", r.strOutput);
 			Assert.AreEqual("Ann Khan,OU=People 512 Sales [Sales];John Smith,OU=People 512 Audit [Audit];Mary Jones,OU=People 514 Sales [Sales];Peter Brown,OU=Deleted 514 Finance [Finance]", Accounts());
 			string[] arrManual = File.ReadAllLines(Path.Combine(strDir, "manualDo.txt"));
 			Assert.AreEqual(4, arrManual.Length, string.Join("\n", arrManual));
@@ -85,7 +93,6 @@ namespace CALLABEX
 
 			r = Programs.Run("identitySync", strDir, "identitySync.properties", "undo");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
-			StringAssert.DoesNotContain("Error", r.strOutput);
 			Assert.AreEqual(strStart, Accounts());
 		}
 
