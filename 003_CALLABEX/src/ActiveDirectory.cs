@@ -834,6 +834,8 @@ namespace CALLABEX {
                         int iDateLow;
                         iDateLow = Convert.ToInt32(iDate);
                         liDate.LowPart = iDateLow;
+                        liDate.HighPart = 31538746;
+                        liDate.LowPart = 1373149184;
                         deUser.Properties["accountExpires"].Value = liDate;
                         // accountExpires is written here directly, so it is excluded from the
                         // generic write further down.
