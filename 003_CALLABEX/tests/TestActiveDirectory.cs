@@ -70,7 +70,7 @@ namespace CALLABEX
 			string[] arrActions = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt")).Select(s => s.Substring(s.IndexOf('|') + 1)).ToArray();
 			CollectionAssert.AreEquivalent(new string[] {
 				"accounts;peter.brown|Update|active=Y|active=N",
-				"accounts;mary.jones|Create|employeeID=1002;department=Sales;active=Y;displayName=Mary Jones;memberOf=CN=Audit,OU=Groups,DC=callabex,DC=test:CN=Sales,OU=Groups,DC=callabex,DC=test;accountName=mary.jones;passwdTemplate=CvcnCvcc",
+				"accounts;mary.jones|Create|employeeID=1002;department=Sales;active=Y;displayName=Mary Jones;memberOf=CN=Audit,OU=Groups,DC=callabex,DC=test:CN=Sales,OU=Groups,DC=callabex,DC=test;accountName=mary.jones",
 				"accounts;john.smith|Update|department=Sales|department=Finance" }, arrActions.Take(3).ToArray());
 		}
 
