@@ -73,6 +73,8 @@ namespace System.DirectoryServices.Protocols
                         MonoTlsSettings.DefaultSettings = oDefault;
                     }
                     oConn = c;
+                    // LDAP.cs never closes a connection; an open TLS one holds Mono's exit some 40 seconds.
+                    AppDomain.CurrentDomain.ProcessExit += (sender, args) => { try { c.Disconnect(); } catch (N.LdapException) { } };
                 }
                 bool bBasic = AuthType == AuthType.Basic && oCredential != null;
                 oConn.Bind(SessionOptions.ProtocolVersion, bBasic ? oCredential.UserName : null, bBasic ? oCredential.Password : null);
