@@ -928,10 +928,10 @@ public int Manual (AdapterPropertyValues stProperties, string sAction, string sM
                                     ldapAttribute = "unicodePwd";
                                 }
                                 else {
-                                    ldapPassword = Adapters.GenerateSaltedSHA1("\"" + passwd + "\"");
+                                    ldapPassword = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Adapters.GenerateSaltedSHA1(passwd)));
                                     ldapAttribute = "userPassword";
                                 }
-                                sPasswordLine = "dn: " + Transaction.GetObjectName(actions[i].ToString()) + "\nchangetype: modify\nreplace: " + ldapAttribute + "\n" + ldapAttribute + " :: ";
+                                sPasswordLine = "dn: " + Transaction.GetObjectName(actions[i].ToString()) + "\nchangetype: modify\nreplace: " + ldapAttribute + "\n" + ldapAttribute + ":: ";
                                 sPasswordLine = sPasswordLine + ldapPassword + "\n# password " + passwd + "\n-";
                             }
                         }
@@ -1038,10 +1038,10 @@ public int Manual (AdapterPropertyValues stProperties, string sAction, string sM
                                 if (bDNAttribute)
                                 {
                                     file.WriteLine("dn: " + sTargetDN);
+                                    file.WriteLine("changetype: modify");
                                     bDNAttribute = false;
                                 }
 
-                                file.WriteLine("changetype: modify");
                                 Logger.log(Logger.DBG5,"LDAP Manual update Attribute " + sNewAttribute + " old value=" + Transaction.GetValueFromAttributes(sOldAttributes, sNewAttribute) + " new=" + sNewAttributeValue);
                                 if (Transaction.GetValueFromAttributes(sOldAttributes, sNewAttribute).Length > 0)
                                 {

@@ -406,7 +406,7 @@ namespace CALLABEX
                 if (iPos > 0)
             {
                 // check if it follows a delimiter
-                if (iPos - delim2[0].Length > 0)
+                if (iPos - delim2[0].Length >= 0)
                 {
                     if (sAttributes.Substring(iPos - delim2[0].Length, delim2[0].Length).Equals(delim2[0]))
                     {

@@ -1507,6 +1507,7 @@ namespace CALLABEX
                                         {
                                             LDAP ldap = new LDAP();
                                             ldap.htMetaIndex = ldif.htMetaIndex;
+                                            ldap.oSchema = ldif.oSchema;
                                             Transaction.Reread();
                                             Logger.log(1, "LDAP Manual Update LDIF undo File " + apv.stManualUndo);
                                             ldap.Manual(apv, "undo", apv.stManualUndo);
