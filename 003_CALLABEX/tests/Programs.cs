@@ -46,6 +46,21 @@ namespace CALLABEX
 			throw new FileNotFoundException(strProgram + ".exe");
 		}
 
+		/// <summary>
+		/// Waits until a socket listens on 127.0.0.1:iPort (/proc/net/tcp, state 0A), so a server
+		/// started with Start is ready for its first client.
+		/// </summary>
+		public static void WaitListening(int iPort)
+		{
+			string strListen = "0100007F:" + iPort.ToString("X4") + " 00000000:0000 0A";
+			for (int i = 0; i < 300; i++)
+			{
+				if (File.ReadAllText("/proc/net/tcp").Contains(strListen)) return;
+				System.Threading.Thread.Sleep(100);
+			}
+			throw new TimeoutException("nothing listens on 127.0.0.1:" + iPort);
+		}
+
 		public static Process Start(Hashtable htEnv, string strProgram, string strDir, params string[] args)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Exe(strProgram) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));

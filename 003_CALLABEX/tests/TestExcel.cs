@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using NUnit.Framework;
 
 namespace CALLABEX
@@ -76,7 +75,7 @@ namespace CALLABEX
 			Process pServer = Programs.Start(null, "identityServer", strDir, "server.properties");
 			try
 			{
-				WaitListening(iServerPort);
+				Programs.WaitListening(iServerPort);
 				Programs.Result r = Programs.Run("IdentityReport", Path.Combine(strDir, "remote"), "remote.properties");
 				Assert.AreEqual(0, r.iExit, r.strOutput);
 				CollectionAssert.AreEqual(new[] {
@@ -90,20 +89,6 @@ namespace CALLABEX
 				pServer.Kill();
 				pServer.WaitForExit();
 			}
-		}
-
-		/// <summary>
-		/// Waits until a socket listens on 127.0.0.1:iPort (/proc/net/tcp, state 0A).
-		/// </summary>
-		static void WaitListening(int iPort)
-		{
-			string strListen = "0100007F:" + iPort.ToString("X4") + " 00000000:0000 0A";
-			for (int i = 0; i < 300; i++)
-			{
-				if (File.ReadAllText("/proc/net/tcp").Contains(strListen)) return;
-				Thread.Sleep(100);
-			}
-			Assert.Fail("identityServer does not listen on " + iPort);
 		}
 	}
 }

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.IO;
-using System.Threading;
 using NUnit.Framework;
 
 namespace CALLABEX
@@ -93,7 +92,7 @@ namespace CALLABEX
 			System.Diagnostics.Process pServer = Programs.Start(null, "identityServer", Path.Combine(strDir, "server"), "server.properties");
 			try
 			{
-				Thread.Sleep(2000);
+				Programs.WaitListening(15000);
 				// two sessions, one after the other: the server serves the next client when one ends
 				for (int i = 0; i < 2; i++)
 				{

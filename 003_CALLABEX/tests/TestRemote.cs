@@ -1,5 +1,4 @@
 using System.IO;
-using System.Threading;
 using NUnit.Framework;
 
 namespace CALLABEX
@@ -20,7 +19,7 @@ namespace CALLABEX
 			System.Diagnostics.Process pServer = Programs.Start(null, "identityServer", Path.Combine(strDir, "server"), "server.properties");
 			try
 			{
-				Thread.Sleep(2000);
+				Programs.WaitListening(15000);
 				Programs.Result r = Programs.Run("identitySync", strDir, strProperties, "do");
 				Assert.AreEqual(0, r.iExit, r.strOutput);
 				StringAssert.Contains("|Mailboxes;jdoe|Create|", File.ReadAllText(Path.Combine(strDir, "ActionFile.txt")));
