@@ -22,7 +22,7 @@ namespace CALLABEX
 
 		static string Scratch()
 		{
-			string strDir = Programs.Scratch("activedirectory");
+			string strDir = Programs.Scratch("examples/activedirectory");
 			foreach (string strFile in Directory.GetFiles(strDir, "*.properties"))
 				File.WriteAllText(strFile, File.ReadAllText(strFile).Replace("Resource1=127.0.0.3", "Resource1=" + strHost));
 			return strDir;

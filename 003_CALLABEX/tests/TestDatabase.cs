@@ -50,7 +50,7 @@ namespace CALLABEX
 
 		static string Scratch(string strExtra)
 		{
-			string strDir = Programs.Scratch("database");
+			string strDir = Programs.Scratch("examples/database");
 			string strFile = Path.Combine(strDir, "identitySync.properties");
 			File.WriteAllText(strFile, File.ReadAllText(strFile).Replace(":13306/", ":" + strPort + "/") + strExtra);
 			return strDir;

@@ -24,7 +24,7 @@ namespace CALLABEX
 		[Test]
 		public void TestDoThenUndo()
 		{
-			string strDir = Programs.Scratch("exchange");
+			string strDir = Programs.Scratch("examples/exchange");
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			StringAssert.StartsWith("Mailbox\tSamAccountName=jdoe\t", Store(strDir, "jdoe"));
@@ -42,7 +42,7 @@ namespace CALLABEX
 		[Test]
 		public void TestManualDoFile()
 		{
-			string strDir = Programs.Scratch("exchange");
+			string strDir = Programs.Scratch("examples/exchange");
 			string strStore = File.ReadAllText(Path.Combine(strDir, "ExchangeStore.txt"));
 			File.AppendAllText(Path.Combine(strDir, "identitySync.properties"),
 				"ExchangeManualDo1=ManualDo.ps1\nExchangeOOMessage1='Paul has left; write to hr@example.com'\nExchangeOOInternalMessage1='Paul has left'\n");
@@ -62,7 +62,7 @@ namespace CALLABEX
 		[Test]
 		public void TestRefusedCommandIsLoggedAndRunGoesOn()
 		{
-			string strDir = Programs.Scratch("exchange");
+			string strDir = Programs.Scratch("examples/exchange");
 			File.AppendAllText(Path.Combine(strDir, "identities.csv"), "ghost,Ghost User,Y\n");
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
@@ -74,7 +74,7 @@ namespace CALLABEX
 		[Test]
 		public void TestWrongCredentialStopsRun()
 		{
-			string strDir = Programs.Scratch("exchange");
+			string strDir = Programs.Scratch("examples/exchange");
 			string strStore = File.ReadAllText(Path.Combine(strDir, "ExchangeStore.txt"));
 			File.WriteAllText(Path.Combine(strDir, "exchange-passwd.txt"), "wrong\n\n\n");
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");

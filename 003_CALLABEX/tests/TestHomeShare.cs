@@ -8,7 +8,7 @@ namespace CALLABEX
 {
 	/// <summary>
 	/// HomeShare (identitySync target) and WinLocalWMI (IdentityReport source) against the WMI stand-in
-	/// (stubs/System.Management): its server is data/homeshare/server, copied to a scratch folder, with
+	/// (stubs/System.Management): its server is examples/homeshare/server, copied to a scratch folder, with
 	/// drive C: in server/C and the shares, accounts and folder permissions in server/wmi.xml.
 	/// </summary>
 	[TestFixture]
@@ -43,7 +43,7 @@ namespace CALLABEX
 		[Test]
 		public void TestHomeShareDoUndo()
 		{
-			string strDir = Programs.Scratch("homeshare");
+			string strDir = Programs.Scratch("examples/homeshare");
 			string strHome = Path.Combine(strDir, "server", "C", "home");
 
 			Programs.Result r = Programs.RunWith(Server(strDir), "identitySync", strDir, "homeshare.properties", "do");
@@ -81,7 +81,7 @@ namespace CALLABEX
 		[Test]
 		public void TestWindowsLocalWMIReport()
 		{
-			string strDir = Programs.Scratch("homeshare");
+			string strDir = Programs.Scratch("examples/homeshare");
 
 			Programs.Result r = Programs.RunWith(Server(strDir), "IdentityReport", strDir, "report.properties");
 			Assert.AreEqual(255, r.iExit, r.strOutput);

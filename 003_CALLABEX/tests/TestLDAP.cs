@@ -7,8 +7,7 @@ namespace CALLABEX
 {
 	/// <summary>
 	/// identitySync with an LDAP target (the OpenLDAP server of servers/ldap.sh, reached through the
-	/// System.DirectoryServices.Protocols stand-in) and with an LDIF target. Data: data/ldap, a copy
-	/// of examples/ldap. The directory is loaded with directory.ldif before each server test: John
+	/// System.DirectoryServices.Protocols stand-in) and with an LDIF target. Data: examples/ldap. The directory is loaded with directory.ldif before each server test: John
 	/// Smith is outdated, Mary Jones is missing and Old User (a leaver, employeeType N) is a ghost.
 	/// </summary>
 	[TestFixture]
@@ -49,10 +48,10 @@ namespace CALLABEX
 			return r.iExit == 0 ? r.strOutput : "";
 		}
 
-		/// <summary>A scratch copy of data/ldap with ldap.properties pointed at the test server plus strExtra.</summary>
+		/// <summary>A scratch copy of examples/ldap with ldap.properties pointed at the test server plus strExtra.</summary>
 		static string Scratch(string strExtra)
 		{
-			string strDir = Programs.Scratch("ldap");
+			string strDir = Programs.Scratch("examples/ldap");
 			string strProperties = Path.Combine(strDir, "ldap.properties");
 			File.WriteAllText(strProperties, File.ReadAllText(strProperties).Replace("127.0.0.1:13636", "127.0.0.1:" + Port("CALLABEX_LDAPS_PORT", "13636")) + strExtra);
 			return strDir;
@@ -137,7 +136,7 @@ namespace CALLABEX
 		[Test]
 		public void TestLdifExtract()
 		{
-			string strDir = Programs.Scratch("ldap");
+			string strDir = Programs.Scratch("examples/ldap");
 
 			Programs.Result r = Programs.Run("identitySync", strDir, "ldif.properties");
 			Assert.AreEqual(0, r.iExit, r.strOutput);

@@ -107,6 +107,7 @@ namespace CALLABEX
 			finally
 			{
 				pServer.Kill();
+				pServer.WaitForExit();
 			}
 		}
 

@@ -41,6 +41,7 @@ namespace CALLABEX
 			finally
 			{
 				pServer.Kill();
+				pServer.WaitForExit();
 			}
 		}
 	}

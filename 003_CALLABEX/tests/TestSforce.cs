@@ -26,7 +26,7 @@ namespace CALLABEX
 		[Test]
 		public void TestSyncDoUndo()
 		{
-			string strDir = Programs.Scratch("sforce");
+			string strDir = Programs.Scratch("examples/sforce");
 			string strStore = Path.Combine(strDir, "sforce.xml");
 
 			Programs.Result r = Programs.Run("identitySync", strDir, Path.Combine(strDir, "sforce.properties"), "do");
@@ -55,7 +55,7 @@ namespace CALLABEX
 		[Test]
 		public void TestReport()
 		{
-			string strDir = Programs.Scratch("sforce");
+			string strDir = Programs.Scratch("examples/sforce");
 			Programs.Result r = Programs.Run("IdentityReport", strDir, Path.Combine(strDir, "sforce.properties"));
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			string[] arrLines = File.ReadAllLines(Path.Combine(strDir, "report.csv"));
@@ -67,7 +67,7 @@ namespace CALLABEX
 		[Test]
 		public void TestSyncBadPassword()
 		{
-			string strDir = Programs.Scratch("sforce");
+			string strDir = Programs.Scratch("examples/sforce");
 			File.WriteAllText(Path.Combine(strDir, "sforce.passwd"), "wrong\n");
 			Programs.Result r = Programs.Run("identitySync", strDir, Path.Combine(strDir, "sforce.properties"), "do");
 			Assert.AreNotEqual(0, r.iExit, r.strOutput);

@@ -26,7 +26,7 @@ namespace CALLABEX
 		[Test]
 		public void TestAnalyzeUnixIdentity()
 		{
-			string strDir = Programs.Scratch("unix");
+			string strDir = Programs.Scratch("examples/unix");
 			Sync(strDir, Path.Combine(strDir, "identity.properties"));
 			string strActions = File.ReadAllText(Path.Combine(strDir, "ActionFile.txt"));
 			StringAssert.Contains("|Accounts;callabexadm|Create|", strActions);
@@ -39,7 +39,7 @@ namespace CALLABEX
 		[Test]
 		public void TestDoUndoUnix()
 		{
-			string strDir = Programs.Scratch("unix");
+			string strDir = Programs.Scratch("examples/unix");
 			string strProperties = Path.Combine(strDir, "sync.properties");
 			string strPeople = Path.Combine(strDir, "people.csv");
 
@@ -73,7 +73,7 @@ namespace CALLABEX
 		[Test]
 		public void TestManualDoUnix()
 		{
-			string strDir = Programs.Scratch("unix");
+			string strDir = Programs.Scratch("examples/unix");
 			Sync(strDir, Path.Combine(strDir, "manual.properties"), "do");
 			string strManual = File.ReadAllText(Path.Combine(strDir, "manual_do.txt"));
 			StringAssert.Contains("sudo useradd -m -c  'Test One' -u '24001' -s '/bin/bash' 'cbxtest1'\n", strManual);

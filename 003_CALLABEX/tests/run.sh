@@ -15,7 +15,7 @@ while [ $# -gt 0 ]; do
 	esac
 	shift
 done
-PACKAGES="mono-complete"
+PACKAGES="mono-complete python3"
 for f in 003_CALLABEX/tests/servers/*.sh; do [ -e "$f" ] && . "$f"; done
 if [ $INSTALL = 1 ]; then
 	apt-get update -qq >/dev/null
@@ -28,11 +28,11 @@ chmod 755 "$CALLABEX_SCRATCH"
 export LANG=C.UTF-8 LC_ALL=C.UTF-8 MONO_IOMAP=all
 if [ "$SERVERS" = all ]; then SERVERS=$(for f in 003_CALLABEX/tests/servers/*.sh; do [ -e "$f" ] && basename "$f" .sh; done); fi
 STARTED=""
-cleanup() { for s in $STARTED; do stop_$s >/dev/null 2>&1; done; }
+cleanup() { for s in $STARTED; do stop_$s >/dev/null 2>&1; done; rm -rf "$CALLABEX_SCRATCH"; }
 trap cleanup EXIT
 for s in $SERVERS; do
-	start_$s || { echo "Error: server $s did not start"; exit 1; }
 	STARTED="$STARTED $s"
+	start_$s || { echo "Error: server $s did not start"; exit 1; }
 done
 
 # The builds are copied where the unprivileged test user can read and write them.

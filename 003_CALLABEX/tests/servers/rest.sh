@@ -25,7 +25,7 @@ start_rest() {
 ]
 JSON
 	chmod 644 "$d/users.json"
-	python3 "$ROOT/stubs/rest/rest.py" $REST_PORT "$d/cert.pem" "$d/key.pem" "$d/users.json" $REST_CLIENT $REST_SECRET LoginId \
+	python3 "$(dirname "${BASH_SOURCE[0]}")/../../../stubs/rest/rest.py" $REST_PORT "$d/cert.pem" "$d/key.pem" "$d/users.json" $REST_CLIENT $REST_SECRET LoginId \
 		> "$d/rest.log" 2>&1 &
 	echo $! > "$d/rest.pid"
 	export CALLABEX_REST_PORT=$REST_PORT CALLABEX_REST_STORE=$d/users.json
