@@ -62,7 +62,7 @@ namespace CALLABEX
 
 		/// <summary>
 		/// Checks the listed attributes against the metaverse names of apv.stSchema. An empty list
-		/// is replaced by the schema's names. Returns false only when the schema cannot be read.
+		/// is replaced by the schema's names. Returns bDBMap, or false when the schema cannot be read.
 		/// </summary>
 		public static bool CheckColumn(AdapterPropertyValues apv, ref string[] arrAttributes, bool bDBMap)
 		{
@@ -229,7 +229,7 @@ namespace CALLABEX
 			}
 			if (!dr.Table.Columns.Contains(apv.stFilterAttribute))
 			{
-				Logger.log(1, "Error: Adapters ExtractFilter no column " + apv.stFilterAttribute + " for the filter; row kept");
+				Logger.log(2, "Warning: Adapters ExtractFilter no column " + apv.stFilterAttribute + " for the filter; row kept");
 				return true;
 			}
 			return ExtractAttributeFilter(apv, apv.stFilterAttribute, dr[apv.stFilterAttribute].ToString());
@@ -338,8 +338,7 @@ namespace CALLABEX
 		}
 
 		/// <summary>
-		/// Adds a string column for each metaverse name missing from dt. An empty htMetaIndex is
-		/// filled from dt's columns (name = name). Returns htMetaIndex.Count.
+		/// Adds a string column for each metaverse name missing from dt. Returns htMetaIndex.Count.
 		/// </summary>
 		public static int InitializeMeta(DataTable dt, Hashtable htMetaIndex)
 		{
@@ -348,13 +347,6 @@ namespace CALLABEX
 				if (!dt.Columns.Contains(de.Key.ToString()))
 				{
 					dt.Columns.Add(de.Key.ToString(), typeof(string));
-				}
-			}
-			if (htMetaIndex.Count == 0)
-			{
-				foreach (DataColumn dc in dt.Columns)
-				{
-					htMetaIndex[dc.ColumnName] = dc.ColumnName;
 				}
 			}
 			return htMetaIndex.Count;
@@ -610,10 +602,6 @@ namespace CALLABEX
 		/// </summary>
 		public static Hashtable UpdateHashtable(Hashtable htTarget, Hashtable htSource)
 		{
-			if (htTarget == null)
-			{
-				htTarget = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
-			}
 			foreach (DictionaryEntry de in htSource)
 			{
 				if (!htTarget.ContainsKey(de.Key))

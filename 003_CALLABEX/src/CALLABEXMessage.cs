@@ -48,7 +48,7 @@ namespace CALLABEX
 			string sMessage = "";
 			string sMessageLog = "";
 			string sLogLine;
-			string strSubject = strMessageSubject;
+			string strMessageSubject = this.strMessageSubject;
 
 			string[] strAction = new string[6];
 			string[] strPair = new string[2];
@@ -82,8 +82,9 @@ namespace CALLABEX
 				string sAction = strAction[3] + Transaction.delim2[0];
 
 				// The delimiter is appended so the scan always has text after the final '%'.
-				strB = strSubject + Transaction.delim2[0];
-				// Placeholders are replaced in a copy, so the next account starts from the template.
+				strB = strMessageSubject + Transaction.delim2[0];
+				// Placeholders are replaced in a local copy of strMessageSubject, so the next
+				// account starts from the template.
 				while (strB.Contains("%"))
 				{
 					strB = strB.Substring(strB.IndexOf('%') + 1);
@@ -96,20 +97,20 @@ namespace CALLABEX
 						strPair = strAction[1].Split(Transaction.delim2, StringSplitOptions.None);
 						strValue = strPair[1];
 						strB = strB.Substring(strB.IndexOf('%') + 1);
-						strSubject = strSubject.Replace("%" + strKeyword + "%", strValue);
+						strMessageSubject = strMessageSubject.Replace("%" + strKeyword + "%", strValue);
 					}
 					else if (strKeyword.Equals("passwd", StringComparison.OrdinalIgnoreCase))
 					{
 						strValue = "********";
 						strB = strB.Substring(strB.IndexOf('%') + 1);
-						strSubject = strSubject.Replace("%" + strKeyword + "%", strValue);
+						strMessageSubject = strMessageSubject.Replace("%" + strKeyword + "%", strValue);
 					}
 					else if (strKeyword.Equals("resource", StringComparison.OrdinalIgnoreCase))
 					{
 						strPair = strAction[1].Split(Transaction.delim2, StringSplitOptions.None);
 						strValue = strPair[0];
 						strB = strB.Substring(strB.IndexOf('%') + 1);
-						strSubject = strSubject.Replace("%" + strKeyword + "%", strValue);
+						strMessageSubject = strMessageSubject.Replace("%" + strKeyword + "%", strValue);
 					}
 					else if (sAction.Contains(strKeyword + "="))
 					{
@@ -119,7 +120,7 @@ namespace CALLABEX
 						// This length is only correct when delim2 is one character long.
 						strValue = strM.Substring(1, strM.IndexOf(Transaction.delim2[0]) - Transaction.delim2[0].Length);
 
-						strSubject = strSubject.Replace("%" + strKeyword + "%", strValue);
+						strMessageSubject = strMessageSubject.Replace("%" + strKeyword + "%", strValue);
 						strB = strB.Substring(strB.IndexOf('%') + 1);
 					}
 					else
@@ -130,7 +131,7 @@ namespace CALLABEX
 					}
 				}
 
-				alMessage.Add(strMessagePrefix + strSubject);
+				alMessage.Add(strMessagePrefix + strMessageSubject);
 
 				//  Copy the message with substitutions back into the message string and log strings
 				//  Open the message template file which we copy into email message
@@ -305,7 +306,7 @@ namespace CALLABEX
 				st.Close();
 
 				Logger.log(2, "Message CreateMessage Message To:" + sToAddress);
-				Logger.log(2, "Message CreateMessage Subject:" + strSubject);
+				Logger.log(2, "Message CreateMessage Subject:" + strMessageSubject);
 
 				// Modes above 1 only log the masked version; mode 1 sends the real one.
 				if (intMailMode > 1)
@@ -316,7 +317,7 @@ namespace CALLABEX
 				}
 				else
 				{
-					SendMess(strSubject, sMessage, sToAddress);
+					SendMess(strMessageSubject, sMessage, sToAddress);
 					sMessage = "";             // reinitialize the mail message
 				}
 			}

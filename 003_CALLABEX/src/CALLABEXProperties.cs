@@ -63,8 +63,8 @@ namespace CALLABEX
         public static string Encrypt(string strClear)
         {
             string strEncr = "";
-            byte[] InitVector = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            byte[] IncKey = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB, 0xCD, 0xEF };
+            byte[] InitVector = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB, 0xCD, 0xEF };
+            byte[] IncKey = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             byte[] Buff = null;
 
             if (System.Diagnostics.Debugger.IsAttached) Logger.log(1, "Error: CALLABEXProperties Encrypt debugger attached");
@@ -73,7 +73,7 @@ namespace CALLABEX
             {
                 Encoding enc = new UTF8Encoding();
                 DES cryp = new DESCryptoServiceProvider();
-                ICryptoTransform encrypt = cryp.CreateEncryptor(IncKey, InitVector);
+                ICryptoTransform encrypt = cryp.CreateEncryptor(InitVector, IncKey);
 
                 Buff = encrypt.TransformFinalBlock(enc.GetBytes(strClear), 0, enc.GetByteCount(strClear));
                 strEncr = Convert.ToBase64String(Buff);
@@ -97,8 +97,8 @@ namespace CALLABEX
         public static string Decrypt(string strEncrypted)
         {
             string cleartext = "";
-            byte[] InitVector = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            byte[] IncKey = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB, 0xCD, 0xEF };
+            byte[] InitVector = { 0x01, 0x23, 0x45, 0x67, 0x89, 0xAB, 0xCD, 0xEF };
+            byte[] IncKey = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             byte[] Buff = null;
             if (System.Diagnostics.Debugger.IsAttached) Logger.log(1, "Error: CALLABEXProperties Decrypt debugger attached");
 
@@ -106,10 +106,10 @@ namespace CALLABEX
             {
                 Encoding enc = new UTF8Encoding();
                 DES cryp = new DESCryptoServiceProvider();
-                ICryptoTransform encrypt = cryp.CreateEncryptor(IncKey, InitVector);
+                ICryptoTransform encrypt = cryp.CreateEncryptor(InitVector, IncKey);
 
                 Buff = Convert.FromBase64String(strEncrypted);
-                ICryptoTransform decrypt = cryp.CreateDecryptor(IncKey, InitVector);
+                ICryptoTransform decrypt = cryp.CreateDecryptor(InitVector, IncKey);
                 cleartext = enc.GetString(decrypt.TransformFinalBlock(Buff, 0, Buff.Length));
             }
             catch (Exception e)

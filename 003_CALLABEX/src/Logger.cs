@@ -185,13 +185,16 @@ namespace CALLABEX
 	}
 
 	/// <summary>
-	/// Log levels under the names Remote.cs and Unix.cs use, in Logger's order.
+	/// Log levels under the names Remote.cs uses, in Logger's order.
 	/// </summary>
 	public static class LogLevel
 	{
 		public const int ERROR = 1, DEBUG = 2, TRACE = 3, DATA = 4, DUMP = 5;
 	}
 
+	/// <summary>
+	/// The error level under the name Unix.cs uses.
+	/// </summary>
 	public static class LibCALLABEX
 	{
 		public const int MSG_ERROR = 1;

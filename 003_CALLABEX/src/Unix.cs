@@ -118,8 +118,8 @@ namespace CALLABEX
 					stStdErr = "";
 					strResponse = exec.RunCommand("lastlog");
 					String[] sl = strResponse.Split('\n');
-					// The column where "Latest" starts in the lastlog header is used as the start
-					// of the date for every row below.
+					// The column where "Latest" starts in the lastlog header is where the date is
+					// looked for in every row below.
 					iIntro = sl[0].IndexOf("Latest", 0);
 					if(iIntro < 0)
 					{

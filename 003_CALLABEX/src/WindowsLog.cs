@@ -164,12 +164,12 @@ namespace CALLABEX
                 // A Security log message names the subject first and the account the event is
                 // about last.
                 string strMessage = oEntry.Message ?? "";
-                int iPos = strMessage.LastIndexOf("Account Name:", StringComparison.OrdinalIgnoreCase);
+                int iPos = strMessage.LastIndexOf("\tAccount Name:", StringComparison.OrdinalIgnoreCase);
                 if (iPos < 0)
                 {
                     return "";
                 }
-                strAccount = strMessage.Substring(iPos + "Account Name:".Length).Split('\r', '\n')[0];
+                strAccount = strMessage.Substring(iPos + "\tAccount Name:".Length).Split('\r', '\n')[0];
             }
             return strAccount.Substring(strAccount.LastIndexOf('\\') + 1).Trim();
         }

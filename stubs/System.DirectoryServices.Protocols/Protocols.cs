@@ -13,9 +13,9 @@ using N = Novell.Directory.Ldap;
 
 namespace System.DirectoryServices.Protocols
 {
-    public enum AuthType { Anonymous = 0, Basic = 1 }
-    public enum SearchScope { Base = 0, OneLevel = 1, Subtree = 2 }
-    public enum SearchOption { DomainScope = 1, PhantomRoot = 2 }
+    public enum AuthType { Basic = 1 }
+    public enum SearchScope { Base = 0, Subtree = 2 }
+    public enum SearchOption { DomainScope = 1 }
     public enum DirectoryAttributeOperation { Add = 0, Delete = 1, Replace = 2 }
     public enum ResultCode { Success = 0 }
 

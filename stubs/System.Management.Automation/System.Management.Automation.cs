@@ -73,8 +73,6 @@ namespace System.Management.Automation.Runspaces
 
     public class InitialSessionState
     {
-        internal readonly List<string> Modules = new List<string>();
-
         public static InitialSessionState CreateDefault()
         {
             return new InitialSessionState();
@@ -82,7 +80,6 @@ namespace System.Management.Automation.Runspaces
 
         public void ImportPSModule(string[] name)
         {
-            Modules.AddRange(name);
         }
     }
 
