@@ -113,7 +113,7 @@ namespace CALLABEX
 
 		/// <summary>
 		/// A harmless mistake each program checks for: no properties file, an unknown operation,
-		/// a missing logging key.
+		/// a missing logging key, a port that is not a number.
 		/// </summary>
 		[Test]
 		public void TestMistakes()
@@ -128,6 +128,10 @@ namespace CALLABEX
 			Programs.Result rSync = Programs.Run("identitySync", strDir, Path.Combine(strDir, "sync.properties"), "sync");
 			Assert.AreNotEqual(0, rSync.iExit);
 			StringAssert.Contains("Error: runtime parameters are", File.ReadAllText(Path.Combine(strDir, "Info.txt")));
+			File.WriteAllText(Path.Combine(strDir, "noport.properties"), "LoggingType=1\nInterface=127.0.0.1\n");
+			Programs.Result rServer = Programs.Run("identityServer", strDir, Path.Combine(strDir, "noport.properties"));
+			Assert.AreNotEqual(0, rServer.iExit);
+			StringAssert.Contains("Error: identityServer Port property is not a number", File.ReadAllText(Path.Combine(strDir, "info.txt")));
 			File.WriteAllText(Path.Combine(strDir, "nolog.properties"), "LoggingLevel=3\n");
 			Programs.Result rMatch = Programs.Run("accountMatch", strDir, "nolog.properties");
 			Assert.AreNotEqual(0, rMatch.iExit);

@@ -18,6 +18,14 @@ namespace CALLABEX
 			}
 			string dir = CALLABEXProperties.SetCurrentDirectory(args[0]);
 			Logger.init(CALLABEXProperties.PropertyValue(dir, "LoggingType", "1"), CALLABEXProperties.PropertyValue(dir, "LoggingLevel", "3"), "info.txt", "debug.txt", args);
+			// Every session would fail at once on a bad port, so the start refuses it instead of looping.
+			int iPort;
+			if (!int.TryParse(CALLABEXProperties.PropertyValue(dir, "Port"), out iPort))
+			{
+				Logger.log(1, "Error: identityServer Port property is not a number");
+				Logger.close();
+				Environment.Exit(-1);
+			}
 			while (true)
 			{
 				new ServerSocket().Server(dir, new DataTable());
