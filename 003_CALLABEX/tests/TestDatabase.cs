@@ -57,21 +57,6 @@ namespace CALLABEX
 		}
 
 		[Test]
-		public void AnalyzeComparesDatabaseIdentitiesWithOracleTypeUsers()
-		{
-			string strDir = Scratch("");
-			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties");
-			Assert.AreEqual(0, r.iExit, r.strOutput);
-			StringAssert.Contains("Extracted 3 Identities", r.strOutput);
-			string[] arrActions = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt")).Select(s => s.Substring(s.IndexOf('|') + 1)).ToArray();
-			Assert.AreEqual(new string[] {
-				"callabexdb;jsmith|Update|memberDel=clerk|memberAdd=clerk",
-				"callabexdb;pbrown|Update|active=Y|active=N",
-				"callabexdb;mjones|Create|accountName=mjones;memberAdd=auditor;active=Y;passwdTemplate=CvcnCvcc" }, arrActions.Take(3).ToArray());
-			Assert.AreEqual(strStart, Users());
-		}
-
-		[Test]
 		public void DoThenUndoOnOracleTypeTarget()
 		{
 			string strDir = Scratch("");
@@ -88,11 +73,17 @@ namespace CALLABEX
 		}
 
 		[Test]
-		public void ManualDoFileHoldsTheStatements()
+		public void AnalyzeWritesActionsAndTheManualDoFile()
 		{
 			string strDir = Scratch("DatabaseManualDo1=manualDo.sql\n");
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.Contains("Extracted 3 Identities", r.strOutput);
+			string[] arrActions = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt")).Select(s => s.Substring(s.IndexOf('|') + 1)).ToArray();
+			Assert.AreEqual(new string[] {
+				"callabexdb;jsmith|Update|memberDel=clerk|memberAdd=clerk",
+				"callabexdb;pbrown|Update|active=Y|active=N",
+				"callabexdb;mjones|Create|accountName=mjones;memberAdd=auditor;active=Y;passwdTemplate=CvcnCvcc" }, arrActions.Take(3).ToArray());
 			string[] arrLines = File.ReadAllLines(Path.Combine(strDir, "manualDo.sql"));
 			Assert.AreEqual(5, arrLines.Length, string.Join("\n", arrLines));
 			StringAssert.StartsWith("// Begin ", arrLines[0]);
