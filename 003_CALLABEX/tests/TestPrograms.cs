@@ -113,7 +113,7 @@ namespace CALLABEX
 
 		/// <summary>
 		/// A harmless mistake each program checks for: no properties file, an unknown operation,
-		/// a missing logging key, a port that is not a number.
+		/// a missing logging key, a port that is not a number or already in use.
 		/// </summary>
 		[Test]
 		public void TestMistakes()
@@ -132,6 +132,19 @@ namespace CALLABEX
 			Programs.Result rServer = Programs.Run("identityServer", strDir, Path.Combine(strDir, "noport.properties"));
 			Assert.AreNotEqual(0, rServer.iExit);
 			StringAssert.Contains("Error: identityServer Port property is not a number", File.ReadAllText(Path.Combine(strDir, "info.txt")));
+			// a port already in use: one error, then it exits instead of trying again and again
+			System.Net.Sockets.TcpListener tlInUse = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			tlInUse.Start();
+			Directory.CreateDirectory(Path.Combine(strDir, "inuse"));
+			File.WriteAllText(Path.Combine(strDir, "inuse", "inuse.properties"), "LoggingType=1\nInterface=127.0.0.1\nPort=" + ((System.Net.IPEndPoint)tlInUse.LocalEndpoint).Port + "\n");
+			System.Diagnostics.Process pInUse = Programs.Start(null, "identityServer", strDir, Path.Combine(strDir, "inuse", "inuse.properties"));
+			bool bExited = pInUse.WaitForExit(10000);
+			if (!bExited) pInUse.Kill();
+			tlInUse.Stop();
+			Assert.IsTrue(bExited, "identityServer still runs on a port in use");
+			Assert.AreNotEqual(0, pInUse.ExitCode);
+			StringAssert.DoesNotMatch("Error:(.|\n)*Error:", File.ReadAllText(Path.Combine(strDir, "inuse", "info.txt")));
+			StringAssert.Contains("Error: identityServer", File.ReadAllText(Path.Combine(strDir, "inuse", "info.txt")));
 			File.WriteAllText(Path.Combine(strDir, "nolog.properties"), "LoggingLevel=3\n");
 			Programs.Result rMatch = Programs.Run("accountMatch", strDir, "nolog.properties");
 			Assert.AreNotEqual(0, rMatch.iExit);

@@ -1518,8 +1518,9 @@ namespace CALLABEX
 			catch ( Exception ex ) {
 				Logger.log(1, "Error: identityServer ServerSocket Extract " + ex.Message);
 				Logger.log(2,ex.StackTrace);
+				int iResult = serverSocket.IsBound ? 0 : -1; // -1: it could not listen
 				serverSocket.Close();
-				return 0;
+				return iResult;
 			}
 		}
 

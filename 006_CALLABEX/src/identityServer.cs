@@ -26,10 +26,12 @@ namespace CALLABEX
 				Logger.close();
 				Environment.Exit(-1);
 			}
-			while (true)
+			// One session after another, until it can't listen (port in use, an address not this machine's).
+			while (new ServerSocket().Server(dir, new DataTable()) == 0)
 			{
-				new ServerSocket().Server(dir, new DataTable());
 			}
+			Logger.close();
+			Environment.Exit(-1);
 		}
 	}
 }
