@@ -936,14 +936,14 @@ namespace CALLABEX {
                             // A non-empty value is an image file path, which is scaled to the
                             // configured size before storing. An empty value clears the photo.
                             byte[] bPhoto = Transaction.ImageScale(sNewAttribute, stProperties.stImageSize);
-                            deUser.Properties[sStagingAttribute].Clear();
+                            deUser.Properties[sStagingAttribute].Value = null;
                             deUser.Properties[sStagingAttribute].Insert(0, bPhoto);
                             Logger.log(2, "ActiveDirectory LoadAttribute Update Image " + sStagingAttribute + "=" + sNewAttribute);
                         }
                         else
                         {
                             Logger.log(2, "ActiveDirectory LoadAttribute Update with blank image");
-                            deUser.Properties[sStagingAttribute].Clear();
+                            deUser.Properties[sStagingAttribute].Value = null;
                             deUser.CommitChanges();
                         }
                         bProcess = false;
@@ -967,7 +967,7 @@ namespace CALLABEX {
                             else 
                             {
                                 Logger.log(2, "ActiveDirectory LoadAttribute Clear Staging " + sStagingAttribute);
-                                deUser.Properties[sStagingAttribute].Clear();
+                                deUser.Properties[sStagingAttribute].Value = null;
                             }
                         }
                         else

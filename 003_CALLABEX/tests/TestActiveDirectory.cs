@@ -51,7 +51,7 @@ namespace CALLABEX
 					List<string> liGroups = lkValues["memberOf"].Select(g => g.Substring(3, g.IndexOf(',') - 3)).ToList();
 					liGroups.Sort();
 					liAccounts.Add(lkValues["dn"].First().Substring(3).Replace(",DC=callabex,DC=test", "") + " " + lkValues["userAccountControl"].First() + " " +
-						lkValues["department"].First() + " [" + string.Join(",", liGroups) + "]");
+						lkValues["department"].FirstOrDefault() + " [" + string.Join(",", liGroups) + "]");
 				}
 			}
 			liAccounts.Sort();
@@ -78,17 +78,20 @@ namespace CALLABEX
 		public void DoThenUndoOnTheDomain()
 		{
 			string strDir = Scratch();
+			// Mary Jones's department emptied in the source: do removes it from her entry, undo puts it back.
+			string strPeople = Path.Combine(strDir, "people.csv");
+			File.WriteAllText(strPeople, File.ReadAllText(strPeople).Replace("Jones,Sales,N", "Jones,,N"));
 			Assert.AreEqual(strStart, Accounts());
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			// Mono's DirectoryEntry.Invoke throws, so SetPassword takes the adapter's catch path.
 			StringAssert.Contains("Error: ActiveDirectory Load Set Password failed The method or operation is not implemented.", r.strOutput);
-			Assert.AreEqual("Ann Khan,OU=People 512 Sales [Sales];John Smith,OU=People 512 Audit [Audit];Mary Jones,OU=People 514 Sales [Sales];Peter Brown,OU=Deleted 514 Finance [Finance]", Accounts());
+			Assert.AreEqual("Ann Khan,OU=People 512 Sales [Sales];John Smith,OU=People 512 Audit [Audit];Mary Jones,OU=People 514  [Sales];Peter Brown,OU=Deleted 514 Finance [Finance]", Accounts());
 			string[] arrManual = File.ReadAllLines(Path.Combine(strDir, "manualDo.txt"));
 			Assert.AreEqual(4, arrManual.Length, string.Join("\n", arrManual));
 			StringAssert.StartsWith("//Begin ", arrManual[0]);
 			Assert.AreEqual("dsquery user -name \"John Smith\" -domain callabex | dsmod user -dept \"Audit\"", arrManual[1]);
-			Assert.AreEqual("dsquery user -name \"Mary Jones\" -domain callabex | dsmod user -disabled \"YES\"", arrManual[2]);
+			Assert.AreEqual("dsquery user -name \"Mary Jones\" -domain callabex | dsmod user -dept \"\" -disabled \"YES\"", arrManual[2]);
 			StringAssert.IsMatch("^dsadd user \"CN=Ann Khan,OU=People,DC=callabex,DC=test\" -samid akhan -domain callabex -pwd [B-DF-HJ-NP-TV-Z][aeiou][b-df-hj-np-tv-z][0-9][B-DF-HJ-NP-TV-Z][aeiou][b-df-hj-np-tv-z]{2} .*-memberOf \"CN=Sales,OU=Groups,DC=callabex,DC=test\"", arrManual[3]);
 
 			r = Programs.Run("identitySync", strDir, "identitySync.properties", "undo");
