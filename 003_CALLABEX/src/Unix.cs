@@ -753,9 +753,10 @@ namespace CALLABEX
 							Logger.log(3, "Unix Load Response " + rc
 								+ " StdOut " + stStdOut + " StdErr " + stStdErr);
 
-							// For undo, Update and Delete, any stderr output counts as failure,
-							// whatever the exit code. Create below checks the exit code instead.
-							if(stStdErr.Length > 0)
+							// The exit code decides, as for Create below: userdel -r may warn on
+							// stderr (a missing mail spool) and still succeed. Update and Delete
+							// count any stderr output as failure.
+							if(rc > 0)
 							{
 								Logger.log( LibCALLABEX.MSG_ERROR, "Error: Unix Load " + stStdErr);
 								alResponse.Add("Error: Unix Load " + stStdErr);

@@ -66,8 +66,10 @@ namespace CALLABEX
 			Sync(strDir, strProperties, "undo", "update.actions");
 			StringAssert.Contains("cbxtest1:x:24001:24001:Test One:/home/cbxtest1:/bin/bash", Passwd());
 			StringAssert.Contains("cbxtest2:x:24002:24002:Test Two:/home/cbxtest2:/bin/bash", Passwd());
+			// userdel -r warns that the mail spool is missing; the undo still succeeds and is recorded.
 			Sync(strDir, strProperties, "undo", "create.actions");
 			StringAssert.DoesNotContain("cbxtest", Passwd());
+			StringAssert.Contains("Create undo cbxtest1", File.ReadAllText(Path.Combine(strDir, "ActionHistory.txt")));
 		}
 
 		[Test]
