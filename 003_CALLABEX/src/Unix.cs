@@ -943,6 +943,8 @@ namespace CALLABEX
 					}
 					if(!sMetaAttribute.Equals(""))
 					{
+						// The -G list applied, which becomes the user's groups for the next line.
+						string strApplied = null;
 						arrNVP = sMetaAttribute.Split(Transaction.delim2, StringSplitOptions.None);
 						for(int j = 0; j < arrNVP.Length; j++)
 						{
@@ -992,7 +994,8 @@ namespace CALLABEX
 									string strValue = sMetaValue.Replace( sDelimList, ",");
 									Logger.log(4, "Unix Load memberAdd existing groups " 
 										+ strGroups + " new " + strValue);
-									sShellCommand = sShellCommand + "-G " + ShellQuote(strGroups + strValue) + " ";
+									strApplied = strGroups + strValue;
+									sShellCommand = sShellCommand + "-G " + ShellQuote(strApplied) + " ";
 									break;
 								case "memberDel":
 									strAccount = Transaction.GetObjectName(arrAction[i].ToString());
@@ -1008,10 +1011,12 @@ namespace CALLABEX
 										strGroups, strVal, ",");
 									Logger.log(4, "Unix Load memeberDel existing groups " 
 										+ strGroups + " remove " + strVal + " => " + strRem);
+									strApplied = strRem;
 									sShellCommand = sShellCommand + "-G " + ShellQuote(strRem) + " ";
 									break;
 								case "memberOf":
-									sShellCommand = sShellCommand + "-G " + ShellQuote(sMetaValue.Replace(':',',')) + " ";
+									strApplied = sMetaValue.Replace(':',',');
+									sShellCommand = sShellCommand + "-G " + ShellQuote(strApplied) + " ";
 									break;
 								case "uid":
 									sShellCommand = sShellCommand + "-u " + ShellQuote(sMetaValue) + " ";
@@ -1041,6 +1046,10 @@ namespace CALLABEX
 							}
 							else
 							{
+								if(strApplied != null)
+								{
+									htGroups[Transaction.GetObjectName(arrAction[i].ToString())] = strApplied.Replace(",", sDelimList);
+								}
 								Transaction.Audit("Unix Load " + sName 
 									+ "  Update " + sAction
 									+ " " + Transaction.GetObjectName(arrAction[i].ToString())

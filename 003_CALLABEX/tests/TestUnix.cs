@@ -73,6 +73,31 @@ namespace CALLABEX
 		}
 
 		[Test]
+		public void TestGroupSwapUnix()
+		{
+			string strDir = Programs.Scratch("examples/unix");
+			string strProperties = Path.Combine(strDir, "sync.properties");
+			string strPeople = Path.Combine(strDir, "people.csv");
+			File.AppendAllText(strProperties, "UnixRoleMode1=strict\nUnixRoleGroups1=cbxrolea:cbxroleb\n");
+			File.AppendAllText(Path.Combine(strDir, "people.schema"), "Groups,memberOf;delta\n");
+			File.AppendAllText(Path.Combine(strDir, "unix.schema"), ",memberOf;delta\n");
+			File.WriteAllText(strPeople, "Login,Name,Uid,Status,Groups\ncbxtest1,Test One,24001,Y,cbxrolea\n");
+			Sync(strDir, strProperties, "do");
+			File.Copy(Path.Combine(strDir, "ActionFile.txt"), Path.Combine(strDir, "create.actions"));
+
+			// One run deletes from cbxrolea, then adds to cbxroleb starting from the list just applied.
+			File.WriteAllText(strPeople, "Login,Name,Uid,Status,Groups\ncbxtest1,Test One,24001,Y,cbxroleb\n");
+			Sync(strDir, strProperties, "do");
+			string strGroup = File.ReadAllText("/etc/group");
+			Assert.IsTrue(Regex.IsMatch(strGroup, @"(?m)^cbxrolea:x:\d+:$") && Regex.IsMatch(strGroup, @"(?m)^cbxroleb:x:\d+:cbxtest1$"), strGroup);
+
+			Sync(strDir, strProperties, "undo");
+			strGroup = File.ReadAllText("/etc/group");
+			Assert.IsTrue(Regex.IsMatch(strGroup, @"(?m)^cbxrolea:x:\d+:cbxtest1$") && Regex.IsMatch(strGroup, @"(?m)^cbxroleb:x:\d+:$"), strGroup);
+			Sync(strDir, strProperties, "undo", "create.actions");
+		}
+
+		[Test]
 		public void TestManualDoUnix()
 		{
 			string strDir = Programs.Scratch("examples/unix");

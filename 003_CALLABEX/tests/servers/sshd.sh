@@ -1,7 +1,8 @@
 # OpenSSH server on 127.0.0.1:2222 for the Unix adapter, with its own config and host keys under
 # $CALLABEX_SCRATCH/sshd and password login. The admin account callabexadm (password below, the one
 # the Unix test properties hold) may run any command through sudo after giving its password. The group
-# cbxdeleted is the tests' DeletedGroup; test accounts cbxtest* left by an earlier run are removed.
+# cbxdeleted is the tests' DeletedGroup, cbxrolea and cbxroleb their managed groups; test accounts
+# cbxtest* left by an earlier run are removed.
 PACKAGES+=" openssh-server sudo"
 SSHD_PORT=2222
 SSHD_ADMIN=callabexadm
@@ -27,7 +28,7 @@ AllowUsers $SSHD_ADMIN
 CONF
 	id -u $SSHD_ADMIN >/dev/null 2>&1 || useradd -m $SSHD_ADMIN || return 1
 	usermod -c "CALLABEX Admin" -s /bin/bash $SSHD_ADMIN || return 1
-	getent group cbxdeleted >/dev/null || groupadd cbxdeleted || return 1
+	for g in cbxdeleted cbxrolea cbxroleb; do getent group $g >/dev/null || groupadd $g || return 1; done
 	remove_sshd_test_accounts
 	echo "$SSHD_ADMIN:$SSHD_ADMIN_PASSWORD" | chpasswd || return 1
 	# Each SSH command runs without a terminal, so the sudo -v timestamp is made global for the
