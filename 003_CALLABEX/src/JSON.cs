@@ -575,6 +575,7 @@ namespace CALLABEX {
         // The token is sent exactly as received, with no scheme prefix added.
         webClient.Headers.Add("Authorization", strToken);
         webClient.Headers.Add("Content-Type", "application/json");
+        JavaScriptSerializer jSerializer = new JavaScriptSerializer();
         NameValueCollection nvData = new NameValueCollection();
         NameValueCollection nvHeader = new NameValueCollection();
         for (int a = 0; a < arrAction.Count; a++) {
@@ -598,8 +599,10 @@ namespace CALLABEX {
               newPasswd = Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAttributes, "passwdTemplate"));
               Logger.log(1, "JSON Load " + s_Resource + " Create " + s_objectName);
               try {
-                string JSONData = $"{{\"connection\":\"Username-Password-Authentication\",\"email\":\"jane@mail.example\",\"password\":\"<password>\",\"user_metadata\":{{}},\"email_verified\":false,\"app_metadata\":{{}}}}";
-                Logger.log(2, "JSON Load " + JSONData);
+                Dictionary<string, string> dData = GetMembers(strAttributes);
+                Logger.log(2, "JSON Load " + jSerializer.Serialize(dData));
+                dData["password"] = newPasswd;
+                string JSONData = jSerializer.Serialize(dData);
                 Logger.log(2, "JSON Load " + sRestResource);
                 jsonText = webClient.UploadString(sRestResource, JSONData);
                 Console.WriteLine(jsonText);
@@ -638,7 +641,10 @@ namespace CALLABEX {
             // An update with no attribute text sends nothing.
             if (strAttributes.Length > 0) {
               try {
-                string JSONData = $"{{[{{\"EmpId\":\"john@mail.example\",\"LoginId\":\"john@mail.example\",\"FeedRecordNumber\":0,\"MiddleName\":\"Sam\"}}]}}";
+                // The account is named by the schema's accountName member; the changed attributes follow.
+                Dictionary<string, string> dData = GetMembers(strAttributes);
+                dData[htMetaIndex[oSchema.strAccountName].ToString()] = s_objectName;
+                string JSONData = jSerializer.Serialize(dData);
                 Logger.log(2, "JSON Load " + JSONData);
                 Logger.log(2, "JSON Load " + sRestResource);
                 jsonText = webClient.UploadString(sRestResource, JSONData);
@@ -673,6 +679,22 @@ namespace CALLABEX {
         throw new CustomException("JSON Load");
       }
       return iErrors;
+    }
+    /// <summary>
+    /// Maps the "name=value" pairs of an action's attributes (split by Transaction.delim2) to the
+    /// schema's member names, as ExtractAttribute reads them. For example, with "LoginId,accountName"
+    /// in the schema, "accountName=ann" gives LoginId = ann. Pairs with no member (passwdTemplate,
+    /// resource) are left out.
+    /// </summary>
+    private Dictionary<string, string> GetMembers(string sAttributes) {
+      Dictionary<string, string> dData = new Dictionary<string, string>();
+      foreach (string strPair in sAttributes.Split(Transaction.delim2, StringSplitOptions.None)) {
+        string strMember = (string)htMetaIndex[strPair.Substring(0, strPair.IndexOf('='))];
+        if (!String.IsNullOrEmpty(strMember)) {
+          dData[strMember] = strPair.Substring(strPair.IndexOf('=') + 1);
+        }
+      }
+      return dData;
     }
     /// <summary>
     /// Returns the text between the first '{' and the last '}'. For example, "{\"a\":\"1\"}" gives

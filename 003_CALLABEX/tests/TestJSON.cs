@@ -52,13 +52,18 @@ namespace CALLABEX
 			Programs.Result r = Programs.Run("identitySync", strDir, "rest.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			string[] arrActions = Actions(strDir);
-			Assert.AreEqual("UserService;john@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=John Smyth", arrActions[0]);
+			Assert.AreEqual("UserService;john@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=Smyth, John \"Jack\"", arrActions[0]);
 			StringAssert.StartsWith("UserService;ann.lee@mail.example|Create|", arrActions[1]);
-			// Load posts its fixed update and create bodies to JSONResource1.
-			Assert.AreEqual("Sam", User("LoginId", "john@mail.example")["MiddleName"], Store());
-			Dictionary<string, object> dCreated = User("email", "jane@mail.example");
+			// Load posts each action's own values to JSONResource1 under users.schema's member names;
+			// a create also carries the password made from its passwdTemplate (CvcnCvcc).
+			Dictionary<string, object> dUpdated = User("LoginId", "john@mail.example");
+			Assert.AreEqual("Smyth", dUpdated["LastName"], Store());
+			Assert.AreEqual("Smyth, John \"Jack\"", dUpdated["DisplayName"]);
+			Dictionary<string, object> dCreated = User("LoginId", "ann.lee@mail.example");
 			Assert.IsNotNull(dCreated, Store());
-			Assert.IsFalse(dCreated.ContainsKey("password"));
+			CollectionAssert.AreEqual(new[] { "1003", "Ann Lee", "Ann", "Lee", "Y" },
+				new[] { "EmpId", "DisplayName", "FirstName", "LastName", "Active" }.Select(s => dCreated[s]));
+			StringAssert.IsMatch("^[A-Z][a-z][a-z][0-9][A-Z][a-z][a-z][a-z]$", dCreated["password"].ToString());
 			StringAssert.DoesNotContain("Error", File.ReadAllText(Path.Combine(strDir, "Debug.txt")));
 		}
 

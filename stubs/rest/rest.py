@@ -4,13 +4,15 @@ writes, serving on loopback what the adapter asks of it:
   GET or POST /oauth/token  the authentication request: client_id and client_secret as headers or form
                             fields; answers {"access_token": "...", "token_type": "Bearer", "expires_in": 3600}
   GET /users                the users held, as {"users": [{...}, ...]} (records at the adapter's Preamble 2)
-  POST /users               a JSON user or a list of users (also a list wrapped in braces): each one
-                            updates the held user with the same key field, or is added as a new user
+  POST /users               one JSON user: with a password it is a new user, stored as posted (a key
+                            field already held is a conflict); without, it changes the posted members
+                            of the held user with the same key field (an unknown user is not found);
+                            answers {"id": "..."} of the user
 /users needs "Authorization: <token>" or "Authorization: Bearer <token>" with an issued token.
 The users are kept in the store file (a JSON list), rewritten after each change.
 usage: rest.py port certfile keyfile store client_id client_secret key_field
 """
-import json, os, re, secrets, ssl, sys, threading, urllib.parse
+import json, os, secrets, ssl, sys, threading, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PORT, CERT, KEY, STORE, CLIENT_ID, CLIENT_SECRET, KEY_FIELD = sys.argv[1:8]
@@ -76,23 +78,23 @@ class Handler(BaseHTTPRequestHandler):
 		if not self.authorized():
 			return
 		try:
-			posted = json.loads(re.sub(r"^\s*\{\s*(\[.*\])\s*\}\s*$", r"\1", text, flags=re.S))
+			posted = json.loads(text)
 		except ValueError as e:
 			return self.answer(400, {"error": str(e)})
-		if not isinstance(posted, list):
-			posted = [posted]
 		with LOCK:
 			users = load()
-			for new in posted:
-				new.pop("password", None)
-				old = [u for u in users if KEY_FIELD in new and u.get(KEY_FIELD) == new[KEY_FIELD]]
-				if old:
-					old[0].update(new)
-				else:
-					new["id"] = str(len(users) + 1)
-					users.append(new)
+			old = [u for u in users if u.get(KEY_FIELD) == posted.get(KEY_FIELD)]
+			if "password" in posted and old:
+				return self.answer(409, {"error": "user exists"})
+			if "password" not in posted and not old:
+				return self.answer(404, {"error": "no such user"})
+			if old:
+				old[0].update(posted)
+			else:
+				posted["id"] = str(len(users) + 1)
+				users.append(posted)
 			save(users)
-		self.answer(200, {"users": posted})
+		self.answer(200, {"id": (old or [posted])[0]["id"]})
 
 
 server = ThreadingHTTPServer(("127.0.0.1", int(PORT)), Handler)
