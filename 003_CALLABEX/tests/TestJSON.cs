@@ -39,7 +39,7 @@ namespace CALLABEX
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			// name.first/name.last come from the nested name member of each record.
 			CollectionAssert.AreEqual(new[] {
-				"AppAccounts;john@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=John Smyth",
+				"AppAccounts;john.smith@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=John Smyth",
 				"AppAccounts;ann.lee@mail.example|Create|lastName=Lee;employeeID=1003;active=Y;displayName=Ann Lee;accountName=ann.lee@mail.example",
 				"AppAccounts;bob.gray@mail.example|Update|active=Y|active=N" },
 				Actions(strDir).Take(3).ToArray());
@@ -52,11 +52,11 @@ namespace CALLABEX
 			Programs.Result r = Programs.Run("identitySync", strDir, "rest.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			string[] arrActions = Actions(strDir);
-			Assert.AreEqual("UserService;john@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=Smyth, John \"Jack\"", arrActions[0]);
+			Assert.AreEqual("UserService;john.smith@mail.example|Update|lastName=Smith;displayName=John Smith|lastName=Smyth;displayName=Smyth, John \"Jack\"", arrActions[0]);
 			StringAssert.StartsWith("UserService;ann.lee@mail.example|Create|", arrActions[1]);
 			// Load posts each action's own values to JSONResource1 under users.schema's member names;
 			// a create also carries the password made from its passwdTemplate (CvcnCvcc).
-			Dictionary<string, object> dUpdated = User("LoginId", "john@mail.example");
+			Dictionary<string, object> dUpdated = User("LoginId", "john.smith@mail.example");
 			Assert.AreEqual("Smyth", dUpdated["LastName"], Store());
 			Assert.AreEqual("Smyth, John \"Jack\"", dUpdated["DisplayName"]);
 			Dictionary<string, object> dCreated = User("LoginId", "ann.lee@mail.example");

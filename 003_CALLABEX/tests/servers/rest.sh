@@ -2,7 +2,7 @@
 # self-signed certificate made here and trusted by the machine (update-ca-certificates) and by Mono
 # (cert-sync), for the length of the run. Client callabex with the secret below (the one the JSON
 # test password file holds) gets tokens; the users are kept in $CALLABEX_SCRATCH/rest/users.json,
-# seeded below, key field LoginId.
+# seeded below with two users of the examples/json identities as they stood before, key field LoginId.
 PACKAGES+=" python3 openssl ca-certificates ca-certificates-mono"
 REST_PORT=8443
 REST_CLIENT=callabex
@@ -20,8 +20,8 @@ start_rest() {
 	cert-sync --quiet /etc/ssl/certs/ca-certificates.crt || return 1
 	cat > "$d/users.json" <<'JSON'
 [
- {"id": "1", "EmpId": "1001", "LoginId": "jane.doe@mail.example", "DisplayName": "Jane Doe", "FirstName": "Jane", "MiddleName": "", "LastName": "Doe", "Active": "Y"},
- {"id": "2", "EmpId": "1002", "LoginId": "john@mail.example", "DisplayName": "John Smith", "FirstName": "John", "MiddleName": "", "LastName": "Smith", "Active": "Y"}
+ {"id": "1", "EmpId": "1001", "LoginId": "jane.doe@mail.example", "DisplayName": "Jane Doe", "FirstName": "Jane", "LastName": "Doe", "Active": "Y"},
+ {"id": "2", "EmpId": "1002", "LoginId": "john.smith@mail.example", "DisplayName": "John Smith", "FirstName": "John", "LastName": "Smith", "Active": "Y"}
 ]
 JSON
 	chmod 644 "$d/users.json"
