@@ -847,7 +847,7 @@ namespace CALLABEX
                             else
                             {
                                 strPasswd = Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAttributes, "passwdTemplate"));
-                                strCommands[0] = "create login " + Transaction.GetObjectName(arrAction[j].ToString()) + " with password = '" + Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAction[3], "passwdTemplate")) + "' MUST_CHANGE, CHECK_EXPIRATION=ON, CHECK_POLICY = ON";
+                                strCommands[0] = "create login " + Transaction.GetObjectName(arrAction[j].ToString()) + " with password = '" + strPasswd + "' MUST_CHANGE, CHECK_EXPIRATION=ON, CHECK_POLICY = ON";
                             }
 
                             strTokens = strAttributes.Split(Transaction.delim2, StringSplitOptions.None);
@@ -1092,7 +1092,7 @@ namespace CALLABEX
                         {
                             strAttributes = strAction[3];
                             strPasswd = Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAttributes, "passwdTemplate"));
-                            strCommands[0] = "create user " + Transaction.GetObjectName(arrAction[j].ToString()) + " identified by " + Adapters.PasswdGen(Transaction.GetValueFromAttributes(strAction[3], "passwdTemplate"));
+                            strCommands[0] = "create user " + Transaction.GetObjectName(arrAction[j].ToString()) + " identified by " + strPasswd;
 
                             strTokens = strAttributes.Split(Transaction.delim2, StringSplitOptions.None);
 
