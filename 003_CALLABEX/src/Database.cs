@@ -968,21 +968,21 @@ namespace CALLABEX
                                         break;
 
                                     case "memberAdd":
-                                        strTokens = sValue.Split(Transaction.delim2, StringSplitOptions.None);
-                                        for (int m = 0; m < strTokens.Length; m++)
+                                        string[] strRolesAdd = sValue.Split(Transaction.delimList, StringSplitOptions.None);
+                                        for (int m = 0; m < strRolesAdd.Length; m++)
                                         {
                                             Logger.log(3, "Database Load " + strResourceName + " memberAdd User " + strAccountName + " Roles " + strCommands[intCommand]);
-                                            strCommands[intCommand] = "EXEC sp_addsrvrolemember " + strAccountName + ", " + strTokens[m];
+                                            strCommands[intCommand] = "EXEC sp_addsrvrolemember " + strAccountName + ", " + strRolesAdd[m];
                                             intCommand++;
                                         }
                                         break;
 
                                     case "memberDel":
-                                        strTokens = sValue.Split(Transaction.delim2, StringSplitOptions.None);
-                                        for (int m = 0; m < strTokens.Length; m++)
+                                        string[] strRolesDel = sValue.Split(Transaction.delimList, StringSplitOptions.None);
+                                        for (int m = 0; m < strRolesDel.Length; m++)
                                         {
                                             Logger.log(3, "Database Load " + strResourceName + " memberAdd User " + strAccountName + " Roles " + strCommands[intCommand]);
-                                            strCommands[intCommand] = "EXEC sp_dropsrvrolemember " + strAccountName + ", " + strTokens[m];
+                                            strCommands[intCommand] = "EXEC sp_dropsrvrolemember " + strAccountName + ", " + strRolesDel[m];
                                             intCommand++;
                                         }
                                         Logger.log(3, "Database Load " + strResourceName + " memberDel User " + strAccountName + " Roles " + strAttributes);
@@ -992,31 +992,31 @@ namespace CALLABEX
                                         strCommands[intCommand] = "// " + strAttributes;
                                         break;
                                 }
-                                for (int j1 = 0; j1 < intCommand; j1++)
+                            }
+                            for (int j1 = 0; j1 < intCommand; j1++)
+                            {
+                                if (online)
                                 {
-                                    if (online)
+                                    try
                                     {
-                                        try
-                                        {
-                                            Logger.log(3, "Database Load Update " + strResourceName + " " + sAction + " " + strCommands[j1]);
-                                            SqlCommand dbcommand = new SqlCommand(strCommands[j1], sqlconnection);
-                                            int dbupdate = dbcommand.ExecuteNonQuery();
-                                            Logger.log(1, "Database Load " + strResourceName + " update " + sAction + " " + strAccountName + " => " + sAttribute + "=" + sValue);
-                                            Transaction.Audit("Database Load " + strResourceName + "  Update " + sAction + " " + strAccountName + " => " + strCommands[j1]);
-                                            arrAudit.Add("Database Load " + strResourceName + "  Update " + sAction + " " + strAccountName + " => " + strCommands[j1]);
-                                        }
-                                        catch (Exception ex)
-                                        {
-                                            Logger.log(1, "Error: Database Load " + strResourceName + " failed to update " + strAccountName);
-                                            Logger.log(3, ex.ToString());
-                                            Logger.log(2, ex.StackTrace);
-                                            throw new CustomException("Database Load");
-                                        }
+                                        Logger.log(3, "Database Load Update " + strResourceName + " " + sAction + " " + strCommands[j1]);
+                                        SqlCommand dbcommand = new SqlCommand(strCommands[j1], sqlconnection);
+                                        int dbupdate = dbcommand.ExecuteNonQuery();
+                                        Logger.log(1, "Database Load " + strResourceName + " update " + sAction + " " + strAccountName + " => " + strCommands[j1]);
+                                        Transaction.Audit("Database Load " + strResourceName + "  Update " + sAction + " " + strAccountName + " => " + strCommands[j1]);
+                                        arrAudit.Add("Database Load " + strResourceName + "  Update " + sAction + " " + strAccountName + " => " + strCommands[j1]);
                                     }
-                                    else
+                                    catch (Exception ex)
                                     {
-                                        ManualWrite(strResourceName, strAccountName, strAttributes, twManualFile, strCommands[j1]);
+                                        Logger.log(1, "Error: Database Load " + strResourceName + " failed to update " + strAccountName);
+                                        Logger.log(3, ex.ToString());
+                                        Logger.log(2, ex.StackTrace);
+                                        throw new CustomException("Database Load");
                                     }
+                                }
+                                else
+                                {
+                                    ManualWrite(strResourceName, strAccountName, strAttributes, twManualFile, strCommands[j1]);
                                 }
                             }
                         }
