@@ -258,7 +258,8 @@ namespace CALLABEX
             }
             catch (MySqlException ex)
             {
-                switch (ex.Number)
+                // MySql.Data wraps the server's error (1045) in an exception numbered 0
+                switch (ex.InnerException is MySqlException ? ((MySqlException)ex.InnerException).Number : ex.Number)
                 {
                     case 0:
                         Logger.log(1, "Error: Database ExtractMySQL Cannot connect to server");

@@ -101,7 +101,7 @@ namespace CALLABEX
 			File.WriteAllText(Path.Combine(strDir, "identityPasswd.txt"), "Wrong1\n\n\n");
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties");
 			Assert.AreNotEqual(0, r.iExit, r.strOutput);
-			StringAssert.Contains("Error: Database ExtractMySQL", r.strOutput);
+			StringAssert.Contains("Error: Database ExtractMySQL Invalid username or password", r.strOutput);
 			Assert.IsFalse(File.Exists(Path.Combine(strDir, "ActionFile.txt")));
 		}
 	}
