@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MySql.Data.MySqlClient;
 using NUnit.Framework;
 
@@ -9,12 +10,14 @@ namespace CALLABEX
 	/// <summary>
 	/// The Database adapter from identitySync's start against the MariaDB of servers/mariadb.sh: identities
 	/// from its accounts table (DatabaseIdentity, Type MySQL) and its users as a Database target of Type Oracle
-	/// (through the Oracle.ManagedDataAccess stand-in), read back from its dba_users view.
+	/// (through the Oracle.ManagedDataAccess stand-in), read back from its dba_users view. New users' mail
+	/// goes to the SMTP listener of servers/smtp.sh.
 	/// </summary>
 	[TestFixture]
 	public class TestDatabase
 	{
 		static readonly string strPort = Environment.GetEnvironmentVariable("CALLABEX_MARIADB_PORT") ?? "13306";
+		static readonly string strMailDir = Path.Combine(Environment.GetEnvironmentVariable("CALLABEX_SMTP_DIR") ?? "", "new");
 		const string strStart = "jsmith OPEN ;pbrown OPEN ";
 
 		/// <summary>The users as the server script leaves them: jsmith and pbrown, open, without roles.</summary>
@@ -28,7 +31,12 @@ namespace CALLABEX
 
 		static string Sql(string strSql)
 		{
-			using (MySqlConnection oConnection = new MySqlConnection("Server=127.0.0.1;Port=" + strPort + ";Database=callabex;Uid=callabex;Pwd=Callabex1"))
+			return Sql(strSql, "Database=callabex;Uid=callabex;Pwd=Callabex1");
+		}
+
+		static string Sql(string strSql, string strLogin)
+		{
+			using (MySqlConnection oConnection = new MySqlConnection("Server=127.0.0.1;Port=" + strPort + ";" + strLogin))
 			{
 				oConnection.Open();
 				using (MySqlDataReader oReader = new MySqlCommand(strSql, oConnection).ExecuteReader())
@@ -59,16 +67,22 @@ namespace CALLABEX
 		[Test]
 		public void DoThenUndoOnOracleTypeTarget()
 		{
-			string strDir = Scratch("");
+			string strDir = Scratch("MailMode=1\nSMTPserver=127.0.0.1\nSMTPport=" + (Environment.GetEnvironmentVariable("CALLABEX_SMTP_PORT") ?? "2525") +
+				"\nSMTPaccount=callabex\nSMTPpasswd=smtp.passwd\nSMTPssl=false\nFromAddress=callabex@example.com\nDefaultRecipients=admin@example.com\n");
+			File.WriteAllText(Path.Combine(strDir, "smtp.passwd"), (Environment.GetEnvironmentVariable("CALLABEX_SMTP_PASSWORD") ?? "Cbx-Smtp-2525") + "\n");
+			string[] arrBefore = Directory.GetFiles(strMailDir);
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
-			// MariaDB has no form of Oracle's "create user x identified by <unquoted password>": its error is logged.
-			StringAssert.Contains("Error: Database Load callabexdb  Create You have an error in your SQL syntax", r.strOutput);
-			Assert.AreEqual("jsmith OPEN clerk;pbrown LOCKED ", Users());
+			StringAssert.DoesNotContain("Error", r.strOutput);
+			Assert.AreEqual("jsmith OPEN auditor:clerk;mjones OPEN auditor;pbrown LOCKED ", Users());
+
+			// The new user logs in with the password its mail carries.
+			string strMail = Directory.GetFiles(strMailDir).Except(arrBefore).Select(File.ReadAllText).Single(s => s.Contains("\nSubject: Your account mjones on callabexdb\n"));
+			Assert.AreEqual("mjones@%", Sql("select current_user()", "Uid=mjones;Pwd=" + Regex.Match(strMail, "\nPassword: (\\S+)").Groups[1].Value));
 
 			r = Programs.Run("identitySync", strDir, "identitySync.properties", "undo");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
-			StringAssert.Contains("Error: Operation DROP USER failed for 'mjones'", r.strOutput);
+			StringAssert.DoesNotContain("Error", r.strOutput);
 			Assert.AreEqual(strStart, Users());
 		}
 
@@ -81,13 +95,13 @@ namespace CALLABEX
 			StringAssert.Contains("Extracted 3 Identities", r.strOutput);
 			string[] arrActions = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt")).Select(s => s.Substring(s.IndexOf('|') + 1)).ToArray();
 			Assert.AreEqual(new string[] {
-				"callabexdb;jsmith|Update|memberDel=clerk|memberAdd=clerk",
+				"callabexdb;jsmith|Update|memberDel=auditor:clerk|memberAdd=auditor:clerk",
 				"callabexdb;pbrown|Update|active=Y|active=N",
 				"callabexdb;mjones|Create|accountName=mjones;memberAdd=auditor;active=Y;passwdTemplate=CvcnCvcc" }, arrActions.Take(3).ToArray());
 			string[] arrLines = File.ReadAllLines(Path.Combine(strDir, "manualDo.sql"));
 			Assert.AreEqual(5, arrLines.Length, string.Join("\n", arrLines));
 			StringAssert.StartsWith("// Begin ", arrLines[0]);
-			Assert.AreEqual("grant clerk to jsmith;", arrLines[1]);
+			Assert.AreEqual("grant auditor,clerk to jsmith;", arrLines[1]);
 			Assert.AreEqual("alter user pbrown account lock;", arrLines[2]);
 			StringAssert.IsMatch("^create user mjones identified by [B-DF-HJ-NP-TV-Z][aeiou][b-df-hj-np-tv-z][0-9][B-DF-HJ-NP-TV-Z][aeiou][b-df-hj-np-tv-z]{2};$", arrLines[3]);
 			Assert.AreEqual("grant create session,auditor to mjones;", arrLines[4]);

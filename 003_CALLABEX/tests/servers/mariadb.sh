@@ -21,7 +21,7 @@ use callabex;
 create table accounts (employee_id varchar(20) primary key, account_name varchar(64), full_name varchar(128),
 	email varchar(128), active char(1), roles varchar(255));
 insert into accounts values
-	('1001', 'jsmith', 'John Smith', 'jsmith@example.com', 'Y', 'clerk'),
+	('1001', 'jsmith', 'John Smith', 'jsmith@example.com', 'Y', 'clerk:auditor'),
 	('1002', 'pbrown', 'Peter Brown', 'pbrown@example.com', 'N', ''),
 	('1003', 'mjones', 'Mary Jones', 'mjones@example.com', 'Y', 'auditor');
 create view dba_users as select User as username, if(json_value(Priv, '$.account_locked'), 'LOCKED', 'OPEN') as account_status,
