@@ -3,11 +3,13 @@
 // Novell.Directory.Ldap, which Mono ships: connect and simple bind (ldap:// or ldaps://), search with request
 // controls and the paged-results response control, add, modify, delete and modify DN. An operation the server
 // refuses throws DirectoryOperationException; a failed connect or bind throws LdapException. VerifyServerCertificate
-// reaches Mono's TLS through Mono.Security's default settings while connecting.
+// reaches Mono's TLS through Mono.Security's default settings while connecting. Each connection is unbound at
+// process exit.
 using System.Collections.Generic;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using Mono.Security.Interface;
 using N = Novell.Directory.Ldap;
 
@@ -74,7 +76,7 @@ namespace System.DirectoryServices.Protocols
                     }
                     oConn = c;
                     // LDAP.cs never closes a connection; an open TLS one holds Mono's exit some 40 seconds.
-                    AppDomain.CurrentDomain.ProcessExit += (sender, args) => { try { c.Disconnect(); } catch (N.LdapException) { } };
+                    AppDomain.CurrentDomain.ProcessExit += (sender, args) => Unbind(c);
                 }
                 bool bBasic = AuthType == AuthType.Basic && oCredential != null;
                 oConn.Bind(SessionOptions.ProtocolVersion, bBasic ? oCredential.UserName : null, bBasic ? oCredential.Password : null);
@@ -89,6 +91,20 @@ namespace System.DirectoryServices.Protocols
         {
             if (oConn == null) Bind();
             return request.Send(oConn);
+        }
+
+        /// <summary>Ends the session as LDAP does: an unbind, upon which the server closes the connection and Novell's
+        /// reader thread, at the end of its stream, shuts the connection down itself (not Connected, then not Bound);
+        /// waits for that at most 2 s. Novell's Disconnect would dispose the TLS stream under the reader's pending read,
+        /// which then throws an ObjectDisposedException the reader does not catch.</summary>
+        private static void Unbind(N.LdapConnection c)
+        {
+            try
+            {
+                c.SendRequest(new N.LdapUnbindRequest(null), null);
+                for (int i = 0; i < 200 && (c.Connected || c.Bound); i++) Thread.Sleep(10);
+            }
+            catch (N.LdapException) { }
         }
     }
 
