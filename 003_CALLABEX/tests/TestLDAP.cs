@@ -93,13 +93,16 @@ namespace CALLABEX
 			string strDir = Scratch("LDAPPageSize1=1\nLDAPPasswordTemplate1=Pa55word\n");
 			Seed(strDir);
 
+			// ldaps: the connections closed at exit leave no thread to throw on the TLS stream.
 			Programs.Result r = Programs.Run("identitySync", strDir, "ldap.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.DoesNotContain("Exception", r.strOutput);
 			StringAssert.Contains("Extracted 2 Accounts", File.ReadAllText(Path.Combine(strDir, "Info.txt")));
 			AssertDone();
 
 			r = Programs.Run("identitySync", strDir, "ldap.properties", "undo");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.DoesNotContain("Exception", r.strOutput);
 			AssertUndone();
 		}
 
