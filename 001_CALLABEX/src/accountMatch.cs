@@ -298,6 +298,7 @@ class AccountMatch {
                   strTemp =  strMatchTemplate.Replace("%IdentityUnique%", Convert.ToString(drow[strIdentityUnique]));
                 } else {
                   Logger.log(1, "Error MatchTemplate attribute " + strIdentityUnique + " not in Identity Metaverse");
+                  CloseReports(swIReport, swAReport, swMReport, swMLog);
                   Logger.close();
                   System.Environment.Exit(-1);
                 }
@@ -315,6 +316,7 @@ class AccountMatch {
                     strMatches = strMatches.Substring(strMatches.IndexOf("%")+1);
                   } else {
                     Logger.log(1, "Error MatchTemplate attribute " + strMatchToken + " not in account Metaverse");
+                    CloseReports(swIReport, swAReport, swMReport, swMLog);
                     Logger.close();
                     System.Environment.Exit(-1);
                   }               
@@ -358,6 +360,7 @@ class AccountMatch {
           ilSelect = rMatch.GetLength(0);
           if (ilSelect == 0) {
             swAReport.WriteLine("Error: Cannot find Account entry" + rMatch[0] + " in Account");
+            CloseReports(swIReport, swAReport, swMReport, swMLog);
             Environment.Exit(-1);
           } else if (ilSelect == 1) {  
             DataRow[] rSelect = dtblIdentity.Select(strUserQueryI);                  
@@ -387,21 +390,29 @@ class AccountMatch {
       } else {
           // The percentage uses integer division of matches by the extracted identity count, so 7
           // matches of 30 identities prints 23%. This runs only when the account table has rows,
-          // but ilCount stays zero when the identity resource is empty, and the division then
-          // throws into the outer catch.
-          Console.WriteLine(Convert.ToString(ilMatches) + " matches. = " + Convert.ToString(ilMatches*100 / ilCount) + "% of Identities");
-          swMLog.WriteLine(Convert.ToString(ilMatches) + " matches. = " + Convert.ToString(ilMatches*100 / ilCount) + "% of Identities");
+          // but ilCount stays zero when the identity resource is empty, and the percentage then
+          // shows as 0.
+          Console.WriteLine(Convert.ToString(ilMatches) + " matches. = " + Convert.ToString(ilCount == 0 ? 0 : ilMatches*100 / ilCount) + "% of Identities");
+          swMLog.WriteLine(Convert.ToString(ilMatches) + " matches. = " + Convert.ToString(ilCount == 0 ? 0 : ilMatches*100 / ilCount) + "% of Identities");
       }     
-      // The writers are closed only on this path. Any earlier exit leaves buffered report lines
-      // unflushed.
+      // The writers are closed here, and also on the error and early-exit paths of this block.
       swIReport.Close();
       swAReport.Close();
       swMReport.Close();
       swMLog.Close();
     } catch (Exception e) {  
       Logger.log(1, "Error: failed reading table "  + e.Message);
+      CloseReports(swIReport, swAReport, swMReport, swMLog);
       Logger.log(2, e.StackTrace);
       Logger.close();
+    }
+  }
+
+  private static void CloseReports(params StreamWriter[] writers) {
+    foreach (StreamWriter sw in writers) {
+      if (sw != null) {
+        sw.Close();
+      }
     }
   }
 

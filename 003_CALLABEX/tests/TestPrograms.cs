@@ -73,6 +73,13 @@ namespace CALLABEX
 			Assert.AreEqual(new string[] { "employeeID,displayName,accountName" }, File.ReadAllLines(Path.Combine(strDir, "unmatchedAccounts.csv")));
 			Assert.AreEqual(new string[] { "1001,jdoe", "1002,jsmith", "1004,bgray" }, File.ReadAllLines(Path.Combine(strDir, "matches.txt")));
 			StringAssert.Contains("3 matches. = 75% of Identities", File.ReadAllText(Path.Combine(strDir, "matchLog.txt")));
+
+			// No identities: every account is unmatched, and the reports are still written.
+			File.WriteAllText(Path.Combine(strDir, "hr.csv"), "EmployeeID,Name,Login,Status,Mail\n");
+			r = Programs.Run("accountMatch", strDir, "match.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			Assert.AreEqual(File.ReadAllLines(Path.Combine(strDir, "accounts.csv")).Length, File.ReadAllLines(Path.Combine(strDir, "unmatchedAccounts.csv")).Length);
+			StringAssert.Contains("0 matches. = 0% of Identities", File.ReadAllText(Path.Combine(strDir, "matchLog.txt")));
 		}
 
 		[Test]
