@@ -215,7 +215,7 @@ namespace CALLABEX {
                         strAccountName = deGroup.Properties["distinguishedName"].Value.ToString();
                         // Each group starts its own hierarchy with itself as the top-level entry.
                         ArrayList alParentGroups = new ArrayList() { strAccountName };
-                        ExtractMembers(ref htStagingIndex, deRoot, strAccountName, alParentGroups);
+                        ExtractMembers(ref htNestedGroups, deRoot, strAccountName, alParentGroups);
                     }
                     foreach (DictionaryEntry deG in htNestedGroups)
                     {
@@ -638,8 +638,8 @@ namespace CALLABEX {
             string sMetaValue = "";
             if (deUser.Properties.Contains(sStagingAttribute))
             {
-                // Values are only joined, expanded and sorted when there are two or more. A single
-                // value is returned as-is, without nested-group expansion.
+                // Values are only joined and sorted when there are two or more. A single
+                // value is returned as-is, apart from nested-group expansion.
                 if (deUser.Properties[sStagingAttribute].Count > 1)
                 {
                     Logger.log(5, "ActiveDirectory ExtractAttributeValue Multivalue " + sStagingAttribute);
@@ -653,7 +653,7 @@ namespace CALLABEX {
                         // member of the outer groups too.
                         if (htNestedGroups.Contains(sNextValue))
                         {
-                            sNextValue = sNextValue + sDelimList + htNestedGroups[sNextValue];
+                            sNextValue = sNextValue + sDelimList + String.Join(sDelimList, ((ArrayList)htNestedGroups[sNextValue]).ToArray());
                         }
                         sMv = sMv + sNextValue + sDelimList;
                     }
@@ -669,6 +669,10 @@ namespace CALLABEX {
                 else
                 {
                     sMetaValue = deUser.Properties[sStagingAttribute].Value.ToString();
+                    if (htNestedGroups.Contains(sMetaValue))
+                    {
+                        sMetaValue = sMetaValue + sDelimList + String.Join(sDelimList, ((ArrayList)htNestedGroups[sMetaValue]).ToArray());
+                    }
                 }
             }
             else
@@ -834,8 +838,6 @@ namespace CALLABEX {
                         int iDateLow;
                         iDateLow = Convert.ToInt32(iDate);
                         liDate.LowPart = iDateLow;
-                        liDate.HighPart = 31538746;
-                        liDate.LowPart = 1373149184;
                         deUser.Properties["accountExpires"].Value = liDate;
                         // accountExpires is written here directly, so it is excluded from the
                         // generic write further down.
@@ -1376,9 +1378,14 @@ namespace CALLABEX {
                     }
 
                     // The search runs from the domain root by RDN alone. If nothing matches,
-                    // FindOne returns null, and GetDirectoryEntry then throws outside the try
-                    // block.
+                    // FindOne returns null, and the action is logged and skipped.
                     SearchResult sResult = searcher.FindOne();
+                    if (sResult == null)
+                    {
+                        Logger.log(1, "Error: ActiveDirectory Load Delete cannot find " + sRDN);
+                        msgList.Add("Error: ActiveDirectory Load Delete cannot find " + sRDN);
+                        continue;
+                    }
                     DirectoryEntry deUser = sResult.GetDirectoryEntry();
                     sUserContainerDN = sUserAccountName.Substring(sUserAccountName.IndexOf(",") + 1);
                     Logger.log(3, "ActiveDirectory Load DN " + sUserAccountName + " " + sUserContainerDN);
@@ -1788,9 +1795,9 @@ namespace CALLABEX {
 
                 string sMberDN = member.Properties["distinguishedName"].Value.ToString();
 
-                // The recursion stops when a member is the top-level group itself. A loop that
-                // does not pass through the top-level group is not caught by this check.
-                if (sTopLevelGroup.Equals(sMberDN))
+                // The recursion stops when a member is already in its own hierarchy, which
+                // includes the top-level group itself.
+                if (sParentHierarchy.Contains(sMberDN))
                 {
                     Logger.log(1, "Error: Active Directory ExtractMembers found circular recursion of " + GetNameFromDNs(sTopLevelGroup)
                                         + " in " + GetNameFromDNs(sGroup));
@@ -1828,10 +1835,11 @@ namespace CALLABEX {
                             }
                             htNestedGroups.Add(sMberDN, alList);
                         }
-                        // The shared hierarchy list is extended in place before recursing, so
-                        // later siblings also see groups added by earlier siblings.
-                        sParentHierarchy.Add(sMberDN);
-                        ExtractMembers(ref htNestedGroups, de, sMberDN, sParentHierarchy);
+                        // Each member recurses with its own copy of the hierarchy, so
+                        // siblings do not see groups added by each other.
+                        ArrayList alChildHierarchy = new ArrayList(sParentHierarchy);
+                        alChildHierarchy.Add(sMberDN);
+                        ExtractMembers(ref htNestedGroups, de, sMberDN, alChildHierarchy);
                     }
 
                 }
@@ -2101,9 +2109,9 @@ namespace CALLABEX {
                             sValue = GetRoleGroups(stProperties, sKey);
                             if (!sValue.Equals(""))
                             {
-                                // htRoles.Add throws if a role from an earlier attribute instance
-                                // is already present.
-                                htRoles.Add(sKey, sValue);
+                                // A role from an earlier attribute instance that is already
+                                // present is replaced.
+                                htRoles[sKey] = sValue;
                                 Logger.log(2, "ActiveDirectory GetRoleTemplates " + sKey + " " + sValue);
                                 iRoles++;
                             }
