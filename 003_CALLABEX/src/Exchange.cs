@@ -95,7 +95,9 @@ namespace CALLABEX
 
                 WSManConnectionInfo connectionInfo = new WSManConnectionInfo(
                     new Uri(sHt), sShellURI, psCred);
-                connectionInfo.AuthenticationMechanism = AuthenticationMechanism.NegotiateWithImplicitCredential;
+                connectionInfo.AuthenticationMechanism = psCred != null
+                    ? AuthenticationMechanism.Negotiate
+                    : AuthenticationMechanism.NegotiateWithImplicitCredential;
                 Runspace runspace = RunspaceFactory.CreateRunspace(connectionInfo);
                 runspace.Open();
 
@@ -171,7 +173,10 @@ namespace CALLABEX
             sResult = sResult.Substring(0, sResult.Length - 1);
             Logger.log(5, "Exchange ExtractAttribute " + sResult);
 
-            var attributeList = sResult.Split(';');
+            var attributeList = result.Properties
+                .Where(p => htStagingIndex.Contains(p.Name))
+                .Select(p => p.Name + "=" + (p.Value == null ? "" : PSObject.AsPSObject(p.Value).ToString()))
+                .ToArray();
 
             // Add resource name
             if (htMetaIndex.Contains("resource"))
@@ -184,7 +189,7 @@ namespace CALLABEX
                 for (int i = 0; i < attributeList.Length; i++)
                 {
                     // Copy PSObject into data row
-                    var attribute = attributeList[i].Split('=');
+                    var attribute = attributeList[i].Split(new[] { '=' }, 2);
 
                     sAttribute = attribute[0].Trim();
                     sStagingAttribute = htStagingIndex[sAttribute].ToString();
@@ -479,9 +484,6 @@ namespace CALLABEX
                         Logger.log(1, 
                             "Exchange Load " + stProperties.stName + " " + as1[2] + " "
                             + sAction + " " + sDn);
-                        liResult.Add("Exchange Load " + stProperties.stName + " " + as1[2] + " "
-                            + sAction + " " + sDn);
-
                         Logger.log(3, "Exchange Load " + as3[0]);
 
                         for (int x = 0; x < iExchange; x++)
@@ -490,6 +492,8 @@ namespace CALLABEX
                         }
 
                         Collection<PSObject> psResult = pipeline.Invoke();
+                        liResult.Add("Exchange Load " + stProperties.stName + " " + as1[2] + " "
+                            + sAction + " " + sDn);
 
                         Logger.log(3, "Exchange Load Result " + psResult.Count);
                         foreach (PSObject pso in psResult)
@@ -499,12 +503,13 @@ namespace CALLABEX
 
                         if (pipeline.Error.Count > 0)
                         {      
-                            Collection<ErrorRecord> errors = pipeline.Error.Read() as Collection<ErrorRecord>;
+                            Collection<object> errors = pipeline.Error.ReadToEnd();
                             if (errors != null)
                             {
-                                foreach (ErrorRecord record in errors)
+                                foreach (object record in errors)
                                 {
-                                    Logger.log(1, "Error: " + record.Exception.Message);
+                                    ErrorRecord er = (record is PSObject ? ((PSObject)record).BaseObject : record) as ErrorRecord;
+                                    Logger.log(1, "Error: " + (er != null ? er.Exception.Message : record.ToString()));
                                 }
                             }
                         }

@@ -40,6 +40,17 @@ namespace CALLABEX
 		}
 
 		[Test]
+		public void TestExtractValueWithEqualsSign()
+		{
+			string strDir = Programs.Scratch("examples/exchange");
+			string strStore = Path.Combine(strDir, "ExchangeStore.txt");
+			File.WriteAllText(strStore, File.ReadAllText(strStore).Replace("DisplayName=Paul Brown", "DisplayName=Paul Brown (ext=42)"));
+			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.Contains("displayName=Paul Brown (ext=42)", File.ReadAllText(Path.Combine(strDir, "ActionFile.txt")));
+		}
+
+		[Test]
 		public void TestManualDoFile()
 		{
 			string strDir = Programs.Scratch("examples/exchange");

@@ -32,14 +32,43 @@ namespace System.Management.Automation
         }
     }
 
-    /// <summary>An object of named values; ToString gives the "@{a=b; c=d}" form.</summary>
+    public class PSPropertyInfo
+    {
+        public string Name { get; }
+        public object Value { get; }
+
+        public PSPropertyInfo(string name, object value)
+        {
+            Name = name;
+            Value = value;
+        }
+    }
+
+    /// <summary>An object of named values, or one wrapping another object; ToString gives the "@{a=b; c=d}" form
+    /// or the wrapped object's text.</summary>
     public class PSObject
     {
-        internal readonly List<KeyValuePair<string, string>> Properties = new List<KeyValuePair<string, string>>();
+        private readonly object oBase;
+        public List<PSPropertyInfo> Properties { get; } = new List<PSPropertyInfo>();
+        public object BaseObject { get { return oBase ?? this; } }
+
+        public PSObject()
+        {
+        }
+
+        private PSObject(object o)
+        {
+            oBase = o;
+        }
+
+        public static PSObject AsPSObject(object o)
+        {
+            return o as PSObject ?? new PSObject(o);
+        }
 
         public override string ToString()
         {
-            return "@{" + string.Join("; ", Properties.Select(p => p.Key + "=" + p.Value)) + "}";
+            return oBase != null ? oBase.ToString() : "@{" + string.Join("; ", Properties.Select(p => p.Name + "=" + p.Value)) + "}";
         }
     }
 
@@ -150,10 +179,10 @@ namespace System.Management.Automation.Runspaces
 
         public int Count { get { return Records.Count; } }
 
-        /// <summary>Hands back every waiting error as one Collection&lt;ErrorRecord&gt;, the form Exchange.cs reads.</summary>
-        public object Read()
+        /// <summary>Hands back every waiting error, each wrapped in a PSObject.</summary>
+        public Collection<object> ReadToEnd()
         {
-            Collection<ErrorRecord> errors = new Collection<ErrorRecord>(Records.ToList());
+            Collection<object> errors = new Collection<object>(Records.Select(r => (object)PSObject.AsPSObject(r)).ToList());
             Records.Clear();
             return errors;
         }
@@ -250,8 +279,8 @@ namespace System.Management.Automation.Runspaces
             public PSObject ToPSObject()
             {
                 PSObject o = new PSObject();
-                o.Properties.Add(new KeyValuePair<string, string>("Identity", Get("Identity")));
-                o.Properties.AddRange(Fields.Where(f => !f.Key.Equals("Identity", StringComparison.OrdinalIgnoreCase)));
+                o.Properties.Add(new PSPropertyInfo("Identity", Get("Identity")));
+                o.Properties.AddRange(Fields.Where(f => !f.Key.Equals("Identity", StringComparison.OrdinalIgnoreCase)).Select(f => new PSPropertyInfo(f.Key, f.Value)));
                 return o;
             }
         }
@@ -392,8 +421,8 @@ namespace System.Management.Automation.Runspaces
                         PSObject o = new PSObject();
                         foreach (string strName in asNames)
                         {
-                            o.Properties.Add(new KeyValuePair<string, string>(strName,
-                                oIn.Properties.FirstOrDefault(p => p.Key.Equals(strName, StringComparison.OrdinalIgnoreCase)).Value ?? ""));
+                            PSPropertyInfo pIn = oIn.Properties.FirstOrDefault(p => p.Name.Equals(strName, StringComparison.OrdinalIgnoreCase));
+                            o.Properties.Add(new PSPropertyInfo(strName, pIn == null ? "" : pIn.Value));
                         }
                         alOut.Add(o);
                     }
