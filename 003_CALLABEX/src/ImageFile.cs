@@ -90,10 +90,6 @@ namespace CALLABEX
                         strMetadata = metaKey.Key.ToString();
                         strImageValue = fileName;
 
-                        // The result is overwritten for each attribute. Only the last attribute
-                        // visited in the meta index decides whether the row is kept.
-                        result = Adapters.ExtractAttributeFilter(stProperties, strMetadata, strImageValue);
-
                         strMetaValue = htMetaIndex[strMetadata].ToString();
                         // Checked against the column name, not the mapped source. Any column named
                         // "resource" gets the folder path, whatever it maps to.
@@ -157,6 +153,9 @@ namespace CALLABEX
                                 }
                             }
                         }
+
+                        // Every attribute's filter must accept its value for the row to be kept.
+                        result &= Adapters.ExtractAttributeFilter(stProperties, strMetadata, strImageValue);
 
                         // The value is trimmed after the transforms and the date reformatting.
                         row[strMetadata] = strImageValue.Trim();
