@@ -775,9 +775,9 @@ namespace CALLABEX {
         sKey += sChar;
       }
       sKey = "\"" + sKey.Trim() + "\"";
-      // delimList[0] is used as a regular expression pattern here, so regex metacharacters in it
-      // take their special meaning.
-      sKey = Regex.Replace(sKey, delimList[0] + " *", delimList[0]);
+      // delimList[0] is escaped before use as a regular expression pattern, so regex
+      // metacharacters in it match literally.
+      sKey = Regex.Replace(sKey, Regex.Escape(delimList[0]) + " *", delimList[0].Replace("$", "$$"));
       Logger.log(5, sKey);
       Logger.log(5, "JSON GetList end parent = " + sParent);
       return sKey;
