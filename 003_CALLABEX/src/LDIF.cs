@@ -92,8 +92,8 @@ namespace CALLABEX
 				while ((strLine = sr.ReadLine()) != null)
 				{
 					intRow++;
-					// Only a blank line flushes an entry, so a file that does not end with a blank
-					// line loses its last entry.
+					// A blank line flushes an entry; an entry left open at end of file is flushed
+					// after the loop.
 					if (strLine.Length == 0)  // First blank line indicates end of header
 					{
 						DataRow dr = dt.NewRow();
@@ -124,9 +124,10 @@ namespace CALLABEX
 					}
 					else
 					{
-						// Values containing ':' split into more than two pieces and are skipped,
-						// so URLs and base64 "::" values are not stored.
-						strAttVal = strLine.Split(sDelim.ToCharArray());
+						// Only the first ':' separates the name from the value, so values may
+						// themselves contain ':'. A base64 value ("name:: value") keeps its
+						// leading ':' and is decoded in ExtractAttribute.
+						strAttVal = strLine.Split(sDelim.ToCharArray(), 2);
 						// A line with no ':' is read as a continuation; the first character, the
 						// folding space, is dropped before appending.
 						if (strAttVal.Length == 1)
@@ -170,6 +171,15 @@ namespace CALLABEX
 						{
 							Logger.log(2, "Error: LDIF Extract Attribute has multiple values in row " + intRow + " " + strLine);
 						}
+					}
+				}
+				if (intAttributes >= 0)
+				{   // Last entry was not followed by a blank line
+					DataRow drLast = dt.NewRow();
+					if (ExtractAttribute(sResourceName, htHeader, strRow, intRow, drLast))
+					{
+						intCount++;
+						dt.Rows.Add(drLast);
 					}
 				}
 			}
@@ -241,6 +251,10 @@ namespace CALLABEX
 						if (intIndex >= 0 && intIndex < arrLine.Length)
 						{
 							strMeta = arrLine[intIndex];
+							if (strMeta != null && strMeta.StartsWith(":"))
+							{
+								strMeta = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(strMeta.Substring(1).Trim()));
+							}
 						}
 						else
 						{
@@ -261,9 +275,9 @@ namespace CALLABEX
 				{ // Inspect results in order to concatenate results
 					Transforms.Concatenate(oSchema.liConcat, oSchema.htConcat, dr);
 
-					// arrLine slots are reset to "" between entries, so this is null only for
-					// slots never written since construction.
-					if (strDisplayName != null)
+					// arrLine slots are reset to "" between entries, so an entry without the
+					// display name holds "" or, before any entry set it, null.
+					if (!string.IsNullOrEmpty(strDisplayName))
 					{
 						Logger.log(2, "LDIF ExtractAttribute Added " + strDisplayName);
 					}

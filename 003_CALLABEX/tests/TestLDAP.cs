@@ -140,6 +140,9 @@ namespace CALLABEX
 		public void TestLdifExtract()
 		{
 			string strDir = Programs.Scratch("examples/ldap");
+			// John's mail in base64, and no blank line after the last entry
+			string strLdif = Path.Combine(strDir, "directory.ldif");
+			File.WriteAllText(strLdif, File.ReadAllText(strLdif).Replace("mail: old@example.com", "mail:: b2xkQGV4YW1wbGUuY29t").TrimEnd('\n'));
 
 			Programs.Result r = Programs.Run("identitySync", strDir, "ldif.properties");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
