@@ -38,6 +38,7 @@ namespace CALLABEX
                         }
                         WebResponse testResponse = testRequest.GetResponse();
                         Logger.log(2,"ProxyLibrary Init got response ");
+                        testResponse.Close();
                     }
                 }
                 else
@@ -72,6 +73,7 @@ namespace CALLABEX
                     testRequest.Proxy.Credentials = CredentialCache.DefaultCredentials;
                     WebResponse testResponse = testRequest.GetResponse();
                     Logger.log(4, "ProxyLibrary Authenticate got response");
+                    testResponse.Close();
                 }
             }
         }
