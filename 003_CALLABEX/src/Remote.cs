@@ -91,7 +91,7 @@ namespace CALLABEX
 				else
 				{
 					IPHostEntry Serverhost = Dns.GetHostEntry(strServer);
-			       	strServer = Serverhost.AddressList[0].ToString();
+					strServer = Serverhost.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
 			        	
 			        Logger.log(LogLevel.DEBUG, "Remote Extract connecting to " + strServer); // identityServer change
 					IPEndPoint ipeRem   = new IPEndPoint(IPAddress.Parse(strServer), iPort);                               // remote endpoint is the server
@@ -405,6 +405,7 @@ namespace CALLABEX
 			string[]    arrLine = new string[96];
 			Socket      srvSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			Socket      cliSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			Socket      datSock = null;
 			
 			try
 			{
@@ -418,6 +419,7 @@ namespace CALLABEX
 		        line = sServer;
 
 				IPEndPoint ipeLocal = new IPEndPoint(IPAddress.Parse(sClient), iPort);         // local endpoint is CALLABEX
+				cliSocket.Close();
 				cliSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
 				cliSocket.Connect(ipeRem);
@@ -431,7 +433,7 @@ namespace CALLABEX
 				iRet = cliSocket.Send(Encoding.UTF8.GetBytes("load"));
 				Console.WriteLine("Sent load");
 
-				Socket datSock = srvSocket.Accept();
+				datSock = srvSocket.Accept();
 				iCount = datSock.Receive(recBuffer, 256, SocketFlags.None);
 				if(!ReturnStatus(recBuffer, iCount))
 				{
@@ -506,6 +508,15 @@ namespace CALLABEX
 				Logger.log(LogLevel.ERROR,"Error: ClientSocket Load " + ex.StackTrace); // identityServer change
 	   	  		return 0;
 			}
+			finally
+			{
+				if (datSock != null)
+				{
+					datSock.Close();
+				}
+				cliSocket.Close();
+				srvSocket.Close();
+			}
 
 			return iLines;
 	    }
@@ -550,7 +561,7 @@ namespace CALLABEX
 				else
 				{
 					IPHostEntry Serverhost = Dns.GetHostEntry(strServer);
-			       	strServer = Serverhost.AddressList[0].ToString();
+					strServer = Serverhost.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
 			        	
 			        	Logger.log(LogLevel.DEBUG, "Remote Load connecting to " + strServer); // identityServer change
 					IPEndPoint ipeRem = new IPEndPoint(IPAddress.Parse(strServer), iPort);          // remote server
@@ -590,7 +601,8 @@ namespace CALLABEX
 						}
 						else
 						{
-							Logger.log(LogLevel.DEBUG, "Error: Remote expected OK load, received " + strLine);
+							Logger.log(LogLevel.ERROR, "Error: Remote expected OK load, received " + strLine);
+							alError.Add("Error: Remote expected OK load, received " + strLine);
 							return alError;
 						}
 					}
@@ -802,10 +814,11 @@ namespace CALLABEX
 			//Set the default local network address
 			string strHostname = Dns.GetHostName().ToString();
 			IPHostEntry Localhost = Dns.GetHostEntry(strHostname);
-	       	if (Localhost.AddressList.Length > 1)
+			IPAddress ipAddress = (Localhost.AddressList.Length > 1 && Localhost.AddressList[1].AddressFamily == AddressFamily.InterNetwork) ? Localhost.AddressList[1] : Localhost.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+	       	if (ipAddress != null)
 	       	{
-		       	Logger.log(LogLevel.DEBUG, "Remote PropertyInit Resolved ip of " + strHostname + " as " + Localhost.AddressList[1].ToString()); // identityServer change
-				stProperties.stNetwork = Localhost.AddressList[1].ToString();
+		       	Logger.log(LogLevel.DEBUG, "Remote PropertyInit Resolved ip of " + strHostname + " as " + ipAddress.ToString()); // identityServer change
+				stProperties.stNetwork = ipAddress.ToString();
 			}
 
 			stProperties.stPasswordTemplate= "CvcnCvcc";
