@@ -82,6 +82,9 @@ namespace CALLABEX
  			alDelta.Clear();
  			alIgnoreCase.Clear();
 			alNoSync.Clear();
+			alCopy.Clear();
+			alCopyIfNull.Clear();
+			alSyncFile.Clear();
  			htCreateTemplate.Clear();
  			htEvaluate.Clear();
  			htUniqueAttributes.Clear();
@@ -150,7 +153,7 @@ namespace CALLABEX
 
 					// Blank lines and lines starting with "//" are treated as comments and do not
 					// count as records.
-					if ( strDataLine.Length > 0 && ! strDataLine.Substring ( 0 , 2 ).Equals ( "//" ) )
+					if ( strDataLine.Trim ().Length > 0 && ! strDataLine.StartsWith ( "//" ) )
 					{
 					strArray = strDataLine.Split ( ',' );
  
@@ -173,14 +176,14 @@ namespace CALLABEX
 						strModifierArray = strDataLine.Substring ( strDataLine.IndexOf ( ',' ) + 1 ).Split ( ';' );
 
  						strTemp = strModifierArray [ 0 ].Trim ();
-						// An empty metaverse name falls back to the staging name. Writing it back
-						// into token 0 lets the modifiers below that use token 0 record the
-						// effective name.
+						// An empty metaverse name falls back to the staging name. Writing the
+						// trimmed name back into token 0 lets the modifiers below that use token 0
+						// record the effective name.
 						if ( strTemp.Length == 0 )
 						{
  							strTemp = strSchema [ iRecords , 0 ];
-							strModifierArray [ 0 ] = strTemp;
 						}
+						strModifierArray [ 0 ] = strTemp;
 
  						strSchema [ iRecords , 1 ] = strTemp;
 
