@@ -320,9 +320,9 @@ namespace CALLABEX
                                 break;
 
                             case "CreatedById":
-                                // The value is assigned only when CreatedById is null or empty, so
-                                // this column is never filled from a real id.
-                                if (String.IsNullOrEmpty(user.CreatedById))
+                                // The value is assigned only when CreatedById is set, so an
+                                // empty id leaves the column empty.
+                                if (!String.IsNullOrEmpty(user.CreatedById))
                                 {
                                     sAttrValue = user.CreatedById;
                                 }
