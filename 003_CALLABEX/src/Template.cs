@@ -393,6 +393,10 @@ namespace   CALLABEX
 			{
 				strLine = sNewAttributes.Substring(0, sNewAttributes.IndexOf(Transaction.delim2[0]));
 				sNewAttributes = sNewAttributes.Substring(sNewAttributes.IndexOf(Transaction.delim2[0]) + Transaction.delim2[0].Length);
+				if (strLine.Length == 0)
+				{
+					continue;
+				}
 
 				// Every entry must contain '='. Without one, IndexOf returns -1 and Substring
 				// throws ArgumentOutOfRangeException.
@@ -652,6 +656,7 @@ namespace   CALLABEX
 					{
 						oWriter.WriteLine("dn: " + Transaction.GetObjectName(aAction[iAction].ToString()));
 						oWriter.WriteLine("changetype: add");
+						strAttributeAction = "";
 
 						strExistingAttributes = arrActionData[3];
 						strLine = strExistingAttributes.Split(Transaction.delim2, StringSplitOptions.None);
@@ -662,9 +667,8 @@ namespace   CALLABEX
 							string strAttr = strLine[i].Substring(0, strLine[i].IndexOf('='));
 							string strValue = strLine[i].Substring(strLine[i].IndexOf('=') + 1);
 							Logger.log(3, "Template Manual " + sAdapterName + " create " + sAction + " " + strObject + " => " + strLine[i]);
-							// strAttributeAction is declared outside the loop and never reset, so
-							// a password block from an earlier Create can be written again for
-							// later Creates that have no passwdTemplate.
+							// strAttributeAction is declared outside the loop and is reset for
+							// each Create entry.
 							if (strExistingAttributes.Length > 0)
 							{
 								if (strAttr.Equals("passwdTemplate"))
@@ -675,9 +679,9 @@ namespace   CALLABEX
 									{
 										string newUserPassword      = "userPassword";
 										// The generated password goes into a separate modify block
-										// after the add entry. The "::" marker denotes a base64
+										// after the add entry. The ":" marker denotes a plain
 										// value in LDIF.
-										strAttributeAction = "user " + Transaction.GetObjectName(aAction[iAction].ToString()) + "\nchangetype: modify\nreplace: " + newUserPassword + "\n" + newUserPassword + " :: " + strTemp + "\n-";
+										strAttributeAction = "dn: " + Transaction.GetObjectName(aAction[iAction].ToString()) + "\nchangetype: modify\nreplace: " + newUserPassword + "\n" + newUserPassword + ": " + strTemp + "\n-";
 									}
 								}
 								else if( htMetaIndex.Contains(strAttr ) )
@@ -761,10 +765,10 @@ namespace   CALLABEX
 									bWritten = true;
 									if (bNeedHeader)
 									{
-										oWriter.WriteLine("user: " + strObject);
+										oWriter.WriteLine("dn: " + strObject);
+										oWriter.WriteLine("changetype: modify");
 										bNeedHeader = false;
 									}
-									oWriter.WriteLine("changetype: modify");
 									Logger.log(5, "Template Manual update Attribute " + strAttr + " old value=" + Transaction.GetValueFromAttributes(strDeleteAttribute, strAttr) + " new=" + strValue);
 									// An attribute with an old value becomes replace, or delete
 									// when the new value is empty. An attribute without an old

@@ -62,10 +62,10 @@ namespace CALLABEX
 			StringAssert.EndsWith("|Directory;uid0|Update|mail=mail0@old.example.com|mail=mail0@example.com", arLines[0]);
 			StringAssert.EndsWith("|Directory;uid2|Create|accountName=uid2;active=Y;displayName=cn2;mail=mail2@example.com;passwdTemplate=CvcnCvcc", arLines[2]);
 			string strDo = File.ReadAllText(Path.Combine(strDir, "manualDo.ldif"));
-			StringAssert.StartsWith("user: uid0\nchangetype: modify\nreplace: mail\nmail: mail0@example.com\n-\n\n\nuser: uid1\n", strDo);
-			StringAssert.Contains("\ndn: uid2\nchangetype: add\nuid: uid2\nstatus: Y\ncn: cn2\nmail: mail2@example.com\n\nuser uid2\nchangetype: modify\nreplace: userPassword\nuserPassword :: ", strDo);
-			Assert.AreEqual("user: uid0\nchangetype: modify\nreplace: mail\nmail: mail0@old.example.com\n-\n\n\n" +
-				"user: uid1\nchangetype: modify\nreplace: mail\nmail: mail1@old.example.com\n-\n\n\n" +
+			StringAssert.StartsWith("dn: uid0\nchangetype: modify\nreplace: mail\nmail: mail0@example.com\n-\n\n\ndn: uid1\n", strDo);
+			StringAssert.Contains("\ndn: uid2\nchangetype: add\nuid: uid2\nstatus: Y\ncn: cn2\nmail: mail2@example.com\n\ndn: uid2\nchangetype: modify\nreplace: userPassword\nuserPassword: ", strDo);
+			Assert.AreEqual("dn: uid0\nchangetype: modify\nreplace: mail\nmail: mail0@old.example.com\n-\n\n\n" +
+				"dn: uid1\nchangetype: modify\nreplace: mail\nmail: mail1@old.example.com\n-\n\n\n" +
 				"dn: uid2\nchangetype: delete\n\n", File.ReadAllText(Path.Combine(strDir, "manualUndo.ldif")));
 		}
 
