@@ -201,7 +201,7 @@ namespace   CALLABEX
 						//
 						// Check for empty data because termed employees don't have a populated inital import file
 						//
-						if( boolEmpty )
+						if( boolEmpty && boolSearchHeader )
 						{
 							string strPrint     = "";
 							DataRow dr          = dt.NewRow();
@@ -423,7 +423,7 @@ namespace   CALLABEX
                     //
                     // Found a empty string for AD, skip
                     //
-                    if( strDisplayNameValue != null )
+                    if( !string.IsNullOrEmpty( strDisplayNameValue ) )
                     {
                         Logger.log(2 ,"TextFile ExtractAttribute Added " + strDisplayNameValue + "\n");
                     }
