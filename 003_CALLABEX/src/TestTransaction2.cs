@@ -416,6 +416,10 @@ namespace CALLABEX
             Logger.log(1, "Evaluate Delta before " + initial + " after " + after + " delta = " + delta);
             Assert.AreEqual("d", delta);
 
+            // A value that is only part of a value in the second list is still reported.
+            delta = Transaction.DeltaValue("cn=sales,cn=admin", "cn=sales2,cn=admins", ",");
+            Assert.AreEqual("cn=sales,cn=admin", delta);
+
             Logger.log(1, "Test Process End");
             Logger.close();
 
@@ -746,12 +750,12 @@ namespace CALLABEX
             line = "otherdistinguishedName=Bad<attr>location=London<attr>managerdistinguishedName=Bad<attr>distinguishedName=CN=ross miller,OU=LON,OU=accounts,DC=corp,DC=example,DC=com";
 
             ret = Transaction.GetValueFromAttributes(line, "distinguishedName");
-            Logger.log(1, "GetAttributeValue distinguishedName should be blank " + ret);
+            Logger.log(1, "GetAttributeValue distinguishedName " + ret);
             // Only an exact attribute name may match. The line holds otherdistinguishedName and
             // managerdistinguishedName, whose names end with the key, and the real
-            // distinguishedName sits behind the <attr> delimiter. The expected empty result shows
-            // the lookup does not fall back to a suffix match.
-            Assert.AreEqual("", ret);
+            // distinguishedName sits behind the <attr> delimiter. The result is the real one's
+            // value, not a suffix match.
+            Assert.AreEqual("CN=ross miller,OU=LON,OU=accounts,DC=corp,DC=example,DC=com", ret);
 
             ret = Transaction.GetValueFromAttributes(line, "location");
             Logger.log(1, "GetAttributeValue " + ret);
@@ -811,10 +815,10 @@ namespace CALLABEX
             line = "01/12/2009<field>AD1<attr>danr<field>Create<field>otherdistinguishedName=Bad<attr>location=London<attr>managerdistinguishedName=Bad<attr>distinguishedName=CN=ross miller,OU=LON,OU=accounts,DC=corp,DC=example,DC=com";
 
             ret = Transaction.GetValueFromAction(line, "distinguishedName");
-            Logger.log(1, "GetAttributeValue distinguishedName should be blank " + ret);
+            Logger.log(1, "GetAttributeValue distinguishedName " + ret);
             // The same exact-name rule holds for GetValueFromAction. Names that merely end in
-            // distinguishedName must not match, and here the result is blank.
-            Assert.AreEqual("", ret);
+            // distinguishedName must not match, so the value comes from distinguishedName itself.
+            Assert.AreEqual("CN=ross miller,OU=LON,OU=accounts,DC=corp,DC=example,DC=com", ret);
 
             ret = Transaction.GetValueFromAction(line, "location");
             Logger.log(1, "GetAttributeValue " + ret);

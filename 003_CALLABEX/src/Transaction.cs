@@ -137,7 +137,7 @@ namespace CALLABEX
             {
                 token = sList1Copy.Substring(0, sList1Copy.IndexOf(delimList));
                 sList1Copy = sList1Copy.Substring(sList1Copy.IndexOf(delimList) + delimList.Length);
-                if (!sList2.Contains(token))
+                if (!(delimList + sList2 + delimList).Contains(delimList + token + delimList))
                 {
                     // This value was not in the last sychronisation. It must be new 
                     strDelta = strDelta + token + delimList;
@@ -395,7 +395,7 @@ namespace CALLABEX
         {
             string sReturn = "";
             string sValue;
-            int iPos = sAttributes.ToLower().IndexOf(sAttributeName.ToLower());
+            int iPos = (delim2[0] + sAttributes).ToLower().IndexOf((delim2[0] + sAttributeName + "=").ToLower());
             if (iPos == 0)
             {
                 // At start
