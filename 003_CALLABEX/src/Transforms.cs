@@ -64,6 +64,7 @@ namespace CALLABEX
         // DBNull reads as empty, so it is skipped. A column missing from the row throws.
         string strAttributeValue = dr[sAttribute].ToString().ToLower();
         string sAction = de.Value.ToString();
+        bSilent = false;
         if (sAction.Equals("silent"))
         {
           bSilent = true;
@@ -116,7 +117,7 @@ namespace CALLABEX
         // If no comma identifies last name as following: van de ....
         iP = sValue.LastIndexOf(",");
         // Only a value without a comma is rearranged. The last word, or the run of words from the
-        // last of de, mc, mac, van or von (any case), moves to the front as the surname: "Ann
+        // first of de, mc, mac, van or von (any case), moves to the front as the surname: "Ann
         // Smith" → "Smith, Ann", "Ann van Dyke" → "van Dyke, Ann". A single word comes back
         // unchanged.
         if (iP < 0)
@@ -132,7 +133,7 @@ namespace CALLABEX
             {
               if (multipartPrefixes.Contains("," + words[i].ToLower() + ","))
               {
-                first = words[i];
+                first = bFlag ? first + " " + words[i] : words[i];
                 bFlag = true;
               }
               else if (i == words.Length - 1 && !bFlag)
@@ -433,7 +434,7 @@ namespace CALLABEX
 
       // load the lookup file only if the lookup is requested
 
-      if (!htLookup.Contains(sToken))
+      if (!htLookup.Contains(sAttribute + sToken))
       {
         LookupLoad(htLookup, sToken, sAttribute);
       }
@@ -486,7 +487,7 @@ namespace CALLABEX
       Logger.log(3, "Transforms LookupLoad loading " + csvLookupFileName);
       // The token is marked loaded before reading, so a failure part way leaves a partial table
       // that is not reloaded.
-      htLookup.Add(sToken, "");
+      htLookup.Add(sAttribute + sToken, "");
 
       System.IO.Stream fileStreamLookup = System.IO.File.OpenRead(csvLookupFileName);
       System.IO.StreamReader fileReaderLookup = new System.IO.StreamReader(fileStreamLookup);
@@ -756,8 +757,7 @@ namespace CALLABEX
             // exceeds maximum size set max
             iValue = iMax;
           }
-          else
-            if (iValue > lsBase[i].Length)
+          if (iValue > lsBase[i].Length)
           {
             // exceeds record size set to record size
             iValue = lsBase[i].Length;
@@ -1392,14 +1392,14 @@ namespace CALLABEX
             else
               if (sToken.ToLower().Contains("lookup"))
             {
-              // The token text, eg. lookup(filename=...), is also the key that marks its file as
-              // loaded.
+              // The attribute name plus the token text, eg. lookup(filename=...), is the key that
+              // marks its file as loaded.
               strRetValue = Lookup(sToken, htLookupValues, sAttribute, strRetValue);
             }
             else
               if (sToken.ToLower().Equals("noescape"))
             {
-              strRetValue = Regex.Replace(strRetValue, "\\,", ",");
+              strRetValue = Regex.Replace(strRetValue, "\\\\,", ",");
             }
             else
               if (sToken.ToLower().Equals("nocomma"))
