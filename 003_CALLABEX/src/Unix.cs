@@ -863,6 +863,7 @@ namespace CALLABEX
 									+ rc + " " + stStdErr);
 								alResponse.Add("Error: Unix Load " + rc + " "
 									+ stStdErr);
+								continue;
 							}
 							else
 							{
