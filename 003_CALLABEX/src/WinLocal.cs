@@ -105,7 +105,7 @@ namespace CALLABEX
                 // becomes ".local".
                 sMachinePart = sResource.Substring(sResource.IndexOf('.'));
                 sDomainPart = sResource.Substring(sResource.IndexOf('.') + 1);
-                sDomainPart = sDomainPart.Substring(sDomainPart.IndexOf('.'));
+                sDomainPart = sDomainPart.Contains(".") ? sDomainPart.Substring(sDomainPart.IndexOf('.')) : sMachinePart;
             }
 
             Logger.log(3, "WinLocal Extract Domain Component " + sDomainPart + " " + sMachinePart);
@@ -620,6 +620,7 @@ namespace CALLABEX
             //htConcat is not needed here, only for Extract	  
 
             iReturn = oSchema.ReadSchema(sSchema, "", htStagingIndex, htMetaIndex);
+            alNoSync = oSchema.alNoSync;
             if (iReturn < 0)
             {
                 throw new CustomException("WinLocal Load");
@@ -717,6 +718,8 @@ namespace CALLABEX
                         Logger.log(Logger.ERR, "Error: WinLocal Load " + sResourceName + " Create " + e.Message + " for " + sGroupName);
                         Logger.log(3, e.ToString());
                         Logger.log(3, e.StackTrace);
+                        alExecute.Add("Error: WinLocal Load " + sResourceName + " Create " + e.Message + " for " + sGroupName);
+                        continue;
                     }
                     // The password message is sent in its own try block. A failure to send is
                     // logged separately from the account creation.
