@@ -59,7 +59,7 @@ namespace CALLABEX
                     else
                     {
                         if (!strPlatformKey.Equals(""))
-                            strValue = oWMI[strPlatformKey].ToString();
+                            strValue = Convert.ToString(oWMI[strPlatformKey]);
                     }
                     dr[sAttribute] = strValue;
                 }
