@@ -120,11 +120,12 @@ namespace CALLABEX
                 else
                 {
                     MessageBox.Show(dlg.FileName + " not a transaction File", "Error");
+                    dlg.FileName = "";
                 }
             }
             TextBox2.Text = strtransfile;
-            // This is set even when the file was rejected or the dialog was cancelled. On cancel
-            // TextBoxContent empties FileName, so the transaction selection becomes empty and
+            // This is set even when the file was rejected or the dialog was cancelled. In both
+            // cases FileName is empty here, so the transaction selection becomes empty and
             // RunDo falls back to "do".
             strTransaction = dlg.FileName;
         }
@@ -312,6 +313,7 @@ namespace CALLABEX
                     String str = task.Definition.Actions.ToString();
                     if (str.ToLower().Contains("identitysync.exe"))
                     {
+                        strWorkDir = "";
                         System.Xml.XmlTextReader reader = new System.Xml.XmlTextReader( new System.IO.StringReader(task.Definition.XmlText.ToString()));
                         
                         while (reader.Read())
@@ -321,9 +323,8 @@ namespace CALLABEX
                                 if (reader.Name.Equals("WorkingDirectory")==true)
                                 {
                                     // Moves from the WorkingDirectory start tag to its text node
-                                    // to read the value. strWorkDir is not reset between tasks, so
-                                    // a task without this element shows the previous task's
-                                    // directory.
+                                    // to read the value. strWorkDir is reset for each task, so
+                                    // a task without this element shows an empty directory.
                                     reader.Read();
                                     strWorkDir = reader.Value;
                                 }
