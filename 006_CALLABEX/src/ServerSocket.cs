@@ -69,9 +69,10 @@ namespace CALLABEX
 			try {
 				String hostName = Dns.GetHostName().ToString();
 				IPHostEntry ipHostEntry = Dns.GetHostEntry(hostName);
-				if (ipHostEntry.AddressList.Length > 1) {
-					Logger.log(3, "identityServer Server Resolved ip of " + hostName + " as " + ipHostEntry.AddressList[1].ToString());
-					hostName = ipHostEntry.AddressList[1].ToString();
+				IPAddress ipAddress = (ipHostEntry.AddressList.Length > 1 && ipHostEntry.AddressList[1].AddressFamily == AddressFamily.InterNetwork) ? ipHostEntry.AddressList[1] : ipHostEntry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+				if (ipAddress != null) {
+					Logger.log(3, "identityServer Server Resolved ip of " + hostName + " as " + ipAddress.ToString());
+					hostName = ipAddress.ToString();
 				}
 				hostName = CALLABEXProperties.PropertyValue(strPropertyFile, "Interface", hostName);
 				Logger.log(3,"identityServer Server Using ip " + hostName);
