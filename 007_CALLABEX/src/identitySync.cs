@@ -1766,11 +1766,6 @@ namespace CALLABEX
                                 apv = unix.PropertyLoad(dir, resourceName, apv, systemNumber);
                                 if (apv.stResource.Length > 0)
                                 {
-                                    // Unix clears the extract and meta index per system before
-                                    // extracting. htSequenceOrder still carries over until the
-                                    // gate clears it.
-                                    dtMemberListExtract.Clear();
-                                    htMetaIndex.Clear();
                                     Logger.log(1, resourceName + systemNumber + " " + apv.stName);
                                     // The managed-group table is passed to the extract by
                                     // reference and then replaced by GetManagedGroups before the
