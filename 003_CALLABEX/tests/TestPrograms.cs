@@ -90,6 +90,14 @@ namespace CALLABEX
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			Assert.AreEqual("SOD error for alice\nCreateVendor,PayVendor\n\n\nSOD error for carol\nApproveInvoice,EnterInvoice\n\n\n",
 				File.ReadAllText(Path.Combine(strDir, "sodReport.txt")));
+
+			// The same rules with another delimiter give the same report.
+			File.WriteAllText(Path.Combine(strDir, "rules.csv"), File.ReadAllText(Path.Combine(strDir, "rules.csv")).Replace(",", ";"));
+			File.AppendAllText(Path.Combine(strDir, "sod.properties"), "SODruleDelim=;\n");
+			r = Programs.Run("SODanalyze", strDir, "sod.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			Assert.AreEqual("SOD error for alice\nCreateVendor,PayVendor\n\n\nSOD error for carol\nApproveInvoice,EnterInvoice\n\n\n",
+				File.ReadAllText(Path.Combine(strDir, "sodReport.txt")));
 		}
 
 		[Test]

@@ -116,10 +116,10 @@ namespace CALLABEX
                         // it is only logged as a bad rule and skipped.
                         if (pos < 0) pos = 0;
                         ruleKey = prop.Substring(0, pos);
-                        // Keeps the delimiter as the first character of the rule value, so every
-                        // stored rule list starts with a separator and appended continuation lines
-                        // join without adding one.
-                        ruleValue = prop.Substring(pos);
+                        // Keeps the delimiter, stored as a comma, as the first character of the rule
+                        // value, so every stored rule list starts with a separator and appended
+                        // continuation lines join without adding one.
+                        ruleValue = prop.Substring(pos).Replace(delim, ",");
                         if (pos == 0)
                         {
                             Logger.log(1, "Error: bad rule " + prop);
@@ -416,7 +416,7 @@ namespace CALLABEX
 						if (!owner.Equals(rule) && SODerr.Contains("," + rule + ","))
 						{
 							// routinely check for duplicates
-							if (!line.Contains(owner + "," + rule) && !line.Contains(rule + "," + owner))
+							if (!("\n" + line).Contains("\n" + owner + "," + rule + "\n") && !("\n" + line).Contains("\n" + rule + "," + owner + "\n"))
 							{
 								line += owner + "," + rule + "\n";
 							}
