@@ -73,6 +73,13 @@ namespace CALLABEX
 			Assert.AreEqual(new string[] { "employeeID,displayName,accountName" }, File.ReadAllLines(Path.Combine(strDir, "unmatchedAccounts.csv")));
 			Assert.AreEqual(new string[] { "1001,jdoe", "1002,jsmith", "1004,bgray" }, File.ReadAllLines(Path.Combine(strDir, "matches.txt")));
 			StringAssert.Contains("3 matches. = 75% of Identities", File.ReadAllText(Path.Combine(strDir, "matchLog.txt")));
+
+			// No identities: every account is unmatched, and the reports are still written.
+			File.WriteAllText(Path.Combine(strDir, "hr.csv"), "EmployeeID,Name,Login,Status,Mail\n");
+			r = Programs.Run("accountMatch", strDir, "match.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			Assert.AreEqual(File.ReadAllLines(Path.Combine(strDir, "accounts.csv")).Length, File.ReadAllLines(Path.Combine(strDir, "unmatchedAccounts.csv")).Length);
+			StringAssert.Contains("0 matches. = 0% of Identities", File.ReadAllText(Path.Combine(strDir, "matchLog.txt")));
 		}
 
 		[Test]
@@ -80,6 +87,14 @@ namespace CALLABEX
 		{
 			string strDir = Programs.Scratch("examples/sod");
 			Programs.Result r = Programs.Run("SODanalyze", strDir, "sod.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			Assert.AreEqual("SOD error for alice\nCreateVendor,PayVendor\n\n\nSOD error for carol\nApproveInvoice,EnterInvoice\n\n\n",
+				File.ReadAllText(Path.Combine(strDir, "sodReport.txt")));
+
+			// The same rules with another delimiter give the same report.
+			File.WriteAllText(Path.Combine(strDir, "rules.csv"), File.ReadAllText(Path.Combine(strDir, "rules.csv")).Replace(",", ";"));
+			File.AppendAllText(Path.Combine(strDir, "sod.properties"), "SODruleDelim=;\n");
+			r = Programs.Run("SODanalyze", strDir, "sod.properties");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			Assert.AreEqual("SOD error for alice\nCreateVendor,PayVendor\n\n\nSOD error for carol\nApproveInvoice,EnterInvoice\n\n\n",
 				File.ReadAllText(Path.Combine(strDir, "sodReport.txt")));
