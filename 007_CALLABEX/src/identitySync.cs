@@ -52,7 +52,7 @@ namespace CALLABEX
             ArrayList alJoin = new ArrayList();
             List<string> alResources = new List<string>();
             stUpdates updates;
-            CALLABEXMessage ex = new CALLABEXMessage();
+            CALLABEXMessage callabexMessage = new CALLABEXMessage();
 
             // With no properties file nothing else can be located, so the run stops before logging
             // is set up.
@@ -123,18 +123,18 @@ namespace CALLABEX
             // error here ends the run, because later failures could not be reported.
             try
             {
-                ex.strSMTPserver = CALLABEXProperties.PropertyValue(dir, "SMTPserver");
-                ex.strSMTPaccount =CALLABEXProperties.PropertyValue(dir, "SMTPaccount", "");
-                ex.strSMTPpasswd =CALLABEXProperties.GetPasswd(CALLABEXProperties.PropertyValue(dir, "SMTPpasswd", ""));
-                ex.strSMTPssl = CALLABEXProperties.PropertyValue(dir, "SMTPssl", "true");
-                ex.strSMTPport = CALLABEXProperties.PropertyValue(dir, "SMTPport", "25");
-                ex.strFromAddress = CALLABEXProperties.PropertyValue(dir, "FromAddress");
-                ex.strDefaultRecipients = CALLABEXProperties.PropertyValue(dir, "DefaultRecipients");
+                callabexMessage.strSMTPserver = CALLABEXProperties.PropertyValue(dir, "SMTPserver");
+                callabexMessage.strSMTPaccount =CALLABEXProperties.PropertyValue(dir, "SMTPaccount", "");
+                callabexMessage.strSMTPpasswd =CALLABEXProperties.GetPasswd(CALLABEXProperties.PropertyValue(dir, "SMTPpasswd", ""));
+                callabexMessage.strSMTPssl = CALLABEXProperties.PropertyValue(dir, "SMTPssl", "true");
+                callabexMessage.strSMTPport = CALLABEXProperties.PropertyValue(dir, "SMTPport", "25");
+                callabexMessage.strFromAddress = CALLABEXProperties.PropertyValue(dir, "FromAddress");
+                callabexMessage.strDefaultRecipients = CALLABEXProperties.PropertyValue(dir, "DefaultRecipients");
                 // MailMode must parse as an integer, or this block exits the run.
-                ex.intMailMode = int.Parse(CALLABEXProperties.PropertyValue(dir, "MailMode", "2"));
-                ex.strMessagePrefix = "";
-                ex.strMessageTemplate = CALLABEXProperties.PropertyValue(dir, "CreateAccountMessageTemplate");
-                ex.strMessageSubject = CALLABEXProperties.PropertyValue(dir, "CreateAccountMessageSubject");
+                callabexMessage.intMailMode = int.Parse(CALLABEXProperties.PropertyValue(dir, "MailMode", "2"));
+                callabexMessage.strMessagePrefix = "";
+                callabexMessage.strMessageTemplate = CALLABEXProperties.PropertyValue(dir, "CreateAccountMessageTemplate");
+                callabexMessage.strMessageSubject = CALLABEXProperties.PropertyValue(dir, "CreateAccountMessageSubject");
                 // The resource list read here drives all three foreach loops. Each loop picks only
                 // the resource names it recognizes.
                 alResources = Adapters.PropertyAdapter(dir);
@@ -222,7 +222,7 @@ namespace CALLABEX
                         Logger.log(2, exception.StackTrace);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject +" Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject +" Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -287,7 +287,7 @@ namespace CALLABEX
                         Logger.log(2, exception.StackTrace);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt",  debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt",  debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -400,7 +400,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed","Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed","Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -440,7 +440,7 @@ namespace CALLABEX
                         Logger.log(2, exception.StackTrace);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -486,7 +486,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject +" Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject +" Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -541,7 +541,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -581,7 +581,7 @@ namespace CALLABEX
                         Logger.log(2, exception.StackTrace);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt",  debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt",  debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -639,7 +639,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -680,7 +680,7 @@ namespace CALLABEX
                         Logger.log(2, exception.StackTrace);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                 }
@@ -720,7 +720,7 @@ namespace CALLABEX
                     Logger.log(2, exception.StackTrace);
                     Logger.log(2, exception.ToString());
                     Logger.close();
-                    ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                    callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                     Environment.Exit(-1);
                 }
                 // Phase two reads role data into dtIdentityMerge, which is never merged into
@@ -762,7 +762,7 @@ namespace CALLABEX
                         Logger.log(2, exception.StackTrace);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -839,7 +839,7 @@ namespace CALLABEX
                     Logger.log(1, "Error: Transaction Actionfile Init  " + exception.Message);
                     Logger.log(2, exception.ToString());
                     Logger.close();
-                    ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                    callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                     Environment.Exit(-1);
                 }
                 // Phase three compares each target system with the identity table and records the
@@ -905,7 +905,7 @@ namespace CALLABEX
                                             Transaction.Reread();
                                             ad.Manual(apv, "do", apv.stManualDo, defaultManagerMailAttribute);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
+                                            callabexMessage.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
                                         }
                                         if (apv.stManualUndo.Length > 0)
                                         {
@@ -915,11 +915,11 @@ namespace CALLABEX
                                             // The undo file goes to the global manual recipients,
                                             // while the do file goes to the resource's own
                                             // recipients.
-                                            ex.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, manualRecipients);
+                                            callabexMessage.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, manualRecipients);
                                         }
                                         // Changes are mailed per target after its comparison, not
                                         // once at the end.
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, ad.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, ad.strDisplayName,  apv.stName);
                                         // The tables are cleared after the comparison, so the next
@@ -944,7 +944,7 @@ namespace CALLABEX
                         Logger.log(1, "Error:  " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -985,7 +985,7 @@ namespace CALLABEX
                                             csv.alDelta, csv.alNoSync, htLdapScripts);
                                         updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, csv.oSchema);
                                         Transaction.Info(updates, audible);
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, csv.strDisplayName, "Identity");
                                         Adapters.DebugUser( dtMemberListExtract, dir, csv.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1010,7 +1010,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1061,8 +1061,8 @@ namespace CALLABEX
                                             if (alActions.Count > 0)
                                             {
                                                 Logger.log(1, resourceName + " Manual Update do File " + apv.stManualDo);
-                                                dBase.Load(apv, alActions, "do", apv.stManualDo, ex, defaultManagerMailAttribute, false);
-                                                ex.SendFile(apv.stManualSubject +" do", apv.stManualDo,  apv.stManualRecipients);
+                                                dBase.Load(apv, alActions, "do", apv.stManualDo, callabexMessage, defaultManagerMailAttribute, false);
+                                                callabexMessage.SendFile(apv.stManualSubject +" do", apv.stManualDo,  apv.stManualRecipients);
                                             }
                                             Transaction.Rewrite(actionFile);
                                         }
@@ -1075,12 +1075,12 @@ namespace CALLABEX
                                             if (alActions.Count > 0)
                                             {
                                                 Logger.log(1, resourceName + " Manual Update undo File " + apv.stManualUndo);
-                                                dBase.Load(apv, alActions, "undo", apv.stManualUndo, ex, defaultManagerMailAttribute, false);
-                                                ex.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, apv.stManualRecipients);
+                                                dBase.Load(apv, alActions, "undo", apv.stManualUndo, callabexMessage, defaultManagerMailAttribute, false);
+                                                callabexMessage.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, apv.stManualRecipients);
                                             }
                                             Transaction.Rewrite(actionFile);
                                         }
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, dBase.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, dBase.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1103,7 +1103,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1148,7 +1148,7 @@ namespace CALLABEX
                                             {
                                                 Logger.log(1, resourceName + " Manual Update do   File " + apv.stManualDo);
                                                 exchange.Load(apv, alActions, "do", apv.stManualDo, false);
-                                                ex.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
+                                                callabexMessage.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
                                             }
                                             Transaction.Rewrite(actionFile);
                                         }
@@ -1162,11 +1162,11 @@ namespace CALLABEX
                                             {
                                                 Logger.log(1, resourceName + " Manual Update undo File " + apv.stManualUndo);
                                                 exchange.Load(apv, alActions, "undo", apv.stManualUndo, false);
-                                                ex.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, apv.stManualRecipients);
+                                                callabexMessage.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, apv.stManualRecipients);
                                             }
                                             Transaction.Rewrite(actionFile);
                                         }
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, exchange.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, exchange.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1187,7 +1187,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1219,7 +1219,7 @@ namespace CALLABEX
                                              imageFile.alNoSync, null);
                                         updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, imageFile.oSchema);
                                         Transaction.Info(updates, audible);
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, imageFile.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, imageFile.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1238,7 +1238,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1268,7 +1268,7 @@ namespace CALLABEX
                                         updates = Transaction.CheckAccounts(dtMemberList, dtMemberListExtract, apv,  homeShare.oSchema,  "accountName",  defaultManagerMailAttribute, htMetaIndex, htSequenceOrder,  homeShare.alDelta,  homeShare.alNoSync, null);
                                         updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, homeShare.oSchema);
                                         Transaction.Info(updates, audible);
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, homeShare.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, homeShare.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1291,7 +1291,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1322,7 +1322,7 @@ namespace CALLABEX
                                          json.alDelta,  json.alNoSync, null);
                                     updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, json.oSchema);
                                     Transaction.Info(updates, audible);
-                                    CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                    CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                     Adapters.DebugUser(dtMemberList, dir, json.strDisplayName, "Identity");
                                     Adapters.DebugUser(dtMemberListExtract, dir, json.strDisplayName, apv.stName);
                                     dtMemberListExtract.Clear();
@@ -1344,7 +1344,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1402,7 +1402,7 @@ namespace CALLABEX
                                             Transaction.Rewrite(actionFile);
                                             // LDAP manual files are mailed with the global manual
                                             // subject and recipients, not the resource's.
-                                            ex.SendFile(manualSubject +" do", apv.stManualDo, manualRecipients);
+                                            callabexMessage.SendFile(manualSubject +" do", apv.stManualDo, manualRecipients);
                                         }
                                         if (apv.stManualUndo.Length > 0)
                                         {
@@ -1411,9 +1411,9 @@ namespace CALLABEX
                                             Logger.log(1,"LDAP Manual Update LDIF undo File " + apv.stManualUndo);
                                             ldap.Manual(apv, "undo", apv.stManualUndo);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(manualSubject +" undo", apv.stManualUndo, manualRecipients);
+                                            callabexMessage.SendFile(manualSubject +" undo", apv.stManualUndo, manualRecipients);
                                         }
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, ldap.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, ldap.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1436,7 +1436,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1500,7 +1500,7 @@ namespace CALLABEX
                                             Logger.log(1, "LDAP Manual Update LDIF do File " + apv.stManualDo);
                                             ldap.Manual(apv, "do", apv.stManualDo);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(manualSubject +" do", apv.stManualDo, manualRecipients);
+                                            callabexMessage.SendFile(manualSubject +" do", apv.stManualDo, manualRecipients);
                                             ldap = null;
                                         }
                                         if (apv.stManualUndo.Length > 0)
@@ -1512,10 +1512,10 @@ namespace CALLABEX
                                             Logger.log(1, "LDAP Manual Update LDIF undo File " + apv.stManualUndo);
                                             ldap.Manual(apv, "undo", apv.stManualUndo);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(manualSubject +" undo", apv.stManualUndo, manualRecipients);
+                                            callabexMessage.SendFile(manualSubject +" undo", apv.stManualUndo, manualRecipients);
                                             ldap = null;
                                         }
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, ldif.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, ldif.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1538,7 +1538,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1585,7 +1585,7 @@ namespace CALLABEX
                                              defaultManagerMailAttribute, htMetaIndex, htSequenceOrder, remote.oSchema.alDelta, remote.alNoSync, htLdapScripts);
                                         updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, remote.oSchema);
                                         Transaction.Info(updates, audible);
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, remote.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, remote.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1613,7 +1613,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1647,7 +1647,7 @@ namespace CALLABEX
                                              sforce.alDelta, sforce.alNoSync, null);
                                         updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, sforce.oSchema);
                                         Transaction.Info(updates, audible);
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, sforce.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, sforce.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1670,7 +1670,7 @@ namespace CALLABEX
                         Logger.log(1, "Error: " + exception.Message);
                         Logger.log(2, exception.ToString());
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1710,7 +1710,7 @@ namespace CALLABEX
                                             Logger.log(1, resourceName + " Manual Update do File " + apv.stManualDo);
                                             template.Manual(apv, "do", apv.stManualDo);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
+                                            callabexMessage.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
                                         }
                                         if (apv.stManualUndo.Length > 0)
                                         {
@@ -1719,9 +1719,9 @@ namespace CALLABEX
                                             Logger.log(1, resourceName + " Manual Update undo File " + apv.stManualUndo);
                                             template.Manual(apv, "undo", apv.stManualUndo);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, manualRecipients);
+                                            callabexMessage.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, manualRecipients);
                                         }
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, template.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, template.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1745,7 +1745,7 @@ namespace CALLABEX
                         Logger.log(2, exception.ToString());
                         Logger.log(2, exception.StackTrace);
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1796,9 +1796,9 @@ namespace CALLABEX
                                             // Unix manual updates request actions with true,
                                             // unlike Database and Exchange, which use false.
                                             ArrayList alActions = Transaction.GetActions(apv.stName, apv, true);
-                                            unix.Load(apv, alActions, "do", apv.stManualDo, ex, defaultManagerMailAttribute, false);
+                                            unix.Load(apv, alActions, "do", apv.stManualDo, callabexMessage, defaultManagerMailAttribute, false);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
+                                            callabexMessage.SendFile(apv.stManualSubject +" do", apv.stManualDo, apv.stManualRecipients);
                                         }
                                         if (apv.stManualUndo.Length > 0)
                                         {
@@ -1806,11 +1806,11 @@ namespace CALLABEX
                                             Transaction.Reread();
                                             Logger.log(1, resourceName + " Manual Update undo File " + apv.stManualUndo);
                                             ArrayList alActions = Transaction.GetActions(apv.stName, apv, true);
-                                            unix.Load(apv, alActions, "undo", apv.stManualUndo, ex, defaultManagerMailAttribute, false);
+                                            unix.Load(apv, alActions, "undo", apv.stManualUndo, callabexMessage, defaultManagerMailAttribute, false);
                                             Transaction.Rewrite(actionFile);
-                                            ex.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, manualRecipients);
+                                            callabexMessage.SendFile(apv.stManualSubject +" undo", apv.stManualUndo, manualRecipients);
                                         }
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, unix.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, unix.strDisplayName,apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1834,7 +1834,7 @@ namespace CALLABEX
                         Logger.log(2, exception.ToString());
                         Logger.log(2, exception.StackTrace);
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                     try
@@ -1869,7 +1869,7 @@ namespace CALLABEX
                                              defaultManagerMailAttribute, htMetaIndex, htSequenceOrder,         winLocal.alDelta,           winLocal.alNoSync, htLdapScripts);
                                         updates.iDelete = Transaction.CheckGhostAccounts(dtMemberList, dtMemberListExtract, apv, winLocal.oSchema);
                                         Transaction.Info(updates, audible);
-                                        CALLABEXMessage.EmailResourceChanges(ex, resourceName, dir, actionFile);
+                                        CALLABEXMessage.EmailResourceChanges(callabexMessage, resourceName, dir, actionFile);
                                         Adapters.DebugUser(dtMemberList, dir, winLocal.strDisplayName, "Identity");
                                         Adapters.DebugUser(dtMemberListExtract, dir, winLocal.strDisplayName, apv.stName);
                                         dtMemberListExtract.Clear();
@@ -1893,7 +1893,7 @@ namespace CALLABEX
                         Logger.log(2, exception.ToString());
                         Logger.log(2, exception.StackTrace);
                         Logger.close();
-                        ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                        callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                         Environment.Exit(-1);
                     }
                 }
@@ -1909,7 +1909,7 @@ namespace CALLABEX
                     Logger.log(1, "Error: Load " + exception.Message);
                     Logger.log(2, exception.ToString());
                     Logger.close();
-                    ex.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
+                    callabexMessage.SendFile(debugSubject + " Failed", "Debug.txt", debugRecipients);
                     Environment.Exit(-1);
                 }
             }
@@ -1962,7 +1962,7 @@ namespace CALLABEX
                                     ArrayList alActions = Transaction.GetActions(apv.stName, apv, true);
                                     if (alActions.Count > 0)
                                     {
-                                        ad.Load(apv, alActions, operation, ex, defaultManagerMailAttribute);
+                                        ad.Load(apv, alActions, operation, callabexMessage, defaultManagerMailAttribute);
                                     }
                                 }
                             }
@@ -2083,7 +2083,7 @@ namespace CALLABEX
                                     ArrayList alActions = Transaction.GetActions(apv.stName, apv, true);
                                     if (alActions.Count > 0)
                                     {
-                                        ldap.Load(apv, alActions, operation, ex, defaultManagerMailAttribute);
+                                        ldap.Load(apv, alActions, operation, callabexMessage, defaultManagerMailAttribute);
                                     }
                                 }
                             }
@@ -2125,7 +2125,7 @@ namespace CALLABEX
                                     {
                                         // The manual do file name is still passed to Database in
                                         // automatic mode, with true marking the automatic path.
-                                        dBase.Load(apv, alActions, operation, apv.stManualDo, ex, defaultManagerMailAttribute, true);
+                                        dBase.Load(apv, alActions, operation, apv.stManualDo, callabexMessage, defaultManagerMailAttribute, true);
                                     }
                                 }
                             }
@@ -2165,7 +2165,7 @@ namespace CALLABEX
                                     Logger.log(3, adapterName + alActions.Count);
                                     if (alActions.Count > 0)
                                     {
-                                        json.Load(apv, alActions, operation, ex, defaultManagerMailAttribute);
+                                        json.Load(apv, alActions, operation, callabexMessage, defaultManagerMailAttribute);
                                     }
                                 }
                             }
@@ -2205,7 +2205,7 @@ namespace CALLABEX
                                     Logger.log(3, adapterName + alActions.Count);
                                     if (alActions.Count > 0)
                                     {
-                                        remote.Load(apv, alActions, operation, ex, defaultManagerMailAttribute);
+                                        remote.Load(apv, alActions, operation, callabexMessage, defaultManagerMailAttribute);
                                     }
                                 }
                             }
@@ -2288,7 +2288,7 @@ namespace CALLABEX
                                 Logger.log(3, adapterName + alActions.Count);
                                 if (alActions.Count > 0)
                                 {
-                                    unix.Load(apv, alActions, operation, "", ex, defaultManagerMailAttribute, true);
+                                    unix.Load(apv, alActions, operation, "", callabexMessage, defaultManagerMailAttribute, true);
                                 }
                             }
                             }
@@ -2328,7 +2328,7 @@ namespace CALLABEX
                                     Logger.log(3, adapterName + " " + alActions.Count);
                                     if (alActions.Count > 0)
                                     {
-                                        winLocal.Load(apv, alActions, operation, ex, defaultManagerMailAttribute);
+                                        winLocal.Load(apv, alActions, operation, callabexMessage, defaultManagerMailAttribute);
                                     }
                                 }
                             }
@@ -2350,8 +2350,8 @@ namespace CALLABEX
                 // sent. Mail failures go only to the console because logging is already closed.
                 Logger.close();
                 Transaction.CloseActionFileHistory();
-                ex.SendFile(debugSubject,"Debug.txt", debugRecipients);
-                ex.SendFile(infoSubject, "Info.txt", infoRecipients);
+                callabexMessage.SendFile(debugSubject,"Debug.txt", debugRecipients);
+                callabexMessage.SendFile(infoSubject, "Info.txt", infoRecipients);
             }
             catch (Exception exception)
             {
