@@ -56,7 +56,7 @@ namespace CALLABEX
         private void OpenTransaction(object sender, RoutedEventArgs e)
         {
             string strtransfile = "";
-            string[] sstrinstr = new string[1];
+            string[] strseparator = new string[1];
 
 
             string path = Directory.GetCurrentDirectory();
@@ -84,8 +84,8 @@ namespace CALLABEX
                 // earlier line.
                 if (arLinesl[arLinesl.Length - 2].Contains("Ends") == true)
                 {
-                    sstrinstr[0] = arLinesl[arLinesl.Length - 2];
-                    sstrinstr[0] = sstrinstr[0].Substring(0, sstrinstr[0].IndexOf("Ends"));
+                    strseparator[0] = arLinesl[arLinesl.Length - 2];
+                    strseparator[0] = strseparator[0].Substring(0, strseparator[0].IndexOf("Ends"));
 
                     // Stops before the marker line and the empty element after it. Each line needs
                     // at least three fields, or strarray[2] throws. Create lines need a fourth
@@ -93,7 +93,7 @@ namespace CALLABEX
                     for (int j = 0; j < arLinesl.Length - 2; j++)
                     {
 
-                        String[] strarray = arLinesl[j].Split(sstrinstr, StringSplitOptions.None);
+                        String[] strarray = arLinesl[j].Split(strseparator, StringSplitOptions.None);
                         String straction = strarray[2];
 
                         strtransfile += strarray[0] + "    \t" + strarray[1] + "    \t" + straction + "\n";
