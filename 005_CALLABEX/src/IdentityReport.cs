@@ -817,16 +817,16 @@ namespace CALLABEX
       try
       {
         string ldapIdentity = "TemplateIdentity";
-        const string LDAPIDS = "TemplateIdentity";
+        const string TMPLIDS = "TemplateIdentity";
         Template oLDAPIdentity;
         status = 1;
-        if (CALLABEXProperties.PropertyExists(LDAPIDS + "Resource" + status))
+        if (CALLABEXProperties.PropertyExists(TMPLIDS + "Resource" + status))
         {
           oLDAPIdentity = new Template();
           AdapterPropertyValues strLDAPProperties;
           strLDAPProperties = new AdapterPropertyValues();
           strLDAPProperties = oLDAPIdentity.PropertyInit();
-          while (CALLABEXProperties.PropertyExists(LDAPIDS + "Resource" + status))
+          while (CALLABEXProperties.PropertyExists(TMPLIDS + "Resource" + status))
           {
             strLDAPProperties = oLDAPIdentity.PropertyLoad(stPFile, ldapIdentity, strLDAPProperties, status);
             if (strLDAPProperties.stResource.Length > 0)
@@ -1067,16 +1067,16 @@ namespace CALLABEX
       try
       {
         string ldapRole = "ActiveDirectoryRole";
-        const string LDAPRDS = "ActiveDirectoryRole";
+        const string ADRDS = "ActiveDirectoryRole";
         ActiveDirectory oLDAPRole;
         status = 1;
-        if (CALLABEXProperties.PropertyExists(LDAPRDS + "Resource" + status))
+        if (CALLABEXProperties.PropertyExists(ADRDS + "Resource" + status))
         {
           oLDAPRole = new ActiveDirectory();
           AdapterPropertyValues strLDAPProperties;
           strLDAPProperties = new AdapterPropertyValues();
           strLDAPProperties = oLDAPRole.PropertyInit();
-          while (CALLABEXProperties.PropertyExists(LDAPRDS + "Resource" + status))
+          while (CALLABEXProperties.PropertyExists(ADRDS + "Resource" + status))
           {
             strLDAPProperties = oLDAPRole.PropertyLoad(stPFile, ldapRole, strLDAPProperties, status);
 
@@ -1094,10 +1094,10 @@ namespace CALLABEX
                 // "ActiveDirectoryRoleAttribute2-2" for system 2. The loop stops at the first
                 // missing index.
                 int attributeIndex = 1;
-                while (CALLABEXProperties.PropertyExists(LDAPRDS + "Attribute" + status + "-" + attributeIndex))
+                while (CALLABEXProperties.PropertyExists(ADRDS + "Attribute" + status + "-" + attributeIndex))
                 {
                   // stRoleAttribute is passed as the PropertyValue default.
-                  string strRoleAttribute = CALLABEXProperties.PropertyValue(stPFile, LDAPRDS + "Attribute" + status + "-" + attributeIndex, strLDAPProperties.stRoleAttribute);
+                  string strRoleAttribute = CALLABEXProperties.PropertyValue(stPFile, ADRDS + "Attribute" + status + "-" + attributeIndex, strLDAPProperties.stRoleAttribute);
                   // Group membership is matched on the identity column "accountName", so
                   // identities without that column get no groups. identityMergeTable is passed by
                   // ref, so the call may replace it.
@@ -1215,10 +1215,10 @@ namespace CALLABEX
       try
       {
         string ldap = "ActiveDirectory";
-        const string LDAPS = "ActiveDirectory";
+        const string ADS = "ActiveDirectory";
         ActiveDirectory oLDAP;
         status = 1;
-        if (CALLABEXProperties.PropertyExists(LDAPS + "Resource" + status))
+        if (CALLABEXProperties.PropertyExists(ADS + "Resource" + status))
         {
           oLDAP = new ActiveDirectory();
           // Cleared before the loop and again for each system, so uniqueness applies only within
@@ -1227,7 +1227,7 @@ namespace CALLABEX
           AdapterPropertyValues strLDAPProperties;
           strLDAPProperties = new AdapterPropertyValues();
           strLDAPProperties = oLDAP.PropertyInit();
-          while (CALLABEXProperties.PropertyExists(LDAPS + "Resource" + status))
+          while (CALLABEXProperties.PropertyExists(ADS + "Resource" + status))
           {
             strLDAPProperties = oLDAP.PropertyLoad(stPFile, ldap, strLDAPProperties, status);
             if (strLDAPProperties.stResource.Length > 0)
@@ -1609,10 +1609,10 @@ namespace CALLABEX
       try
       {
         string exchange = "Exchange";
-        const string PWSREXB = "Exchange";
+        const string EXCHS = "Exchange";
         Exchange oEXCH;
         status = 1;
-        if (CALLABEXProperties.PropertyExists(PWSREXB + "Resource" + status))
+        if (CALLABEXProperties.PropertyExists(EXCHS + "Resource" + status))
         {
           oEXCH = new Exchange();
 
@@ -1620,7 +1620,7 @@ namespace CALLABEX
           strExchangeProperties = new AdapterPropertyValues();
 
           strExchangeProperties = oEXCH.PropertyInit();
-          while (CALLABEXProperties.PropertyExists(PWSREXB + "Resource" + status))
+          while (CALLABEXProperties.PropertyExists(EXCHS + "Resource" + status))
           {
             strExchangeProperties = oEXCH.PropertyLoad(stPFile, exchange, strExchangeProperties, status);
             if (strExchangeProperties.stResource.Length > 0)
@@ -1750,16 +1750,16 @@ namespace CALLABEX
       try
       {
         string ldapAccount = "Template";
-        const string LDAPACCT = "Template";
+        const string TMPLACCT = "Template";
         Template oLDAPAccount;
         status = 1;
-        if (CALLABEXProperties.PropertyExists(LDAPACCT + "Resource" + status))
+        if (CALLABEXProperties.PropertyExists(TMPLACCT + "Resource" + status))
         {
           oLDAPAccount = new Template();
           AdapterPropertyValues strLDAPProperties;
           strLDAPProperties = new AdapterPropertyValues();
           strLDAPProperties = oLDAPAccount.PropertyInit();
-          while (CALLABEXProperties.PropertyExists(LDAPACCT + "Resource" + status))
+          while (CALLABEXProperties.PropertyExists(TMPLACCT + "Resource" + status))
           {
             strLDAPProperties = oLDAPAccount.PropertyLoad(stPFile, ldapAccount, strLDAPProperties, status);
             if (strLDAPProperties.stResource.Length > 0)
