@@ -812,7 +812,7 @@ namespace CALLABEX
 			stProperties.stNetwork         = "";
 								
 			//Set the default local network address
-			string strHostname = Dns.GetHostName().ToString();
+			string strHostname = Dns.GetHostName();
 			IPHostEntry Localhost = Dns.GetHostEntry(strHostname);
 			IPAddress ipAddress = (Localhost.AddressList.Length > 1 && Localhost.AddressList[1].AddressFamily == AddressFamily.InterNetwork) ? Localhost.AddressList[1] : Localhost.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 	       	if (ipAddress != null)

@@ -67,7 +67,7 @@ namespace CALLABEX
 
 			Socket serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			try {
-				String hostName = Dns.GetHostName().ToString();
+				String hostName = Dns.GetHostName();
 				IPHostEntry ipHostEntry = Dns.GetHostEntry(hostName);
 				IPAddress ipAddress = (ipHostEntry.AddressList.Length > 1 && ipHostEntry.AddressList[1].AddressFamily == AddressFamily.InterNetwork) ? ipHostEntry.AddressList[1] : ipHostEntry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 				if (ipAddress != null) {
