@@ -396,10 +396,7 @@ class AccountMatch {
           swMLog.WriteLine(Convert.ToString(ilMatches) + " matches. = " + Convert.ToString(ilCount == 0 ? 0 : ilMatches*100 / ilCount) + "% of Identities");
       }     
       // The writers are closed here, and also on the error and early-exit paths of this block.
-      swIReport.Close();
-      swAReport.Close();
-      swMReport.Close();
-      swMLog.Close();
+      CloseReports(swIReport, swAReport, swMReport, swMLog);
     } catch (Exception e) {  
       Logger.log(1, "Error: failed reading table "  + e.Message);
       CloseReports(swIReport, swAReport, swMReport, swMLog);
