@@ -173,10 +173,7 @@ namespace CALLABEX
             sResult = sResult.Substring(0, sResult.Length - 1);
             Logger.log(5, "Exchange ExtractAttribute " + sResult);
 
-            var attributeList = result.Properties
-                .Where(p => htStagingIndex.Contains(p.Name))
-                .Select(p => p.Name + "=" + (p.Value == null ? "" : PSObject.AsPSObject(p.Value).ToString()))
-                .ToArray();
+            var attributeList = result.Properties.Where(p => htStagingIndex.Contains(p.Name)).ToArray();
 
             // Add resource name
             if (htMetaIndex.Contains("resource"))
@@ -189,11 +186,9 @@ namespace CALLABEX
                 for (int i = 0; i < attributeList.Length; i++)
                 {
                     // Copy PSObject into data row
-                    var attribute = attributeList[i].Split(new[] { '=' }, 2);
-
-                    sAttribute = attribute[0].Trim();
+                    sAttribute = attributeList[i].Name;
                     sStagingAttribute = htStagingIndex[sAttribute].ToString();
-                    sMetaValue = attribute[1].Trim();
+                    sMetaValue = attributeList[i].Value == null ? "" : PSObject.AsPSObject(attributeList[i].Value).ToString().Trim();
 
                     if (!htStagingIndex.Contains(sAttribute))
                     {
