@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -567,6 +569,16 @@ namespace CALLABEX
 				iPos = iNext + strDelim.Length;
 			}
 			return liFields.ToArray();
+		}
+
+		/// <summary>
+		/// The host's address for the identityServer sockets: its second address when that is IPv4,
+		/// otherwise its first IPv4 address; null when it has none.
+		/// </summary>
+		public static IPAddress GetHostAddress(IPHostEntry ipHostEntry)
+		{
+			IPAddress[] arrAddresses = ipHostEntry.AddressList;
+			return (arrAddresses.Length > 1 && arrAddresses[1].AddressFamily == AddressFamily.InterNetwork) ? arrAddresses[1] : arrAddresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
 		}
 
 		/// <summary>

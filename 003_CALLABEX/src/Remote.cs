@@ -814,7 +814,7 @@ namespace CALLABEX
 			//Set the default local network address
 			string strHostname = Dns.GetHostName();
 			IPHostEntry Localhost = Dns.GetHostEntry(strHostname);
-			IPAddress ipAddress = (Localhost.AddressList.Length > 1 && Localhost.AddressList[1].AddressFamily == AddressFamily.InterNetwork) ? Localhost.AddressList[1] : Localhost.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+			IPAddress ipAddress = Adapters.GetHostAddress(Localhost);
 	       	if (ipAddress != null)
 	       	{
 		       	Logger.log(LogLevel.DEBUG, "Remote PropertyInit Resolved ip of " + strHostname + " as " + ipAddress.ToString()); // identityServer change

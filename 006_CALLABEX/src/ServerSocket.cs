@@ -69,7 +69,7 @@ namespace CALLABEX
 			try {
 				String hostName = Dns.GetHostName();
 				IPHostEntry ipHostEntry = Dns.GetHostEntry(hostName);
-				IPAddress ipAddress = (ipHostEntry.AddressList.Length > 1 && ipHostEntry.AddressList[1].AddressFamily == AddressFamily.InterNetwork) ? ipHostEntry.AddressList[1] : ipHostEntry.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+				IPAddress ipAddress = Adapters.GetHostAddress(ipHostEntry);
 				if (ipAddress != null) {
 					Logger.log(3, "identityServer Server Resolved ip of " + hostName + " as " + ipAddress.ToString());
 					hostName = ipAddress.ToString();
