@@ -217,9 +217,10 @@ namespace CALLABEX {
                         ArrayList alParentGroups = new ArrayList() { strAccountName };
                         ExtractMembers(ref htNestedGroups, deRoot, strAccountName, alParentGroups);
                     }
-                    foreach (DictionaryEntry deG in htNestedGroups)
+                    foreach (DictionaryEntry deG in new Hashtable(htNestedGroups))
                     {
                         ArrayList alG = Dedupe((ArrayList)deG.Value);
+                        htNestedGroups[deG.Key] = alG;
                     }
                 }
 

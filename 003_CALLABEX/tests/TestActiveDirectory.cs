@@ -58,6 +58,23 @@ namespace CALLABEX
 			return string.Join(";", liAccounts);
 		}
 
+		/// <summary>
+		/// Applies LDIF to the domain with ldapmodify -a: records without a changetype are added.
+		/// </summary>
+		static void Modify(string strLdif)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("ldapmodify", "-a -x -H ldap://" + strHost + " -D \"" + strAdmin + "\" -w " + strPassword);
+			psi.UseShellExecute = false;
+			psi.RedirectStandardInput = true;
+			psi.RedirectStandardOutput = true;
+			Process p = Process.Start(psi);
+			p.StandardInput.Write(strLdif.Replace("$B", "DC=callabex,DC=test"));
+			p.StandardInput.Close();
+			string strOut = p.StandardOutput.ReadToEnd();
+			p.WaitForExit();
+			Assert.AreEqual(0, p.ExitCode, strOut);
+		}
+
 		[Test]
 		public void AnalyzeReadsIdentitiesAndRolesFromTheDomain()
 		{
@@ -97,6 +114,34 @@ namespace CALLABEX
 			r = Programs.Run("identitySync", strDir, "identitySync.properties", "undo");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			Assert.AreEqual(strStart, Accounts());
+		}
+
+		[Test]
+		public void MemberNestedAddsEachOuterGroupOnce()
+		{
+			string strDir = Scratch();
+			string strSchema = Path.Combine(strDir, "staff.schema");
+			File.WriteAllText(strSchema, File.ReadAllText(strSchema).Replace("memberOf,memberOf", "memberNested,memberOf"));
+			// Desk is in Team, Team in Top: Desk's ancestors are collected on Team's pass and again on Top's.
+			// John Smith is in Desk and his account holds every group; Peter Brown is in Team and his lacks Top.
+			File.WriteAllText(Path.Combine(strDir, "accounts.csv"), ("employeeID,accountName,displayName,department,active,memberOf\n" +
+				"1001,john.smith,John Smith,Finance,Y,\"CN=Desk,OU=Staff,$B:CN=Finance,OU=Groups,$B:CN=Team,OU=Staff,$B:CN=Top,OU=Staff,$B\"\n" +
+				"1003,peter.brown,Peter Brown,Finance,N,\"CN=Finance,OU=Groups,$B:CN=Team,OU=Staff,$B\"\n").Replace("$B", "DC=callabex,DC=test"));
+			Modify("dn: CN=Desk,OU=Staff,$B\nobjectClass: group\nmember: CN=John Smith,OU=Staff,$B\n\n" +
+				"dn: CN=Team,OU=Staff,$B\nobjectClass: group\nmember: CN=Desk,OU=Staff,$B\nmember: CN=Peter Brown,OU=Staff,$B\n\n" +
+				"dn: CN=Top,OU=Staff,$B\nobjectClass: group\nmember: CN=Team,OU=Staff,$B\n");
+			try
+			{
+				Programs.Result r = Programs.Run("identitySync", strDir, "adIdentities.properties");
+				Assert.AreEqual(0, r.iExit, r.strOutput);
+				string[] arrActions = File.ReadAllLines(Path.Combine(strDir, "ActionFile.txt")).Select(s => s.Substring(s.IndexOf('|') + 1)).Where(s => !s.StartsWith("accounts;mary.jones")).ToArray();
+				CollectionAssert.AreEqual(new string[] { ("accounts;peter.brown|Update|memberOf=CN=Finance,OU=Groups,$B:CN=Team,OU=Staff,$B" +
+					"|memberOf=CN=Finance,OU=Groups,$B:CN=Team,OU=Staff,$B:CN=Top,OU=Staff,$B").Replace("$B", "DC=callabex,DC=test") }, arrActions.Take(arrActions.Length - 1));
+			}
+			finally
+			{
+				Modify("dn: CN=Top,OU=Staff,$B\nchangetype: delete\n\ndn: CN=Team,OU=Staff,$B\nchangetype: delete\n\ndn: CN=Desk,OU=Staff,$B\nchangetype: delete\n");
+			}
 		}
 
 		[Test]
