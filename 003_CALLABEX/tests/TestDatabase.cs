@@ -70,6 +70,8 @@ namespace CALLABEX
 			string strDir = Scratch("MailMode=1\nSMTPserver=127.0.0.1\nSMTPport=" + (Environment.GetEnvironmentVariable("CALLABEX_SMTP_PORT") ?? "2525") +
 				"\nSMTPaccount=callabex\nSMTPpasswd=smtp.passwd\nSMTPssl=false\nFromAddress=callabex@example.com\nDefaultRecipients=admin@example.com\n");
 			File.WriteAllText(Path.Combine(strDir, "smtp.passwd"), (Environment.GetEnvironmentVariable("CALLABEX_SMTP_PASSWORD") ?? "Cbx-Smtp-2525") + "\n");
+			// displayName (John Smith against jsmith) is a change the Oracle type has no statement for.
+			File.AppendAllText(Path.Combine(strDir, "database.schema"), "username,displayName\n");
 			string[] arrBefore = Directory.GetFiles(strMailDir);
 			Programs.Result r = Programs.Run("identitySync", strDir, "identitySync.properties", "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
@@ -78,7 +80,9 @@ namespace CALLABEX
 
 			// The new user logs in with the password its mail carries.
 			string strMail = Directory.GetFiles(strMailDir).Except(arrBefore).Select(File.ReadAllText).Single(s => s.Contains("\nSubject: Your account mjones on callabexdb\n"));
-			Assert.AreEqual("mjones@%", Sql("select current_user()", "Uid=mjones;Pwd=" + Regex.Match(strMail, "\nPassword: (\\S+)").Groups[1].Value));
+			string strPasswd = Regex.Match(strMail, "\nPassword: (\\S+)").Groups[1].Value;
+			Assert.AreEqual("mjones@%", Sql("select current_user()", "Uid=mjones;Pwd=" + strPasswd));
+			StringAssert.DoesNotContain(strPasswd, r.strOutput + File.ReadAllText(Path.Combine(strDir, "ActionHistory.txt")));
 
 			r = Programs.Run("identitySync", strDir, "identitySync.properties", "undo");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
