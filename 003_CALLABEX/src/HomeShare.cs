@@ -205,7 +205,7 @@ namespace CALLABEX
                 string strPath              = oShare["Path"].ToString().ToLower();
                 Logger.log(5, "HomeShare ExtractActiveAttribute Path " + strPath + " contains " + strInactiveContainer);
                 strReturn = "Y";
-                if (strPath.Contains(strInactiveContainer.ToLower()))
+                if (!string.IsNullOrEmpty(strInactiveContainer) && strPath.Contains(strInactiveContainer.ToLower()))
                 {
                     strReturn = "N";
                 }
@@ -779,6 +779,7 @@ namespace CALLABEX
             {
                 Logger.log(1, "Error: HomeShare CreateShare create share " + sUserAccount + " failed " + e.Message);
                 Logger.log(2, e.StackTrace);
+                s = false;
             }
             return s;
         }
@@ -849,6 +850,7 @@ namespace CALLABEX
             {
                 Logger.log(1, "Error: HomeShare DeleteDir failed to delete directory " + sUserAccount + " " + e.Message);
                 Logger.log(2, e.StackTrace);
+                s = false;
             }
             return s;
         }
@@ -1053,6 +1055,7 @@ namespace CALLABEX
                 ManagementBaseObject outParams = processClass.InvokeMethod("Create", inParams, null);
                 ReturnValue = Convert.ToInt32(outParams["returnValue"].ToString());
             Logger.log(2, "HomeShare MoveDirectory Return " + ReturnValue);
+                rt = (ReturnValue == 0);
             }
             catch (SystemException e)
             {

@@ -71,6 +71,13 @@ namespace CALLABEX
 			Assert.AreEqual(@"C:\home\alice", SharePath(xStore, "alice"));
 			Assert.AreEqual(@"C:\home\Disabled\carol", SharePath(xStore, "carol"));
 			Assert.AreEqual(@"C:\home\dave", SharePath(xStore, "dave"));
+
+			// With no inactive container set, no folder counts as inactive: active dave needs nothing.
+			string strProperties = Path.Combine(strDir, "homeshare.properties");
+			File.WriteAllText(strProperties, File.ReadAllText(strProperties).Replace("HomeShareInactiveContainer1=Disabled", ""));
+			r = Programs.RunWith(Server(strDir), "identitySync", strDir, "homeshare.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			StringAssert.DoesNotContain(";dave|", File.ReadAllText(Path.Combine(strDir, "ActionFile.txt")));
 		}
 
 		/// <summary>
