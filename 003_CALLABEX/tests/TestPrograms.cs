@@ -98,6 +98,15 @@ namespace CALLABEX
 			Assert.AreEqual(0, r.iExit, r.strOutput);
 			Assert.AreEqual("SOD error for alice\nCreateVendor,PayVendor\n\n\nSOD error for carol\nApproveInvoice,EnterInvoice\n\n\n",
 				File.ReadAllText(Path.Combine(strDir, "sodReport.txt")));
+
+			// A duty of a segregated role with rules of its own, in the rule file and in a matrix, adds to them.
+			File.AppendAllText(Path.Combine(strDir, "rules.csv"), "CreateVendor;PayVendor\n");
+			File.WriteAllText(Path.Combine(strDir, "matrix.csv"), "-,PayVendor,CreateVendor\nPayVendor,,\nCreateVendor,x,\n");
+			File.AppendAllText(Path.Combine(strDir, "sod.properties"), "SODmatrixFile=matrix.csv\n");
+			r = Programs.Run("SODanalyze", strDir, "sod.properties");
+			Assert.AreEqual(0, r.iExit, r.strOutput);
+			Assert.AreEqual("SOD error for alice\nCreateVendor,PayVendor\n\n\nSOD error for carol\nApproveInvoice,EnterInvoice\n\n\n",
+				File.ReadAllText(Path.Combine(strDir, "sodReport.txt")));
 		}
 
 		[Test]

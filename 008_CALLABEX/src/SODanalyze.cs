@@ -210,9 +210,12 @@ namespace CALLABEX
 							}
 						}
                         value = value.Substring(1);
-                        // Add throws if the duty already came from the rule file, and the catch
-                        // below ends the whole run.
-                        htSODrules.Add(items[0], value);
+                        // A duty that already came from the rule file keeps those rules, and gains
+                        // the matrix row after them.
+                        if (htSODrules.Contains(items[0]))
+                            htSODrules[items[0]] = htSODrules[items[0]].ToString() + value;
+                        else
+                            htSODrules.Add(items[0], value);
                         Logger.log(5, "Add " + items[0] + " " + value);
                         prop = readFile.ReadLine();
                         fileRow += 1;
@@ -265,7 +268,11 @@ namespace CALLABEX
 				// Add segregated roles into SOD matrix
 				foreach(DictionaryEntry de in htSODexpand)
 				{
-					htSODrules.Add(de.Key, de.Value);
+					// A duty with its own rule keeps it, and gains the role's rules after it.
+					if (htSODrules.Contains(de.Key))
+						htSODrules[de.Key] = htSODrules[de.Key].ToString() + de.Value;
+					else
+						htSODrules.Add(de.Key, de.Value);
 				}
 				Logger.log(3, "Final SOD rules");
 				Logger.log(3, "responsibility,incompatible responsibilities");
@@ -364,8 +371,8 @@ namespace CALLABEX
             } //try
 			catch (Exception e)
 			{
-                // Any exception, including a missing responsibilities file or a duplicate rule
-                // key, ends the analysis here; the report keeps whatever was written so far.
+                // Any exception, including a missing responsibilities file or a role listed
+                // twice, ends the analysis here; the report keeps whatever was written so far.
                 Logger.log(1, "Error: reading file " + e.Message);
                 Logger.log(1, e.StackTrace);
 			}
