@@ -112,11 +112,11 @@ namespace CALLABEX
 						strB = strB.Substring(strB.IndexOf('%') + 1);
 						strMessageSubject = strMessageSubject.Replace("%" + strKeyword + "%", strValue);
 					}
-					else if (sAction.Contains(strKeyword + "="))
+					else if ((Transaction.delim2[0] + sAction).Contains(Transaction.delim2[0] + strKeyword + "="))
 					{
 						// The value starts just after "keyword=" and ends at the next delim2; e.g.
 						// "dept=HR" followed by delim2 gives "HR".
-						string strM = sAction.Substring(sAction.IndexOf(strKeyword + "=") + strKeyword.Length) + Transaction.delim2[0];
+						string strM = sAction.Substring((Transaction.delim2[0] + sAction).IndexOf(Transaction.delim2[0] + strKeyword + "=") + strKeyword.Length) + Transaction.delim2[0];
 						// This length is only correct when delim2 is one character long.
 						strValue = strM.Substring(1, strM.IndexOf(Transaction.delim2[0]) - Transaction.delim2[0].Length);
 
@@ -203,7 +203,7 @@ namespace CALLABEX
 							sLogLine = sLogLine.Replace("%" + strKeyword + "%", strValue);
 							// Needs "passwd=" in the action pairs; without it IndexOf returns -1
 							// and the extracted value is garbage or throws.
-							string strP = sAction.Substring(sAction.IndexOf(strKeyword + "=") + strKeyword.Length) + Transaction.delim2[0];
+							string strP = sAction.Substring((Transaction.delim2[0] + sAction).IndexOf(Transaction.delim2[0] + strKeyword + "=") + strKeyword.Length) + Transaction.delim2[0];
 							strValue = strP.Substring(1, strP.IndexOf(Transaction.delim2[0]) - Transaction.delim2[0].Length);
 							strLineMessage = strLineMessage.Replace("%" + strKeyword + "%", strValue);
 							strB = strB.Substring(strB.IndexOf('%') + 1);
@@ -224,9 +224,9 @@ namespace CALLABEX
 							strLineMessage = strLineMessage.Replace("%" + strKeyword + "%", "");
 							sLogLine = sLogLine.Replace("%" + strKeyword + "%", "");
 						}
-						else if (sAction.Contains(strKeyword + "="))
+						else if ((Transaction.delim2[0] + sAction).Contains(Transaction.delim2[0] + strKeyword + "="))
 						{
-							string strM = sAction.Substring(sAction.IndexOf(strKeyword + "=") + strKeyword.Length) + Transaction.delim2[0];
+							string strM = sAction.Substring((Transaction.delim2[0] + sAction).IndexOf(Transaction.delim2[0] + strKeyword + "=") + strKeyword.Length) + Transaction.delim2[0];
 							Logger.log(3, "Message CreateMessage get attribute value " + strM);
 							strValue = strM.Substring(1, strM.IndexOf(Transaction.delim2[0]) - 1);
 							strLineMessage = strLineMessage.Replace("%" + strKeyword + "%", strValue);
@@ -285,10 +285,12 @@ namespace CALLABEX
 					{
 						foreach (string s in alLog)
 						{
+							// The log copy masks the password that mode 1 puts in the table.
+							string sLog = s.StartsWith("    passwd:") ? "    passwd:\t\t********" : s;
 							sMessage = sMessage + s + "\n";
-							sMessageLog = sMessageLog + s + "\n";
+							sMessageLog = sMessageLog + sLog + "\n";
 							alMessage.Add(strMessagePrefix + s);          // Text to be appended to batch message
-							alMessage.Add(strLogPrefix + s);          // Text to be appended to batch message
+							alMessage.Add(strLogPrefix + sLog);          // Text to be appended to batch message
 						}
 						alLog.Clear();
 					}
@@ -385,6 +387,7 @@ namespace CALLABEX
 					{
 						strM = strM + strLine + "\n";
 					}
+					sr.Close();
 				}
 				catch (Exception e)
 				{
@@ -436,8 +439,8 @@ namespace CALLABEX
 					if (strAddress.Trim().Length > 0)
 					{
 						// Recipients are ';'-separated; an empty entry, e.g. from a trailing ';',
-						// makes MailAddress throw and the mail is not sent.
-						string[] strTo = strAddress.Split(';');
+						// is skipped.
+						string[] strTo = strAddress.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 						foreach (string s in strTo)
 						{
 							Console.WriteLine("Message.SendMess recipient " + s);

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using NUnit.Framework;
 
@@ -152,6 +153,26 @@ namespace CALLABEX
 		public void TestRunProcess()
 		{
 			Assert.AreEqual("one two three", Adapters.RunProcess("echo", "one two three"));
+		}
+
+		/// <summary>
+		/// A keyword takes the value of its own pair, not of an earlier pair whose name ends with it, and
+		/// the log copy of a %table% keeps the password masked in mode 1, where the mail carries it.
+		/// </summary>
+		[Test]
+		public void TestCreateMessage()
+		{
+			Transaction.delim1[0] = "|";
+			Transaction.delim2[0] = ";";
+			File.WriteAllText(Path.Combine(strDir, "new.txt"), "%mail%\n%table%\n");
+			CALLABEXMessage oMess = new CALLABEXMessage { intMailMode = 1, strMessagePrefix = "Email:", strLogPrefix = "Log:",
+				strMessageSubject = "For %mail%", strMessageTemplate = Path.Combine(strDir, "new.txt"), strDefaultRecipients = "" };
+			ArrayList alMessage = oMess.CreateMessage("1|Web;ann|Create|homemail=ann@home.example;mail=ann@work.example;passwd=Secret-9", "", "");
+			Assert.AreEqual("Email:For ann@work.example", alMessage[0]);
+			Assert.AreEqual("Email:ann@work.example", alMessage[1]);
+			CollectionAssert.Contains(alMessage, "Email:    passwd:\t\tSecret-9");
+			CollectionAssert.Contains(alMessage, "Log:    passwd:\t\t********");
+			StringAssert.DoesNotContain("Secret-9", string.Join("\n", alMessage.ToArray().Where(o => o.ToString().StartsWith("Log:"))));
 		}
 	}
 }

@@ -55,6 +55,9 @@ namespace CALLABEX
 		public void TestDoMailsLogsChangesAndNewAccounts()
 		{
 			string strDir = Scratch();
+			// A recipient list may end with ';'.
+			string strProperties = Path.Combine(strDir, "sync.properties");
+			File.WriteAllText(strProperties, File.ReadAllText(strProperties).Replace("=changes@example.com", "=changes@example.com;"));
 			Programs.Result r;
 			Dictionary<string, string> htMail = RunAndCollect(strDir, out r, "do");
 			Assert.AreEqual(0, r.iExit, r.strOutput);
