@@ -460,8 +460,7 @@ namespace CALLABEX
 				Console.WriteLine("Sent ok ready for header");
 
 				// Obtain the comma separated list of column headers for the server
-				iCount = datSock.Receive(recBuffer, 256, SocketFlags.None);
-				line = Encoding.UTF8.GetString(recBuffer, 0, iCount);
+				line = Adapters.Receive(datSock);
 				Console.WriteLine("Received Header " + line);        // tell the server we got this and we are ready for the type of each column
 
 				arrLine = Transforms.SplitQuotedString(line, strDelimiter);                     // Split and trim the string containing the column names
@@ -480,8 +479,7 @@ namespace CALLABEX
 
 				while(true)
 				{
-					iCount = datSock.Receive(recBuffer, 256, SocketFlags.None);
-					line = Encoding.UTF8.GetString(recBuffer, 0, iCount);
+					line = Adapters.Receive(datSock);
 					Logger.log(LogLevel.DEBUG,line); // identityServer change
 
 					if (line.Equals("end"))
