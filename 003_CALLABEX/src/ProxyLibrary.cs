@@ -49,6 +49,8 @@ namespace CALLABEX
                         Logger.log(2, "Proxy Init parameter is null; no proxy will be used for " + sBypass);
                         wpProxy = new WebProxy(testRequest.Proxy.GetProxy(testRequest.RequestUri),true,bypass);
                         Logger.log(2,"Proxy Initialize proxy will be bypassed for "+testRequest.RequestUri.ToString() +" "+wpProxy.IsBypassed (testRequest.RequestUri));
+                        // Later requests use it; with no proxy for the URL there is nothing to bypass.
+                        if (!testRequest.Proxy.IsBypassed(testRequest.RequestUri)) WebRequest.DefaultWebProxy = wpProxy;
                     }
                 }
             }
