@@ -879,7 +879,7 @@ namespace CALLABEX
                                     {
                                         try
                                         {
-                                            Logger.log(3, "Database Load Create " + strResourceName + " do " + strCommands[y].Replace(strPasswd, "********"));
+                                            Logger.log(3, "Database Load Create " + strResourceName + " do " + Masked(strCommands[y], strPasswd));
                                             SqlCommand dbcommand = new SqlCommand(strCommands[y], sqlconnection);
                                             int dbupdate = dbcommand.ExecuteNonQuery();
                                         }
@@ -896,8 +896,8 @@ namespace CALLABEX
 
                                     oMess.CreateMessage(arrAction[j].ToString() + Transaction.delim2[0] + "passwd=" + strPasswd, "", Transaction.GetValueFromAction(arrAction[j].ToString(), sManagerMailAttribute));
 
-                                    Transaction.Audit("Database Load " + strResourceName + "  Create " + sAction + " " + strAccountName + " => " + strCommands[0].Replace(strPasswd, "********"));
-                                    arrAudit.Add("Database Load " + strResourceName + "  Create " + sAction + " " + strAccountName + " => " + strCommands[0].Replace(strPasswd, "********"));
+                                    Transaction.Audit("Database Load " + strResourceName + "  Create " + sAction + " " + strAccountName + " => " + Masked(strCommands[0], strPasswd));
+                                    arrAudit.Add("Database Load " + strResourceName + "  Create " + sAction + " " + strAccountName + " => " + Masked(strCommands[0], strPasswd));
                                 }
                                 catch (Exception ex)
                                 {
@@ -1116,13 +1116,13 @@ namespace CALLABEX
                                     OracleCommand dbcommand = new OracleCommand(strCommands[0], connection);
                                     Logger.log(1, "Database Load " + strResourceName + " Create " + strAccountName);
                                     int dbupdate = dbcommand.ExecuteNonQuery();
-                                    Logger.log(3, "Database Load Create do " + strCommands[0].Replace(strPasswd, "********") + " rows affected = " + dbupdate);
+                                    Logger.log(3, "Database Load Create do " + Masked(strCommands[0], strPasswd) + " rows affected = " + dbupdate);
                                     dbcommand = new OracleCommand(strCommands[1], connection);
                                     dbupdate = dbcommand.ExecuteNonQuery();
 
                                     oMess.CreateMessage(arrAction[j].ToString() + Transaction.delim2[0] + "passwd=" + strPasswd, "", Transaction.GetValueFromAction(arrAction[j].ToString(), sManagerMailAttribute));
 
-                                    Transaction.Audit("Database Load " + stProperties.stName + "  Create " + sAction + " " + strAccountName + " => " + strCommands[0].Replace(strPasswd, "********"));
+                                    Transaction.Audit("Database Load " + stProperties.stName + "  Create " + sAction + " " + strAccountName + " => " + Masked(strCommands[0], strPasswd));
                                     Transaction.Audit("Database Load " + stProperties.stName + "  Create " + sAction + " " + strAccountName + " => " + strCommands[1]);
                                 }
                                 catch (Exception ex)
@@ -1243,6 +1243,14 @@ namespace CALLABEX
                 twManualFile.Close();
 
             return arrAudit;
+        }
+
+        /// <summary>
+        /// The command as the log and audit lines show it: the generated password masked.
+        /// </summary>
+        private static string Masked(string strCommand, string strPasswd)
+        {
+            return string.IsNullOrEmpty(strPasswd) ? strCommand : strCommand.Replace(strPasswd, "********");
         }
 
         private static void ManualWrite(string strResourceName, string strAccount, string strAction, TextWriter twManualFile, string strCommandLine)
