@@ -579,6 +579,12 @@ namespace CALLABEX
 			Logger.log(1, "Titlecase " + s1 + "=" + result + ".");
 			Assert.AreEqual("", result);
 
+			// A double or trailing space keeps its place, and a leading space is trimmed.
+			s1 = " JANE  doe ";
+			result = Transforms.TitleCase(s1);
+			Logger.log(1, "Titlecase " + s1 + "=" + result + ".");
+			Assert.AreEqual("Jane  Doe ", result);
+
 			// "Mc" gets no special handling. Each word is capitalised on its own, and the rest of
 			// the word is lowered, so "INTOSH" becomes "Intosh".
 			s1 = "mc intosh";

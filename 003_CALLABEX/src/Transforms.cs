@@ -1218,11 +1218,16 @@ namespace CALLABEX
       if (String.IsNullOrEmpty(input)) return string.Empty;
 
       // Lowercases everything, then capitalises each space-separated word: "ANN marie" → "Ann
-      // Marie". Words must be separated by single spaces; an empty word from a leading or double
-      // space throws.
+      // Marie". An empty word from a double or trailing space keeps its space; leading spaces
+      // are trimmed.
       string[] words = input.ToLower().Split(' ');
       foreach (var word in words)
       {
+        if (word.Length == 0)
+        {
+          sRetValue = sRetValue + " ";
+          continue;
+        }
         sRetValue = sRetValue + " " + word.Substring(0, 1).ToUpper() + word.Substring(1, word.Length - 1);
       }
       return sRetValue.TrimStart();
