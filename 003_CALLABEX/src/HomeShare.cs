@@ -843,7 +843,7 @@ namespace CALLABEX
                 else
                 {
                     ManagementBaseObject inParams = null;
-                    deleteDir.InvokeMethod("delete", inParams, null);
+                    s = (Convert.ToInt32(deleteDir.InvokeMethod("delete", inParams, null)["ReturnValue"]) == 0);
                 }
             }
             catch (SystemException e)
@@ -889,7 +889,7 @@ namespace CALLABEX
                 {
                     // do the delete
                     ManagementBaseObject inParams = null;
-                    mShare.InvokeMethod("delete", inParams, null);
+                    bReturn = (Convert.ToInt32(mShare.InvokeMethod("delete", inParams, null)["ReturnValue"]) == 0);
                 }
                 else
                 {
@@ -901,6 +901,7 @@ namespace CALLABEX
             {
                 Logger.log(1, "Error: HomeShare DeleteShare attempting to delete share " + sUserAccount + " " + e.Message);
                 Logger.log(2, e.StackTrace);
+                bReturn = false;
             }
             return bReturn;
         }
@@ -1233,6 +1234,7 @@ namespace CALLABEX
                 oSecSet["Descriptor"] = oDescriptor;
                 ManagementBaseObject oResults = oDir.InvokeMethod("SetSecurityDescriptor", oSecSet, null);
                 Logger.log(3, "HomeShare SetDirPerms on " + sDirPath + " for " + sUserAccount + " " + oResults["ReturnValue"]);
+                bReturn = (Convert.ToInt32(oResults["ReturnValue"]) == 0);
                 oACE.Dispose();
                 oSec.Dispose();
                 oDir.Dispose();
